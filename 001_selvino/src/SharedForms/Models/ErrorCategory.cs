@@ -1,0 +1,11 @@
+namespace SharedForms.Models
+{
+    /// <summary>
+    /// Notification is value 0, the default category.
+    /// </summary>
+    public enum ErrorCategory
+    {
+        Notification,
+        Alert
+    }
+}

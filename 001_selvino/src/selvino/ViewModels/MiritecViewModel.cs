@@ -1,0 +1,143 @@
+using selvino.Services;
+using Prism.Mvvm;
+using Shared.Forms.Models;
+using Shared.Forms.SharedApp;
+using SharedForms.Resources;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace selvino.ViewModels
+{
+    public class MiritecViewModel : BindableBase
+    {
+        private MiritecDepartures selectedMiritecOffers;
+        private Map selectedMiritecDestination;
+        private Map selectedMiritecDeparture;
+        private List<MiritecOffer> miritecOfferListItems;
+        private DepartureDateWithCapacity selectedDepartureDate;
+        private int sliderNoOfPassengers;
+        private List<Map> availableDeparturePlaces;
+        private string messageToDriver;
+
+        public MiritecDepartures SelectedMiritecOffer { get { return selectedMiritecOffers; } set { SetProperty(ref selectedMiritecOffers, value); } }
+
+        public int SliderNoOfPassengers
+        {
+            get { return sliderNoOfPassengers; }
+            set { SetProperty(ref sliderNoOfPassengers, value); }
+        }
+        public List<Map> AvailableDeparturePlaces
+        {
+            get { return availableDeparturePlaces; }
+            set { SetProperty(ref availableDeparturePlaces, value); }
+        }
+
+        public List<Map> AvailableDestinationPlaces
+        {
+            // Computed on each read, so it only refreshes when PropertyChanged is raised for it.
+            // Only end points that come after the chosen departure (higher Index) are listed, and
+            // no departure gives an empty list.
+            get { return this.SelectedMiritecDeparture == null ? new List<Map>() : this.SelectedMiritecOffer?.Map?.Where(m => m.Index > this.SelectedMiritecDeparture?.Index && m.IsEndPoint)?.ToList(); }
+        }
+
+        public Map SelectedMiritecDestination
+        {
+            get { return selectedMiritecDestination; }
+            set { SetProperty(ref selectedMiritecDestination, value); }
+        }
+
+        public Map SelectedMiritecDeparture
+        {
+            get { return selectedMiritecDeparture; }
+            set
+            {
+                SetProperty(ref selectedMiritecDeparture, value);
+                // The destination and departure-time lists are derived from the departure, so
+                // bindings must be told to read them again.
+                RaisePropertyChanged("AvailableDestinationPlaces");
+                RaisePropertyChanged("DepartureDates");
+            }
+        }
+        
+        public List<MiritecOffer> MiritecOfferListItems
+        {
+            get { return miritecOfferListItems; }
+            set { SetProperty(ref miritecOfferListItems, value); }
+        }
+
+        public DepartureDateWithCapacity SelectedDepartureDate
+        {
+            get { return selectedDepartureDate; }
+            set { 
+                SetProperty(ref selectedDepartureDate, value); 
+                // The seat count is derived, so the binding must be told to read it again.
+                RaisePropertyChanged("SelectedDepartureAvailableSeats"); 
+            }
+        }
+
+        public List<DepartureDateWithCapacity> DepartureDates
+        {
+            get
+            {
+                if (SelectedMiritecOffer == null) return null;
+
+                var dates = new List<DepartureDateWithCapacity>();
+                // Only times whose departure is still after the order deadline are offered, and
+                // only for the Index of the chosen departure stop.
+                foreach (var x in this.SelectedMiritecOffer?.Details?.Where(x => x.Index == this.SelectedMiritecDeparture?.Index && x.DepartureDate > x.OrderDeadline))
+                {
+                    dates.Add(new DepartureDateWithCapacity { Date = x.DepartureDate, Display = x.DepartureDateLocal.ToString($"dd.MMM HH':'mm") + " ("+ LocalizationHelper.GetLocalizedString("Label_RemainingSeats") + " " + x.AvailableNoOfPassengerSeats.ToString() + ")" });
+                }
+
+                // Sorts by the stored Date, not by the local time used in the Display text.
+                return dates?.OrderBy(x => x.Date)?.ToList();
+            }
+        }
+
+        /// <summary>
+        /// Takes the maximum seats of the departure stop's detail, not the remaining seats shown in
+        /// the time list. With no offer, departure or matching detail, the app-wide passenger
+        /// maximum is used.
+        /// </summary>
+        public int SelectedDepartureAvailableSeats => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDeparture?.Index)?.MaxNoOfPassengerSeats ?? AppConfiguration.MaximumNumberOfPassengers;
+        public Detail SelectedDepartureDetails => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDeparture?.Index);
+        public Detail SelectedDestinationDetails => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDestination?.Index);
+
+        public string SelectedMiritecDepartureStationName { get; internal set; }
+
+        public string SelectedRouteId { get; internal set; }
+
+        public string SelectedRouteName { get; internal set; }
+
+        public string MessageToDriver { get => messageToDriver; set => SetProperty(ref messageToDriver, value); }
+
+        /// <summary>
+        /// Raises change events for the derived lists and seat count, for when the offer changes
+        /// without the departure being set again.
+        /// </summary>
+        public void UpdatePropertiesManuel()
+        {
+            RaisePropertyChanged("AvailableDestinationPlaces");
+            RaisePropertyChanged("SelectedDepartureAvailableSeats");
+            RaisePropertyChanged("DepartureDates");
+        }
+        
+        /// <summary>
+        /// Departure stops are copied into a stored list, so this must be called again whenever the
+        /// offer changes.
+        /// </summary>
+        public void UpdateAvailableDeparturePlaces()
+        {
+            var ap = this.SelectedMiritecOffer?.Map?.Where(m => m.IsDeparture)?.ToList();
+            AvailableDeparturePlaces = ap;
+        }
+    }
+
+    public class DepartureDateWithCapacity
+    {
+        public DateTime Date { get; set; }
+        public string Display { get; set; }
+        public DateTime LocalDate { get => Date.ToLocalTime(); }
+    }
+}

@@ -1,0 +1,21 @@
+using selvino.Resources;
+using System.CodeDom.Compiler;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Xaml;
+
+namespace selvino.Views.Sections
+{
+	[XamlFilePath("Views/Sections/MenuSection.xaml")]
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class MenuSection : ContentView
+	{
+		/// <summary>
+		/// Sets no BindingContext, so bindings resolve against the parent's inherited one.
+		/// </summary>
+		public MenuSection()
+		{
+			InitializeComponent();
+		}
+	}
+}
