@@ -6,6 +6,7 @@ namespace SharedForms.Models
     public enum ErrorCategory
     {
         Notification,
-        Alert
+        Alert,
+        Info
     }
 }

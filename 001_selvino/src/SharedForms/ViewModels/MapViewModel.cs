@@ -82,7 +82,7 @@ namespace SharedForms.ViewModels
         /// The map view model constructor
         /// </summary>
         /// 
-        public MapViewModel(RootPageViewModel rootPageViewModel)
+        public MapViewModel(RootPageViewModel rootPageViewModel = null)
         {
             pickFromMapAddress = new AddressViewModel();
 

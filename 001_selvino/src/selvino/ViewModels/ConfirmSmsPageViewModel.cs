@@ -7,6 +7,8 @@ using Prism.Services;
 using SharedForms;
 using SharedForms.Helpers;
 using Shared.Forms;
+using selvino.Views;
+using selvino.Views.Driver;
 
 namespace selvino.ViewModels
 {

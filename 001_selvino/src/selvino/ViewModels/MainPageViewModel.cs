@@ -4,6 +4,7 @@ using Prism.Commands;
 using Prism.Services;
 using selvino.Resources;
 using SharedForms.Resources;
+using selvino.Views;
 
 namespace selvino.ViewModels
 {

@@ -1,7 +1,7 @@
 using selvino.Services;
 using Prism.Mvvm;
 using Shared.Forms.Models;
-using Shared.Forms.SharedApp;
+using Shared.Forms;
 using SharedForms.Resources;
 using System;
 using System.Collections.Generic;
@@ -100,7 +100,7 @@ namespace selvino.ViewModels
         /// the time list. With no offer, departure or matching detail, the app-wide passenger
         /// maximum is used.
         /// </summary>
-        public int SelectedDepartureAvailableSeats => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDeparture?.Index)?.MaxNoOfPassengerSeats ?? AppConfiguration.MaximumNumberOfPassengers;
+        public int SelectedDepartureAvailableSeats => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDeparture?.Index)?.MaxNoOfPassengerSeats ?? SharedApp.AppConfiguration.MaximumNumberOfPassengers;
         public Detail SelectedDepartureDetails => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDeparture?.Index);
         public Detail SelectedDestinationDetails => this.SelectedMiritecOffer?.Details?.Find(x => x.Index == this.SelectedMiritecDestination?.Index);
 

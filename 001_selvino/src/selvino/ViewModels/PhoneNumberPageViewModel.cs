@@ -7,6 +7,7 @@ using SharedForms.Helpers;
 using SharedForms.Resources;
 using Shared.Forms;
 using System.Threading.Tasks;
+using selvino.Views;
 
 namespace selvino.ViewModels
 {

@@ -11,6 +11,7 @@ using SharedForms.Resources;
 
 using Shared.Forms.Models;
 using Shared.Forms;
+using selvino.Views;
 
 namespace selvino.ViewModels
 {

@@ -30,7 +30,7 @@ namespace Shared.Forms.Models
         /// in latitude. With radius 1 at (60,10), the first point is "8 59" and the ring ends back
         /// at "8 59".
         /// </summary>
-        public string ToSquareCoverageWithRadius(double radius)
+        public string ToSquareCoverageWithRadius(double radius = 0.0005)
         {
             return (Longitude - (radius * 2)).ToString(CultureInfo.InvariantCulture) + " " + (Latitude - radius).ToString(CultureInfo.InvariantCulture) + ","
                     + (Longitude + radius * 2).ToString(CultureInfo.InvariantCulture) + " " + (Latitude - radius).ToString(CultureInfo.InvariantCulture) + ","

@@ -17,7 +17,8 @@ namespace Shared.Forms.Models
         CompanyBilling,
         PrepaidTicket,
         Free,
-        InExternalApp
+        InExternalApp,
+        NotSelected = Unknown
     }
 
     /// <summary>

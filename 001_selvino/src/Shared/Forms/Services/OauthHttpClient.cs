@@ -379,7 +379,7 @@ namespace Shared.Forms.Services
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(exception, properties);
                 // A bad request is taken to mean the device credentials are no longer usable. The
                 // stored device is dropped so a new one gets registered after logout.
-                SharedApp.StorageService.RemoveValue("DeviceClient");
+                SharedApp.StorageService.RemoveValue("SelvinoClient");
                 SharedApp.EventAggregator.GetEvent<LogoutEvent>().Publish();
             }
         }

@@ -1,0 +1,4 @@
+// Declared for the using directive in SelvinoUserUpdate; nothing in it is used.
+namespace Shared.Forms.Helpers
+{
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Shared.Forms.Models
+{
+    public class NearbyZones
+    {
+        public List<Zone> Zones { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace SharedForms.Models
+{
+    /// <summary>
+    /// The user's business account ("accounts/users/me/business").
+    /// </summary>
+    public class Business
+    {
+    }
+}

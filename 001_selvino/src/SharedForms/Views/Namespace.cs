@@ -1,0 +1,4 @@
+// Declared for the using directive in PaymentCards-, PrivacySettings- and ProfilePageViewModel; nothing in it is used.
+namespace SharedForms.Views
+{
+}

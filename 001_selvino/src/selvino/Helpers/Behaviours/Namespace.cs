@@ -1,0 +1,4 @@
+// Declared for the using directive in FromToAddressSection; nothing in it is used.
+namespace selvino.Helpers.Behaviours
+{
+}

@@ -1,0 +1,4 @@
+// Declared for the using directive in AddressSearch-, Admin- and AppStatusPageViewModel; nothing in it is used.
+namespace Interfaces
+{
+}

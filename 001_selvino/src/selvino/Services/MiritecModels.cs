@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+
+namespace selvino.Services
+{
+    /// <summary>
+    /// A route's stops (Map) and its departures from each stop (Details), matched by Index.
+    /// </summary>
+    public class MiritecDepartures
+    {
+        public List<Map> Map { get; set; }
+        public List<Detail> Details { get; set; }
+    }
+
+    public class Detail
+    {
+        public int Index { get; set; }
+        public DateTime DepartureDate { get; set; }
+        public DateTime DepartureDateLocal { get; set; }
+        public DateTime OrderDeadline { get; set; }
+        public int AvailableNoOfPassengerSeats { get; set; }
+        public int MaxNoOfPassengerSeats { get; set; }
+    }
+
+    /// <summary>
+    /// A stop of a booked trip; nothing sets its fields yet.
+    /// </summary>
+    public class MiritecStation
+    {
+    }
+
+    /// <summary>
+    /// The answer to a booking; nothing reads its fields yet.
+    /// </summary>
+    public class MiritecBookingResult
+    {
+    }
+
+    public class MiritecOrder
+    {
+        public string Id { get; set; }
+    }
+}
