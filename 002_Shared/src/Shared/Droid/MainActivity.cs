@@ -165,7 +165,7 @@ namespace Shared.Droid
 
         private void StopCheckInServices()
         {
-            if (Shared.Forms.SharedApp.AppName == "com.example.driverapp")
+            if (Shared.Forms.SharedApp.AppName == Shared.Forms.SharedApp.AppNameNorviriaDriver)
             {
                 return;
             }

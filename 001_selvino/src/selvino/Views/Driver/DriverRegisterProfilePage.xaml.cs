@@ -1,7 +1,9 @@
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace selvino.Views.Driver
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DriverRegisterProfilePage : ContentPage
     {
 

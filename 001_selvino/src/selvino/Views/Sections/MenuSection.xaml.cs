@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace selvino.Views.Sections
 {
-	[XamlFilePath("Views/Sections/MenuSection.xaml")]
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MenuSection : ContentView
 	{

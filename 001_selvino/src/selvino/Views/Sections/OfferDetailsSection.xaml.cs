@@ -4,13 +4,23 @@ using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using Xamarin.Forms.Xaml;
 
 namespace selvino.Views.Sections
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class OfferDetailsSection : ContentView
     {
+        public OfferDetailsSection()
+        {
+            InitializeComponent();
+            PaymentCardList.ItemTemplate = new DataTemplate(new PaymentCardTemplate { parentValues = new object[] { this } }.LoadDataTemplate);
+        }
+
         private sealed partial class PaymentCardTemplate
         {
+            internal object[] parentValues;
+
             /// <summary>
             /// Builds one row: a 44-unit content row above a 1-unit divider row, with columns for
             /// the icon (45), the labels (the rest) and the check mark (30).

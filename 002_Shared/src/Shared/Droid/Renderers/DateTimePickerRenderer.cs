@@ -12,6 +12,8 @@ using Java.Lang.Reflect;
 using Java.Util;
 using Android.Graphics;
 
+[assembly: ExportRenderer(typeof(DateTimePickerControl), typeof(Shared.Droid.Renderers.DateTimePickerRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class DateTimePickerRenderer : ViewRenderer<DateTimePickerControl, LinearLayout>

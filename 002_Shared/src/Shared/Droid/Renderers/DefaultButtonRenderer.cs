@@ -2,6 +2,8 @@ using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Button), typeof(Shared.Droid.Renderers.DefaultButtonRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class DefaultButtonRenderer : ButtonRenderer

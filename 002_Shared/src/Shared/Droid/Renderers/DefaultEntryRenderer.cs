@@ -6,6 +6,8 @@ using Android.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Entry), typeof(Shared.Droid.Renderers.DefaultEntryRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class DefaultEntryRenderer : EntryRenderer

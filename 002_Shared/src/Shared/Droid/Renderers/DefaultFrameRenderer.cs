@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Page = Xamarin.Forms.Page;
 using Xamarin.Forms.Platform.Android.AppCompat;
 
+[assembly: ExportRenderer(typeof(Frame), typeof(Shared.Droid.Renderers.DefaultFrameRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class DefaultFrameRenderer : FrameRenderer

@@ -3,6 +3,8 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Slider), typeof(Shared.Droid.Renderers.DefaultSliderRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class DefaultSliderRenderer : SliderRenderer

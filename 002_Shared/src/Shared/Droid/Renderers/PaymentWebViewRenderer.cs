@@ -10,6 +10,8 @@ using System.ComponentModel;
 using SharedForms;
 using WebView = Android.Webkit.WebView;
 
+[assembly: ExportRenderer(typeof(PaymentWebView), typeof(Shared.Droid.Renderers.PaymentWebViewRenderer))]
+
 namespace Shared.Droid.Renderers
 {
     public class PaymentWebViewRenderer : WebViewRenderer

@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Color = Android.Graphics.Color;
 
+[assembly: ExportRenderer(typeof(Editor), typeof(Test.Mobile.Apps.Droid.Renderers.EditorWithoutUnderlineRenderer))]
+
 namespace Test.Mobile.Apps.Droid.Renderers
 {
     public class EditorWithoutUnderlineRenderer : EditorRenderer

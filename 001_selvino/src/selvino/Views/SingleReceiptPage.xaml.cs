@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace selvino.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SingleReceiptPage : ContentPage
+    {
+        public SingleReceiptPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,106 @@
+// Stand-in for the phone itself (what the Android system knows and does): the installed app's package, the screen, the UI loop, the user's answers to dialogs, and what is shown.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xamarin.Forms;
+
+namespace Android.StandIn
+{
+    public static class Phone
+    {
+        private static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
+        private static readonly Lazy<XElement> Manifest = new Lazy<XElement>(() =>
+            File.Exists(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"))
+                ? XDocument.Load(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml")).Root
+                : new XElement("manifest"));
+
+        private static string packageName;
+
+        // The installed app's package name (which chooses the brand); by default the manifest's.
+        public static string PackageName
+        {
+            get => packageName ?? (string)Manifest.Value.Attribute("package");
+            set => packageName = value;
+        }
+
+        public static string VersionName => (string)Manifest.Value.Attribute(AndroidNs + "versionName");
+
+        // Other installed apps: package name → version name.
+        public static Dictionary<string, string> InstalledPackages { get; } = new Dictionary<string, string>();
+
+        // The head's res folder (values/, layout/), copied beside the assemblies.
+        public static string ResourceDirectory { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
+
+        // A 1080x2160 screen at 420 dpi: 411x823 in density-independent units.
+        public static int WidthPixels { get; set; } = 1080;
+
+        public static int HeightPixels { get; set; } = 2160;
+
+        public static float Density { get; set; } = 2.625f;
+
+        public static UiLoop Loop { get; } = new UiLoop();
+
+        // Activities the app asked the system to open (dialer, browser, Vipps, maps).
+        public static List<global::Android.Content.Intent> StartedActivities { get; } = new List<global::Android.Content.Intent>();
+
+        // The user's next answers to alerts and action sheets: the text of the button to press. When empty, the cancel
+        // button is pressed (an action sheet without one: its first button).
+        public static ConcurrentQueue<string> DialogAnswers { get; } = new ConcurrentQueue<string>();
+
+        public static List<ShownDialog> Dialogs { get; } = new List<ShownDialog>();
+
+        public static event Action<ShownDialog> DialogShown;
+
+        // The page on top: the top modal page, else the main page, followed down through navigation, tabbed and flyout
+        // pages (the flyout while it is presented, else the detail).
+        public static Page ShownPage { get; internal set; }
+
+        public static event Action<Page> PageShown;
+
+        // The native view the head's renderer made for an element, if one is registered for its type.
+        public static global::Android.Views.View RendererFor(VisualElement element)
+        {
+            return Xamarin.Forms.Platform.Android.FormsPlatform.RendererFor(element);
+        }
+
+        internal static void OnPageShown(Page page)
+        {
+            ShownPage = page;
+            PageShown?.Invoke(page);
+        }
+
+        internal static string Answer(ShownDialog dialog, string fallback)
+        {
+            dialog.Answer = DialogAnswers.TryDequeue(out var answer) ? answer : fallback;
+            Dialogs.Add(dialog);
+            DialogShown?.Invoke(dialog);
+            return dialog.Answer;
+        }
+    }
+
+    public sealed class ShownDialog
+    {
+        internal ShownDialog(string title, string message, IEnumerable<string> buttons)
+        {
+            Title = title;
+            Message = message;
+            Buttons = buttons.Where(b => b != null).ToList();
+        }
+
+        public string Title { get; }
+
+        public string Message { get; }
+
+        public IReadOnlyList<string> Buttons { get; }
+
+        public string Answer { get; internal set; }
+
+        public override string ToString()
+        {
+            return $"[{Title}] {Message} ({string.Join(" | ", Buttons)}) → {Answer}";
+        }
+    }
+}
