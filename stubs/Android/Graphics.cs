@@ -25,11 +25,6 @@ namespace Android.Graphics
 
         public byte B => (byte)argb;
 
-        public int ToArgb()
-        {
-            return argb;
-        }
-
         public static explicit operator int(Color color)
         {
             return color.argb;

@@ -24,8 +24,6 @@ namespace Xamarin.Forms
 
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
             Phone.Loop.Attach();
@@ -34,11 +32,15 @@ namespace Xamarin.Forms
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
-            IsInitialized = true;
         }
 
         private sealed class AndroidDeviceInfo : DeviceInfo
         {
+            public AndroidDeviceInfo()
+            {
+                CurrentOrientation = DeviceOrientation.Portrait;
+            }
+
             public override Size PixelScreenSize => new Size(Phone.WidthPixels, Phone.HeightPixels);
 
             public override Size ScaledScreenSize => new Size(Phone.WidthPixels / Phone.Density, Phone.HeightPixels / Phone.Density);

@@ -1,5 +1,4 @@
 // Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity: the activity that shows a Xamarin.Forms application.
-using Android.OS;
 
 namespace Xamarin.Forms.Platform.Android
 {
@@ -21,11 +20,6 @@ namespace Xamarin.Forms.Platform.Android
             application.SendStart();
         }
 
-        protected override void OnCreate(Bundle savedInstanceState)
-        {
-            base.OnCreate(savedInstanceState);
-        }
-
         protected override void OnResume()
         {
             base.OnResume();
@@ -44,21 +38,6 @@ namespace Xamarin.Forms.Platform.Android
                 sleeping = true;
                 application.SendSleep();
             }
-        }
-
-        protected override void OnDestroy()
-        {
-            base.OnDestroy();
-        }
-
-        protected override void OnNewIntent(global::Android.Content.Intent intent)
-        {
-            base.OnNewIntent(intent);
-        }
-
-        public override void OnConfigurationChanged(global::Android.Content.Res.Configuration newConfig)
-        {
-            base.OnConfigurationChanged(newConfig);
         }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the Xamarin.Forms Android platform's page handling: shows the application's pages at the phone's size, sends appearing
-// and disappearing, creates the renderers exported for the elements shown, and answers alerts and action sheets.
+// Stand-in for the Xamarin.Forms Android platform's page handling: lays out the pages shown, sends appearing/disappearing, creates exported renderers, answers dialogs.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -20,21 +19,22 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (application == null)
             {
-                MessagingCenter.Subscribe<Page, AlertArguments>(typeof(FormsPlatform), Page.AlertSignalName, (page, args) =>
+                // The dialog shows (and is answered) on the UI loop.
+                MessagingCenter.Subscribe<Page, AlertArguments>(typeof(FormsPlatform), Page.AlertSignalName, (page, args) => Phone.Loop.Post(_ =>
                 {
                     var answer = Phone.Answer(new ShownDialog(args.Title, args.Message, new[] { args.Accept, args.Cancel }), args.Cancel ?? args.Accept);
-                    Phone.Loop.Post(_ => args.SetResult(answer != null && answer == args.Accept), null);
-                });
-                MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(FormsPlatform), Page.ActionSheetSignalName, (page, args) =>
+                    args.SetResult(answer != null && answer == args.Accept);
+                }, null));
+                MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(FormsPlatform), Page.ActionSheetSignalName, (page, args) => Phone.Loop.Post(_ =>
                 {
                     var buttons = new[] { args.Destruction }.Concat(args.Buttons ?? Enumerable.Empty<string>()).Append(args.Cancel);
-                    var answer = Phone.Answer(new ShownDialog(args.Title, null, buttons), args.Cancel ?? args.Buttons?.FirstOrDefault() ?? args.Destruction);
-                    Phone.Loop.Post(_ => args.SetResult(answer), null);
-                });
+                    args.SetResult(Phone.Answer(new ShownDialog(args.Title, null, buttons), args.Cancel ?? args.Buttons?.FirstOrDefault() ?? args.Destruction));
+                }, null));
                 Phone.Loop.Idle += Refresh;
             }
             context = activity;
             application = app;
+            shown = new List<Page>();
         }
 
         public static global::Android.Views.View RendererFor(VisualElement element)
@@ -45,10 +45,12 @@ namespace Xamarin.Forms.Platform.Android
         // Runs when the UI loop has nothing else to do: compares the pages on screen with those shown before.
         private static void Refresh()
         {
-            var now = new List<Page>();
             var modals = application?.MainPage?.Navigation.ModalStack;
-            Collect(modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application?.MainPage, now);
-            if (now.SequenceEqual(shown))
+            var root = modals != null && modals.Count > 0 ? modals[modals.Count - 1] : application?.MainPage;
+            var now = new List<Page>();
+            Collect(root, now);
+            var top = Top(root);
+            if (now.SequenceEqual(shown) && top == Phone.ShownPage)
             {
                 return;
             }
@@ -74,9 +76,13 @@ namespace Xamarin.Forms.Platform.Android
             {
                 page.SendAppearing();
             }
-            Phone.OnPageShown(now.LastOrDefault(p => !(p is FlyoutPage) && !(p is IPageContainer<Page>)) ?? now.LastOrDefault());
+            if (top != Phone.ShownPage)
+            {
+                Phone.OnPageShown(top);
+            }
         }
 
+        // The pages attached to the window: a flyout page's flyout and detail, a navigation or tabbed page's current page.
         private static void Collect(Page page, List<Page> pages)
         {
             if (page == null)
@@ -86,16 +92,22 @@ namespace Xamarin.Forms.Platform.Android
             pages.Add(page);
             if (page is FlyoutPage flyout)
             {
+                Collect(flyout.Flyout, pages);
                 Collect(flyout.Detail, pages);
-                if (flyout.IsPresented)
-                {
-                    Collect(flyout.Flyout, pages);
-                }
             }
             else if (page is IPageContainer<Page> container)
             {
                 Collect(container.CurrentPage, pages);
             }
+        }
+
+        private static Page Top(Page page)
+        {
+            if (page is FlyoutPage flyout)
+            {
+                return Top(flyout.IsPresented ? flyout.Flyout : flyout.Detail) ?? flyout;
+            }
+            return page is IPageContainer<Page> container && container.CurrentPage != null ? Top(container.CurrentPage) : page;
         }
 
         // Every element needs IsPlatformEnabled, or Xamarin.Forms lays nothing out; those with an exported renderer get it.

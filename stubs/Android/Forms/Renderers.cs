@@ -1,5 +1,4 @@
-// Stand-in for Xamarin.Forms.Platform.Android's renderers (VisualElementRenderer, ViewRenderer and the Button, Entry, Editor, Slider,
-// WebView and AppCompat Frame renderers the head derives from): each makes its native stand-in view and keeps its text in step.
+// Stand-in for Xamarin.Forms.Platform.Android's renderers the head derives from (ViewRenderer, Button/Entry/Editor/Slider/WebView, AppCompat Frame): each makes its native stand-in view.
 using System;
 using System.ComponentModel;
 using Android.Content;
