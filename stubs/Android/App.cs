@@ -62,6 +62,9 @@ namespace Android.App
         protected Application(IntPtr javaReference, JniHandleOwnership transfer)
         {
             Context = this;
+            // As the Xamarin.Android runtime does at start, .NET threads take the phone's language.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = Java.Util.Locale.Default.Culture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = Java.Util.Locale.Default.Culture;
         }
 
         public static Context Context { get; private set; }

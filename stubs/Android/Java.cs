@@ -53,8 +53,8 @@ namespace Java.Util
 {
     public sealed class Locale : Java.Lang.Object
     {
-        // The phone's language, taken from the culture the process starts with.
-        public static Locale Default { get; set; } = FromCulture(CultureInfo.CurrentCulture);
+        // The phone's language, taken from the culture the process starts with (a phone always has one: en-US when the process has none).
+        public static Locale Default { get; set; } = FromCulture(CultureInfo.CurrentCulture.Name.Length > 0 ? CultureInfo.CurrentCulture : new CultureInfo("en-US"));
 
         public Locale(string language) : this(language, "")
         {

@@ -25,6 +25,8 @@ namespace BookingApi
         public double TripSecondsPerKm { get; set; }
         public double CarStartKm { get; set; }
         public int RecentlyFinishedMinutes { get; set; }
+        // Values (JSON) that replace those in Data/appConfiguration.json, e.g. --AppConfiguration:Status 5.
+        public Dictionary<string, string> AppConfiguration { get; set; } = new Dictionary<string, string>();
     }
 
     public class DeviceClientRecord
@@ -132,6 +134,10 @@ namespace BookingApi
             Settings = settings;
             DataFolder = dataFolder;
             AppConfiguration = JsonNode.Parse(File.ReadAllText(Path.Combine(dataFolder, "appConfiguration.json")));
+            foreach (var setting in settings.AppConfiguration)
+            {
+                AppConfiguration[setting.Key] = JsonNode.Parse(setting.Value);
+            }
             Pricing = Read<PricingData>("pricing.json");
             Zones = Read<ZoneData>("zones.json");
             Addresses = Read<List<AddressData>>("addresses.json");

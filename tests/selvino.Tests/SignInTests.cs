@@ -32,5 +32,26 @@ namespace selvino.Tests
             phone.WaitForPage<RegisterUserProfile, RegisterUserProfileViewModel>();
             Assert.NotNull(SharedApp.User.AccessToken.AccessToken);
         }
+
+        [Fact]
+        public void WrongSmsCodeKeepsTheRiderOnTheCodePage()
+        {
+            using var phone = new PhoneSession(server);
+            phone.WaitForPage<MainPage, MainPageViewModel>();
+            phone.Tap(Text("Label_Agree"));
+            phone.WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
+            phone.Type(Text("Placeholder_PhoneNumber"), "41234568");
+            phone.Tap(Text("Next"));
+            var confirm = phone.WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
+            var code = server.SmsCodeFor("+4741234568");
+            phone.Type(Text("Placeholder_SmsCode"), code == "0000" ? "1111" : "0000");
+            phone.Tap(Text("Label_Confirm"));
+            phone.WaitFor(() => confirm.CanNavigate, "the refused code");
+            Assert.IsType<ConfirmSmsPage>(phone.Page);
+            Assert.Null(SharedApp.User.AccessToken);
+            phone.Type(Text("Placeholder_SmsCode"), code);
+            phone.Tap(Text("Label_Confirm"));
+            phone.WaitForPage<RegisterUserProfile, RegisterUserProfileViewModel>();
+        }
     }
 }

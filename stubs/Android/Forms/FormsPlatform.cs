@@ -66,8 +66,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (Attached.Add(page))
                 {
-                    // Views added later are attached on the next turn of the loop, as Android attaches them on its next layout pass.
-                    page.DescendantAdded += (sender, e) => Phone.Loop.Post(_ => Enable(e.Element), null);
+                    // Views added later get their renderer as they are added, as the platform's packager gives them one.
+                    page.DescendantAdded += (sender, e) => Enable(e.Element);
                 }
                 Enable(page);
                 page.Layout(new Rectangle(0, 0, width, height));

@@ -1,4 +1,4 @@
-// Stand-in for Xam.Plugin.Connectivity: the device reports it is connected.
+// Stand-in for Xam.Plugin.Connectivity: the device reports it is connected unless a run takes its network away (IsConnected).
 using Plugin.Connectivity.Abstractions;
 
 namespace Plugin.Connectivity.Abstractions
@@ -18,8 +18,8 @@ namespace Plugin.Connectivity
         public static IConnectivity Current { get; } = new ConnectivityImplementation();
     }
 
-    internal class ConnectivityImplementation : IConnectivity
+    public class ConnectivityImplementation : IConnectivity
     {
-        public bool IsConnected => true;
+        public bool IsConnected { get; set; } = true;
     }
 }

@@ -37,6 +37,22 @@ namespace SharedForms.Services
         }
 
         /// <summary>
+        /// Looks up the street address nearest to the given position. Returns null when none was
+        /// found or the lookup failed.
+        /// </summary>
+        public async Task<AddressViewModel> ReverseGeocode(LatLng position)
+        {
+            var result = await GetJson($"geocoding/v5/mapbox.places/{Format(position.Long)},{Format(position.Lat)}.json?types=address");
+            var feature = result?["features"]?.FirstOrDefault();
+            if (feature == null)
+                return null;
+
+            var address = ToAddress(feature);
+            address.Source = AddressSource.ReverseGeocode;
+            return new AddressViewModel { Address = address, AddressItemType = AddressItemType.StreetAddress };
+        }
+
+        /// <summary>
         /// Gets the driving route between two addresses. Returns null when either address is
         /// missing or no route was found.
         /// </summary>

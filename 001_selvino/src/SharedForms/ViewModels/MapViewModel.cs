@@ -92,7 +92,37 @@ namespace SharedForms.ViewModels
             DidFinishLoadingStyleCommand =
                 new DelegateCommand<MapStyle>(FinishedLoadingMapStyle);
             DidTapOnMapCommand = new DelegateCommand<object>(DidTapOnMap);
+            RegionDidChangeCommand = new DelegateCommand<object>(RegionDidChange);
             RootPageViewModel = rootPageViewModel;
+        }
+
+        /// <summary>
+        /// The pick-from-map centre follows the camera; while an address is picked from the map,
+        /// the address under the resting centre is looked up.
+        /// </summary>
+        private async void RegionDidChange(object center)
+        {
+            PickFromMapCenter = (LatLng) center;
+            var currentSectionStack = SharedApp.SectionController.SectionStack;
+            if (currentSectionStack.Count > 0 && (Section) currentSectionStack.Peek() == Section.ChooseFromMap)
+            {
+                await UpdatePickFromMapAddress();
+            }
+        }
+
+        /// <summary>
+        /// Shows the fetching label until the address under the centre is known. A lookup that the
+        /// camera has moved on from is dropped.
+        /// </summary>
+        internal async Task UpdatePickFromMapAddress()
+        {
+            var center = PickFromMapCenter;
+            PickFromMapAddress = new AddressViewModel();
+            var address = await SharedApp.MapboxService.ReverseGeocode(center);
+            if (address != null && center == PickFromMapCenter)
+            {
+                PickFromMapAddress = address;
+            }
         }
 
         /// <summary>
@@ -134,6 +164,8 @@ namespace SharedForms.ViewModels
         public DelegateCommand<MapStyle> DidFinishLoadingStyleCommand { get; }
 
         public DelegateCommand<object> DidTapOnMapCommand { get; }
+
+        public DelegateCommand<object> RegionDidChangeCommand { get; }
 
         public IMapFunctions MapFunctions { get; set; }
 

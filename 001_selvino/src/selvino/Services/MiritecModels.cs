@@ -23,17 +23,17 @@ namespace selvino.Services
     }
 
     /// <summary>
-    /// A stop of a booked trip; nothing sets its fields yet.
+    /// A stop of a booked trip, as the route's Map gave it.
     /// </summary>
     public class MiritecStation
     {
+        public int Index { get; set; }
+        public string Place { get; set; }
     }
 
-    /// <summary>
-    /// The answer to a booking; nothing reads its fields yet.
-    /// </summary>
     public class MiritecBookingResult
     {
+        public string BookingNumber { get; set; }
     }
 
     public class MiritecOrder

@@ -940,9 +940,10 @@ namespace selvino.ViewModels
                         {
                             MapViewModel.RemoveAllDriverRouteLayersAndSourcesFromMap();
                             IsHasNoInstructionsVisible = true;
-                            // With no groups and an empty polyline list, the routes are cleared
-                            // and the method returns. In that case the status check and the
-                            // reselection below are skipped.
+                            // With no groups and an empty polyline list, the routes are cleared,
+                            // a pending break or off duty is applied, and the method returns. In
+                            // that case the reselection below is skipped.
+                            await CheckDriverRequestedStatus();
                             return;
                         }
                     }
@@ -960,6 +961,7 @@ namespace selvino.ViewModels
                     }
 
                     await ReselectSelectedInstruction();
+                    await UpdateDriverRouteAnnotations(updates);
                     // The backing field is set directly, so no property change is raised for
                     // ActiveDriverInstructions.
                     activeDriverInstructions = allNewInstructions;

@@ -1,4 +1,5 @@
 using selvino.Services;
+using Prism.Commands;
 using Prism.Mvvm;
 using Shared.Forms.Models;
 using Shared.Forms;
@@ -6,6 +7,7 @@ using SharedForms.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace selvino.ViewModels
 {
@@ -19,6 +21,17 @@ namespace selvino.ViewModels
         private int sliderNoOfPassengers;
         private List<Map> availableDeparturePlaces;
         private string messageToDriver;
+        private readonly RootPageViewModel rootPageViewModel;
+
+        public MiritecViewModel(RootPageViewModel rootPageViewModel)
+        {
+            this.rootPageViewModel = rootPageViewModel;
+            MiritecOfferSelectedCommand = new DelegateCommand<MiritecOffer>(SelectMiritecOffer);
+            BookMiritecTripCommand = new DelegateCommand(BookMiritecTrip);
+        }
+
+        public DelegateCommand<MiritecOffer> MiritecOfferSelectedCommand { get; }
+        public DelegateCommand BookMiritecTripCommand { get; }
 
         public MiritecDepartures SelectedMiritecOffer { get { return selectedMiritecOffers; } set { SetProperty(ref selectedMiritecOffers, value); } }
 
@@ -131,6 +144,75 @@ namespace selvino.ViewModels
         {
             var ap = this.SelectedMiritecOffer?.Map?.Where(m => m.IsDeparture)?.ToList();
             AvailableDeparturePlaces = ap;
+        }
+
+        /// <summary>
+        /// One offer per route near the position, from its nearest departure stop.
+        /// </summary>
+        public async Task ShowOffers(double latitude, double longitude)
+        {
+            SharedApp.SectionController.AddSection(new SectionEventArgs { Section = Section.MiritecOffers, Context = rootPageViewModel });
+
+            var offers = new List<MiritecOffer>();
+            foreach (var route in await MiritecService.GetNearbyRoutes(latitude, longitude) ?? new List<NearbyRoutes>())
+            {
+                var station = route.Stations.Where(s => s.IsDeparture).OrderBy(s => Math.Pow(s.Lat - latitude, 2) + Math.Pow(s.Lng - longitude, 2)).First();
+                var departures = await MiritecService.GetMiritecDepartures(route.Id, DateTime.Now);
+                var stop = departures?.Map?.Find(m => m.Place == station.Name);
+                offers.Add(new MiritecOffer
+                {
+                    RouteId = route.Id,
+                    RouteName = route.Name,
+                    StationName = station.Name,
+                    NextDeparture = departures?.Details?.Where(d => d.Index == stop?.Index).Select(d => d.DepartureDateLocal).DefaultIfEmpty().Min() ?? default
+                });
+            }
+            MiritecOfferListItems = offers;
+        }
+
+        private async void SelectMiritecOffer(MiritecOffer offer)
+        {
+            SelectedRouteId = offer.RouteId.ToString();
+            SelectedRouteName = offer.RouteName;
+            SelectedMiritecDepartureStationName = offer.StationName;
+            RaisePropertyChanged(nameof(SelectedRouteName));
+            SelectedMiritecOffer = await MiritecService.GetMiritecDepartures(offer.RouteId, DateTime.Now);
+            UpdateAvailableDeparturePlaces();
+            SelectedMiritecDeparture = AvailableDeparturePlaces?.Find(m => m.Place == offer.StationName);
+            UpdatePropertiesManuel();
+            SliderNoOfPassengers = 1;
+            MessageToDriver = null;
+
+            SharedApp.SectionController.AddSection(new SectionEventArgs { Section = Section.MiritecOfferDetails, Context = rootPageViewModel });
+        }
+
+        /// <summary>
+        /// A booked trip closes the Miritec sections and goes back to the map.
+        /// </summary>
+        private async void BookMiritecTrip()
+        {
+            if (SelectedMiritecDeparture == null || SelectedMiritecDestination == null || SelectedDepartureDate == null) return;
+
+            var booking = await MiritecService.BookOrder(new BookMiritecTripModel
+            {
+                RouteId = Guid.Parse(SelectedRouteId),
+                RouteName = SelectedRouteName,
+                TimeOfDeparture = SelectedDepartureDate.Date,
+                From = new MiritecStation { Index = SelectedMiritecDeparture.Index, Place = SelectedMiritecDeparture.Place },
+                To = new MiritecStation { Index = SelectedMiritecDestination.Index, Place = SelectedMiritecDestination.Place },
+                NumberOfPassengers = SliderNoOfPassengers,
+                Comment = MessageToDriver
+            });
+
+            if (booking == null)
+            {
+                await rootPageViewModel.PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Failed"), LocalizationHelper.GetLocalizedString("Label_BookingServiceFailed"), LocalizationHelper.GetLocalizedString("OK"));
+                return;
+            }
+
+            await rootPageViewModel.PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Label_Booked"), booking.BookingNumber, LocalizationHelper.GetLocalizedString("OK"));
+            SharedApp.SectionController.SectionStack.Pop();
+            SharedApp.SectionController.NavigateBack(rootPageViewModel);
         }
     }
 

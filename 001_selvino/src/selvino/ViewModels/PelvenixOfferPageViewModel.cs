@@ -104,7 +104,7 @@ namespace selvino.ViewModels
                         NavigationParameters np = new NavigationParameters();
                         np.Add("IsPelvenix", IsPelvenix);
                         np.Add("OrderNumber", order.OrderNumber);
-                        await this.NavigationService.NavigateAsync("VippsPaymentPage", np);
+                        await this.NavigationService.NavigateAsync("VippsPaymentPage", np, true);
                     }
                     else if (this.SelectedPaymentMethod == PaymentMethod.InApp)
                     {

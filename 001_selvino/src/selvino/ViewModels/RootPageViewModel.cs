@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Naxam.Mapbox;
+using Plugin.Geolocator;
+using Plugin.Geolocator.Abstractions;
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;
@@ -72,8 +74,14 @@ namespace selvino.ViewModels
             : base(navigationService, pageDialogService)
         {
             MapViewModel = new MapViewModel(this);
+            MiritecViewModel = new MiritecViewModel(this);
 
             SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Subscribe(UpdateAppConfiguration);
+            // The configuration may have been published before this page was created.
+            if (SharedApp.AppConfiguration != null)
+            {
+                UpdateAppConfiguration(SharedApp.AppConfiguration);
+            }
             SharedApp.EventAggregator.GetEvent<UpdateUserEvent>().Subscribe(UpdateUserInfo);
             // RootPage handles these updates for the card of an order on its way; here they keep
             // the waiting room's order current.
@@ -100,6 +108,8 @@ namespace selvino.ViewModels
         #region Properties
 
         public MapViewModel MapViewModel { get; }
+
+        public MiritecViewModel MiritecViewModel { get; }
 
         /// <summary>
         /// The trip being booked: addresses, pickup time and passengers.
@@ -391,6 +401,7 @@ namespace selvino.ViewModels
                 MapViewModel.PickFromMapAddress = new AddressViewModel();
                 PickFromErrorLabelIsVisible = false;
                 SharedApp.SectionController.AddSection(new SectionEventArgs { Section = Section.ChooseFromMap, Context = this });
+                await MapViewModel.UpdatePickFromMapAddress();
             }
             // The order id comes as a Guid from the Vipps page and as a string from the orders page.
             else if (parameters.ContainsKey("VippsSuccess") || parameters.ContainsKey("WaitingRoomOrderSelected"))
@@ -442,9 +453,6 @@ namespace selvino.ViewModels
 
             SharedApp.IsUserDataInitialized = true;
 
-            JobHelper.CreateNewJob(new JobHelper.Job
-            { Name = "CheckInJob", Action = CheckInService.UpdateCheckin, Interval = TimeSpan.FromSeconds(10) });
-
             if (await SharedApp.AccountsService.GetRecentAddresses())
             {
                 NearbyAddresses = SharedApp.User.RecentPlaces;
@@ -479,7 +487,39 @@ namespace selvino.ViewModels
                 SharedApp.SectionController.AddSection(new SectionEventArgs { Section = Section.Map, Context = this });
             }
 
+            // Once the map shows, the zones show as areas on it and the meeting points as stops.
+            if (SharedApp.IsAppNorviria)
+            {
+                foreach (var zone in NorviRiaDispatchService.NearbyZones.Zones)
+                {
+                    MapViewModel.AddPolygonLayerToMap($"zone-{zone.Id}-layer", $"zone-{zone.Id}-source",
+                        Application.Current.Resources["AppAccentColorString"].ToString(), 0.2, zone.CoveragePositions);
+                    if (zone.IsMeetingPoint)
+                    {
+                        MapViewModel.AddMeetingPointLayerToMap($"meetingpoint-{zone.Id}-layer", $"meetingpoint-{zone.Id}-source", zone.Address.LatLng);
+                    }
+                }
+            }
+
+            // Started once the map shows, which is when nearby cars are shown.
+            JobHelper.CreateNewJob(new JobHelper.Job
+            { Name = "CheckInJob", Action = CheckInService.UpdateCheckin, Interval = TimeSpan.FromSeconds(10) });
+
+            // The user's dot follows the position from the last known one on.
+            CrossGeolocator.Current.PositionChanged += UserLocationChanged;
+            var lastKnownPosition = await GeoLocatorHelper.GetLastKnownLocationAsync();
+            if (lastKnownPosition != null)
+            {
+                UserLocationChanged(null, new PositionEventArgs(lastKnownPosition));
+            }
+            await GeoLocatorHelper.StartLocationListeningAsync();
+
             IsLoading = false;
+        }
+
+        private void UserLocationChanged(object sender, PositionEventArgs e)
+        {
+            MapViewModel.UpdateUserLocationLayer(new LatLng(e.Position.Latitude, e.Position.Longitude), e.Position.Accuracy);
         }
 
         private void UpdateAppConfiguration(AppConfiguration appConfiguration)
@@ -640,6 +680,13 @@ namespace selvino.ViewModels
         /// </summary>
         private async Task GoToNextStep(bool pickedMeetingPointFromMap = false)
         {
+            // Miritec rides fixed routes: the origin alone leads to the route offers near it.
+            if (SharedApp.AppName == SharedApp.AppNameMiritec && OrderViewModelParameters.OriginAddress.Address != null)
+            {
+                await MiritecViewModel.ShowOffers(OrderViewModelParameters.OriginAddress.Address.LatLng.Lat, OrderViewModelParameters.OriginAddress.Address.LatLng.Long);
+                return;
+            }
+
             if (OrderViewModelParameters.OriginAddress.Address == null ||
                 (OrderViewModelParameters.DestinationAddress.Address == null && !SkipDestination))
             {
@@ -831,7 +878,7 @@ namespace selvino.ViewModels
         /// A card marks itself as the chosen one; the other options show through the offer's
         /// default flags.
         /// </summary>
-        private void SelectPaymentMethod(object paymentMethod)
+        private async void SelectPaymentMethod(object paymentMethod)
         {
             foreach (var card in PaymentCards ?? new List<PaymentCards>())
             {
@@ -848,6 +895,12 @@ namespace selvino.ViewModels
             offer.IsCompanyBillingDefaultPaymentOption = selectedPaymentMethod == PaymentMethod.CompanyBilling;
             offer.IsOfferPrePaidTicketDefaultPaymentOption = selectedPaymentMethod == PaymentMethod.PrepaidTicket;
             offer.IsFreeDefaultPaymentOption = selectedPaymentMethod == PaymentMethod.Free;
+
+            // The chosen card becomes the user's default card.
+            if (selectedPaymentCardId != null)
+            {
+                await SharedApp.AccountsService.SetPaymentCardAsDefault(selectedPaymentCardId.Value);
+            }
         }
 
         private async void AddPaymentCard()
