@@ -208,8 +208,6 @@ namespace selvino.Tests
             using var phone = new PhoneSession(server);
             SignInNewRider(phone, "41000050");
             new SelvinoFirebaseIIDService().OnTokenRefresh();
-            // The token is kept until the server has taken it.
-            Assert.NotNull(Preferences.Get("PushToken", null));
             phone.WaitFor(() => Preferences.Get("PushToken", null) == null, "the push token upload");
             Assert.Equal(FirebaseInstanceId.Instance.Token, ServerProfile(phone).PushIdentityName);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Android.Runtime;
 using Android.StandIn;
 using selvino.Helpers;
@@ -33,6 +34,10 @@ namespace selvino.Tests
             Preferences.Set("MapboxEndpointPreference", server.BaseAddress);
             // What a previous app in this process left behind is gone on a fresh phone.
             JobHelper.PauseAllJobs();
+            ((System.Collections.IDictionary)typeof(JobHelper).GetField("jobs", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            foreach (var listeners in typeof(SectionController).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+                listeners.SetValue(SharedApp.SectionController, null);
+            SharedApp.SectionController.SectionStack.Clear();
             SharedApp.User = null;
             SharedApp.AppConfiguration = null;
             OauthHttpClient.ClearHttpClientInstance();
