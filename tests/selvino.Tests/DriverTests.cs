@@ -118,8 +118,7 @@ namespace selvino.Tests
             var dashboard = OnDuty(phone, "90000001");
             var rider = new OtherPhone(server, "41234567");
             var order = rider.PlaceOrder();
-            Poll(phone);
-            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+            WaitForInstructions(phone, dashboard);
 
             // Taps within a few seconds of each other are sent together, in order.
             var pickup = Open(phone, dashboard, 0);
@@ -153,8 +152,7 @@ namespace selvino.Tests
             var dashboard = OnDuty(phone, "90000001");
             var rider = new OtherPhone(server, "41234567");
             var order = rider.PlaceOrder();
-            Poll(phone);
-            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+            WaitForInstructions(phone, dashboard);
 
             var pickup = Open(phone, dashboard, 0);
             TapIn(phone, RowOf(phone, pickup), Text("Label_PickUp"));
@@ -178,8 +176,7 @@ namespace selvino.Tests
             using var phone = new PhoneSession(server, DriverApp);
             var dashboard = OnDuty(phone, "90000001");
             new OtherPhone(server, "41234567").PlaceOrder();
-            Poll(phone);
-            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+            WaitForInstructions(phone, dashboard);
 
             var dropoff = dashboard.ExpandableDriverInstructions[1];
             TapRow(phone, dropoff);
@@ -231,8 +228,7 @@ namespace selvino.Tests
             var dashboard = OnDuty(phone, "90000001");
             var rider = new OtherPhone(server, "41234567");
             var order = rider.PlaceOrder();
-            Poll(phone);
-            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+            WaitForInstructions(phone, dashboard);
 
             Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
             phone.Tap(Text("Label_Options"));
@@ -296,8 +292,7 @@ namespace selvino.Tests
             Assert.Equal("selvino.Resources.InstructionSounds.MetalChime.wav", Preferences.Get("InstructionSound", null));
 
             new OtherPhone(server, "41234567").PlaceOrder();
-            Poll(phone);
-            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+            WaitForInstructions(phone, dashboard);
             Assert.Equal(Resource("MetalChime"), Player.LoadedBytes);
         }
 
@@ -369,6 +364,15 @@ namespace selvino.Tests
         /// <summary>
         /// The instruction check-in run, as the job's timer starts it every few seconds.
         /// </summary>
+        /// <summary>
+        /// The check-in lists the order's pickup and drop-off on the dashboard.
+        /// </summary>
+        private static void WaitForInstructions(PhoneSession phone, DriverDashboardPageViewModel dashboard)
+        {
+            Poll(phone);
+            phone.WaitFor(() => dashboard.ExpandableDriverInstructions.Count == 2, "the instructions");
+        }
+
         private static void Poll(PhoneSession phone)
         {
             var done = false;
