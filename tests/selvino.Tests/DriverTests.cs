@@ -362,9 +362,6 @@ namespace selvino.Tests
         }
 
         /// <summary>
-        /// The instruction check-in run, as the job's timer starts it every few seconds.
-        /// </summary>
-        /// <summary>
         /// The check-in lists the order's pickup and drop-off on the dashboard.
         /// </summary>
         private static void WaitForInstructions(PhoneSession phone, DriverDashboardPageViewModel dashboard)

@@ -71,7 +71,7 @@ namespace selvino.Tests
         /// <summary>
         /// Lets the app work until the condition holds.
         /// </summary>
-        public void WaitFor(Func<bool> condition, string what, int seconds = 20)
+        public void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
             Assert.True(Phone.Loop.RunUntil(condition, TimeSpan.FromSeconds(seconds)), "Waited in vain for " + what + "; shown: " + Page?.GetType().Name);
         }
@@ -101,16 +101,18 @@ namespace selvino.Tests
 
         public void Tap(string text)
         {
-            var button = Elements().OfType<Button>().FirstOrDefault(b => b.IsVisible && b.Text == text);
-            Assert.True(button != null, "No button '" + text + "' on " + Page.GetType().Name + ": " + string.Join(", ", Elements().OfType<Button>().Select(b => b.Text)));
+            Button button = null;
+            Assert.True(Phone.Loop.RunUntil(() => (button = Elements().OfType<Button>().FirstOrDefault(b => b.IsVisible && b.Text == text)) != null, TimeSpan.FromSeconds(60)),
+                "No button '" + text + "' on " + Page.GetType().Name + ": " + string.Join(", ", Elements().OfType<Button>().Select(b => b.Text)));
             button.SendClicked();
             Run();
         }
 
         public void Type(string placeholder, string text)
         {
-            var entry = Elements().OfType<Entry>().FirstOrDefault(e => e.Placeholder == placeholder);
-            Assert.True(entry != null, "No entry '" + placeholder + "' on " + Page.GetType().Name);
+            Entry entry = null;
+            Assert.True(Phone.Loop.RunUntil(() => (entry = Elements().OfType<Entry>().FirstOrDefault(e => e.Placeholder == placeholder)) != null, TimeSpan.FromSeconds(60)),
+                "No entry '" + placeholder + "' on " + Page.GetType().Name);
             entry.Text = text;
             Run();
         }

@@ -8,7 +8,6 @@ namespace Plugin.Media.Abstractions
 {
     public enum CameraDevice
     {
-        Rear,
         Front
     }
 

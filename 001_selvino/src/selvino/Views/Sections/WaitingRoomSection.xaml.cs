@@ -1,4 +1,3 @@
-#nullable enable
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
