@@ -28,10 +28,7 @@ namespace Android.Content
         // Nothing is opened here: the phone keeps the intent for the host to see.
         public void StartActivity(Intent intent)
         {
-            lock (Phone.StartedActivities)
-            {
-                Phone.StartedActivities.Add(intent);
-            }
+            Phone.OnActivityStarted(intent);
         }
     }
 

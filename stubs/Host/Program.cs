@@ -1,11 +1,20 @@
-// Stand-in for the Android system that launches the app: it starts MainApplication and MainActivity on the stand-in phone, shows each page as text and passes the user's input on.
+// Stand-in for the Android system that launches the app: it starts MainApplication and MainActivity on the stand-in phone, shows each screen as text and passes the user's input on.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Runtime;
 using Android.StandIn;
+using Plugin.Connectivity;
+using Rg.Plugins.Popup.Services;
 using Shared.Droid;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -14,10 +23,18 @@ namespace Host
 {
     public static class Program
     {
-        private static bool printed;
+        private const string Commands = "commands: tap <text, image name or #n> | type <entry number or placeholder> <text> | set <number> <value> | answer <button text of the next dialog> | back | show"
+            + " | open [link] | push <message> | network on|off | install <package> [version] | uninstall <package>";
+
+        private static readonly HttpClient Browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(30) };
+        private static readonly Dictionary<object, (string Html, Dictionary<string, string> Values)> Forms = new Dictionary<object, (string, Dictionary<string, string>)>();
+        private static string printed;
+        private static MainActivity activity;
+
+        // The page shown outside the app (a browser, the Vipps app) since the user opened a link; null while the app is in front.
+        private static (string Url, string Html)? outside;
 
         // Usage: Host [--package <name>] --api <booking API address> [--mapbox <address>]
-        // Input lines: tap <button, row or label text> | type <entry placeholder or index> <text> | answer <button text of the next dialog> | back | show
         public static int Main(string[] args)
         {
             string Option(string name) => Array.IndexOf(args, name) is int i && i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
@@ -27,13 +44,14 @@ namespace Host
                 Console.Error.WriteLine("Usage: Host [--package <name>] --api <booking API address> [--mapbox <address>]");
                 return 2;
             }
+            HttpClient.DefaultProxy = new Network();
             Phone.PackageName = Option("--package") ?? Phone.PackageName;
             Preferences.Set("IsDeveloperPreference", "True");
             Preferences.Set("DeveloperEndpointPreference", api);
             Preferences.Set("MapboxEndpointPreference", Option("--mapbox") ?? new Uri(new Uri(api), "/").ToString());
 
-            Phone.PageShown += Print;
             Phone.DialogShown += dialog => Console.WriteLine("dialog: " + dialog);
+            Phone.ActivityStarted += intent => Console.WriteLine("activity: " + intent);
 
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
@@ -46,7 +64,6 @@ namespace Host
                 lines.CompleteAdding();
             }) { IsBackground = true };
 
-            MainActivity activity = null;
             Pump(() =>
             {
                 new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer).OnCreate();
@@ -58,21 +75,20 @@ namespace Host
             reader.Start();
             while (true)
             {
+                // While the user reads, the screen prints again each time it has changed.
                 string line = null;
-                while (!Pump(() => Phone.Loop.RunUntil(() => lines.TryTake(out line) || lines.IsCompleted, TimeSpan.MaxValue)))
+                var waiting = true;
+                while (!Pump(() => waiting = !Phone.Loop.RunUntil(() => lines.TryTake(out line) || lines.IsCompleted, TimeSpan.FromMilliseconds(500))) || waiting)
                 {
+                    Pump(() => Print(false));
                 }
                 if (line == null)
                 {
                     break;
                 }
-                printed = false;
                 Pump(() => Handle(line.Trim()));
                 Pump(() => Phone.Loop.RunUntilIdle(200));
-                if (!printed)
-                {
-                    Print(Phone.ShownPage);
-                }
+                Pump(() => Print(true));
             }
             Pump(() =>
             {
@@ -105,109 +121,455 @@ namespace Host
             switch (parts[0])
             {
                 case "tap":
-                    Tap(rest);
-                    break;
-                case "type":
-                    var entries = Shown(Phone.ShownPage).Where(e => !InCell(e)).OfType<InputView>().ToList();
-                    var match = entries.Select((e, i) => (Entry: e, Key: i.ToString())).Concat(entries.Select(e => (Entry: e, Key: e.Placeholder)))
-                        .FirstOrDefault(m => m.Key != null && rest.StartsWith(m.Key + " "));
-                    if (match.Entry == null)
+                    var target = Screen().FirstOrDefault(i => i.Tap != null && i.Name == rest);
+                    if (target == null)
                     {
-                        Console.WriteLine("no such entry");
+                        Console.WriteLine("nothing to tap: " + rest);
                         break;
                     }
-                    match.Entry.Text = rest.Substring(match.Key.Length + 1);
+                    target.Tap();
+                    break;
+                case "type":
+                case "set":
+                    var input = Screen().Where(i => i.Set != null).SelectMany(i => new[] { (Item: i, Key: i.Name), (Item: i, Key: i.Placeholder) })
+                        .FirstOrDefault(m => !string.IsNullOrEmpty(m.Key) && rest.StartsWith(m.Key + " "));
+                    if (input.Item == null)
+                    {
+                        Console.WriteLine("no such input");
+                        break;
+                    }
+                    input.Item.Set(rest.Substring(input.Key.Length + 1));
                     break;
                 case "answer":
                     Phone.DialogAnswers.Enqueue(rest);
                     break;
                 case "back":
-                    var modals = Application.Current.MainPage.Navigation.ModalStack;
-                    var page = modals.Count > 0 ? modals[modals.Count - 1] : Application.Current.MainPage;
-                    if (!page.SendBackButtonPressed())
-                    {
-                        if (modals.Count > 0)
-                        {
-                            Application.Current.MainPage.Navigation.PopModalAsync();
-                        }
-                        else
-                        {
-                            Console.WriteLine("back not handled: Android would close the activity");
-                        }
-                    }
+                    Back();
                     break;
                 case "show":
                     break;
+                case "open":
+                    var link = rest.Length > 0 ? rest : Phone.StartedActivities.LastOrDefault()?.Data?.ToString();
+                    if (link != null)
+                    {
+                        Open(HttpMethod.Get, link, null);
+                    }
+                    break;
+                case "push":
+                    new selvino.Droid.Services.SelvinoFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(rest));
+                    break;
+                case "network":
+                    ((ConnectivityImplementation)CrossConnectivity.Current).IsConnected = Network.IsOn = rest != "off";
+                    break;
+                case "install":
+                    var package = rest.Split(' ', 2);
+                    Phone.InstalledPackages[package[0]] = package.Length > 1 ? package[1] : "1.0";
+                    break;
+                case "uninstall":
+                    Phone.InstalledPackages.Remove(rest);
+                    break;
                 default:
-                    Console.WriteLine("commands: tap <button, row or label text> | type <entry placeholder or index> <text> | answer <button text> | back | show");
+                    Console.WriteLine(Commands);
                     break;
             }
         }
 
-        // A button with the text, else the innermost element with a tap gesture that shows a label with the text, else a list row with the text.
-        private static void Tap(string text)
+        // The back key: it leaves a page opened outside the app, closes the top popup, else goes to the app's page.
+        private static void Back()
         {
-            var shown = Shown(Phone.ShownPage).ToList();
-            if (shown.OfType<Button>().FirstOrDefault(b => b.Text?.Trim() == text) is Button button)
+            if (outside != null)
             {
-                button.SendClicked();
+                outside = null;
+                activity.PerformResume();
                 return;
             }
-            foreach (var view in shown.OfType<View>().Reverse())
+            var popups = PopupNavigation.Instance.PopupStack;
+            if (popups.Count > 0)
             {
-                var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                if (tap != null && Shown(view).Prepend(view).OfType<Label>().Any(l => TextOf(l)?.Trim() == text))
+                if (!popups[popups.Count - 1].SendBackButtonPressed())
                 {
-                    tap.SendTapped(view);
-                    return;
+                    PopupNavigation.Instance.PopAsync();
+                }
+                return;
+            }
+            var modals = Application.Current.MainPage.Navigation.ModalStack;
+            var page = modals.Count > 0 ? modals[modals.Count - 1] : Application.Current.MainPage;
+            if (!page.SendBackButtonPressed())
+            {
+                if (modals.Count > 0)
+                {
+                    Application.Current.MainPage.Navigation.PopModalAsync();
+                }
+                else
+                {
+                    Console.WriteLine("back not handled: Android would close the activity");
                 }
             }
-            foreach (var list in shown.OfType<ListView>())
+        }
+
+        // A link the user opens: fetched as the phone's browser (or the app the link belongs to) would, its redirects followed;
+        // one to the app's own scheme brings the app back with it as a new intent.
+        private static void Open(HttpMethod method, string url, string form)
+        {
+            if (outside == null)
             {
-                var cell = Cells(list).FirstOrDefault(c => TextOf(c)?.Trim() == text || Shown(c).OfType<Label>().Any(l => TextOf(l)?.Trim() == text));
-                if (cell == null)
+                activity.PerformPause();
+                outside = (url, null);
+            }
+            var scheme = (string)typeof(MainActivity).GetCustomAttribute<Android.App.IntentFilterAttribute>().DataScheme;
+            scheme = activity.Resources.GetString(activity.Resources.GetIdentifier(scheme.Substring("@string/".Length), "string", null));
+            for (int redirects = 0; redirects < 10; redirects++)
+            {
+                var uri = new Uri(url);
+                if (uri.Scheme == scheme)
+                {
+                    outside = null;
+                    activity.PerformNewIntent(new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(url)));
+                    activity.PerformResume();
+                    return;
+                }
+                if (uri.Scheme != "http" && uri.Scheme != "https")
+                {
+                    Console.WriteLine("no app on this phone opens " + url);
+                    break;
+                }
+                try
+                {
+                    var request = new HttpRequestMessage(method, uri);
+                    if (form != null)
+                    {
+                        request.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
+                    }
+                    using var response = Browser.Send(request);
+                    if (response.Headers.Location != null)
+                    {
+                        url = new Uri(uri, response.Headers.Location).ToString();
+                        method = HttpMethod.Get;
+                        form = null;
+                        continue;
+                    }
+                    outside = (url, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+                    return;
+                }
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+                {
+                    Console.WriteLine("could not load " + url + ": " + ex.Message);
+                    break;
+                }
+            }
+            if (outside?.Html == null)
+            {
+                outside = null;
+                activity.PerformResume();
+            }
+        }
+
+        private static void Print(bool always)
+        {
+            var screen = string.Join(Environment.NewLine, Screen().Select(i => i.Line));
+            if (always || screen != printed)
+            {
+                Console.WriteLine(screen);
+            }
+            printed = screen;
+        }
+
+        // One thing on the screen: its line, and what tap or set does with it.
+        private sealed class Item
+        {
+            public string Line;
+            public string Name;
+            public string Placeholder;
+            public Action Tap;
+            public Action<string> Set;
+        }
+
+        // What the screen shows: the page opened outside the app, else the app's page (its toolbar first) with its popups on top.
+        // A popup covers what is under it, so only the top one takes taps; names shown twice get a number.
+        private static List<Item> Screen()
+        {
+            var items = new List<Item>();
+            if (outside is var (url, html))
+            {
+                items.Add(new Item { Line = "== " + url });
+                AddWebPage(items, Browser, url, html ?? "", (method, link, form) => Open(method, link, form));
+                return items;
+            }
+            var page = Phone.ShownPage;
+            items.Add(new Item { Line = "== " + page?.GetType().Name + (string.IsNullOrEmpty(page?.Title) ? "" : " \"" + page.Title + "\"") });
+            foreach (var toolbarItem in page?.ToolbarItems ?? Enumerable.Empty<ToolbarItem>())
+            {
+                items.Add(new Item { Line = "  toolbar [" + toolbarItem.Text + "]", Name = toolbarItem.Text, Tap = ((IMenuItemController)toolbarItem).Activate });
+            }
+            var inputs = 0;
+            AddElements(items, page, ref inputs);
+            foreach (var popup in PopupNavigation.Instance.PopupStack)
+            {
+                items.ForEach(i => { i.Tap = null; i.Set = null; });
+                items.Add(new Item { Line = "-- " + popup.GetType().Name });
+                AddElements(items, popup, ref inputs);
+            }
+            var seen = new Dictionary<string, int>();
+            foreach (var item in items.Where(i => i.Name != null && i.Tap != null))
+            {
+                seen[item.Name] = seen.GetValueOrDefault(item.Name) + 1;
+                if (seen[item.Name] > 1)
+                {
+                    item.Name += " #" + seen[item.Name];
+                    item.Line += " #" + seen[item.Name];
+                }
+            }
+            return items;
+        }
+
+        private static void AddElements(List<Item> items, Element root, ref int inputs)
+        {
+            int untitled = 0;
+            foreach (var element in Shown(root))
+            {
+                var inCell = InCell(element);
+                switch (element)
+                {
+                    case Label label when !inCell && !string.IsNullOrWhiteSpace(TextOf(label)):
+                        var tapped = TappedBy(label);
+                        items.Add(new Item { Line = "  " + TextOf(label).Trim().Replace("\n", " "), Name = TextOf(label).Trim(), Tap = tapped });
+                        break;
+                    case Button button:
+                        items.Add(new Item { Line = (inCell ? "    [" : "  [") + button.Text?.Trim() + "]" + (button.IsEnabled ? "" : " (disabled)"), Name = button.Text?.Trim(), Tap = button.SendClicked });
+                        break;
+                    case ImageButton imageButton:
+                        items.Add(new Item { Line = "  [" + (ImageName(imageButton.Source) ?? "#" + ++untitled) + "]", Name = ImageName(imageButton.Source) ?? "#" + untitled, Tap = ((IButtonController)imageButton).SendClicked });
+                        break;
+                    case View view when !inCell && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap
+                        && !Shown(view).Any(e => e is Button || (e is Label l && !string.IsNullOrWhiteSpace(TextOf(l)))):
+                        var name = Shown(view).Prepend(view).Select(ImageName).FirstOrDefault(n => n != null) ?? "#" + ++untitled;
+                        items.Add(new Item { Line = "  [" + name + "]", Name = name, Tap = () => tap.SendTapped(view) });
+                        break;
+                    case View picture when Source(picture) is UriImageSource uriSource:
+                        items.Add(new Item { Line = "  image " + uriSource.Uri });
+                        break;
+                    case Cell cell:
+                        items.Add(new Item { Line = "  - " + TextOf(cell), Name = TextOf(cell)?.Trim(), Tap = () => TapRow(cell) });
+                        break;
+                    case InputView entry:
+                        var number = inputs++;
+                        items.Add(new Item
+                        {
+                            Line = "  entry " + number + ": " + entry.Text + " (" + entry.Placeholder + ")",
+                            Name = number.ToString(),
+                            Placeholder = entry.Placeholder,
+                            Set = text =>
+                            {
+                                // The finger lands on the field first.
+                                if (Phone.RendererFor(entry) is Android.Views.ViewGroup field && Native<Android.Widget.EditText>(field).FirstOrDefault() is Android.Widget.EditText editText)
+                                {
+                                    editText.RequestFocus();
+                                    editText.PerformClick();
+                                }
+                                entry.Text = text;
+                            }
+                        });
+                        break;
+                    case Switch toggle:
+                        AddInput(items, ref inputs, "switch", toggle.IsToggled ? "on" : "off", value => toggle.IsToggled = value == "on");
+                        break;
+                    case Picker picker:
+                        AddInput(items, ref inputs, "picker", picker.SelectedItem != null ? picker.Items[picker.SelectedIndex] + " (of " + string.Join(" | ", picker.Items) + ")" : "(of " + string.Join(" | ", picker.Items) + ")",
+                            value => picker.SelectedIndex = picker.Items.IndexOf(value));
+                        break;
+                    case DatePicker datePicker:
+                        AddInput(items, ref inputs, "date", datePicker.Date.ToString("yyyy-MM-dd"), value => datePicker.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+                        break;
+                    case Stepper stepper:
+                        AddInput(items, ref inputs, "stepper", stepper.Value + " (" + stepper.Minimum + ".." + stepper.Maximum + ")", value => stepper.Value = double.Parse(value, CultureInfo.InvariantCulture));
+                        break;
+                    case WebView webView:
+                        if (Phone.RendererFor(webView) is Android.Views.ViewGroup rendered && Native<Android.Webkit.WebView>(rendered).FirstOrDefault() is Android.Webkit.WebView native)
+                        {
+                            AddWebPage(items, native, native.Url, native.Html ?? "", (method, link, form) =>
+                            {
+                                if (method == HttpMethod.Post)
+                                {
+                                    native.PostUrl(link, Encoding.UTF8.GetBytes(form));
+                                }
+                                else
+                                {
+                                    native.Navigate(link);
+                                }
+                            });
+                        }
+                        else
+                        {
+                            AddWebPage(items, webView, null, (webView.Source as HtmlWebViewSource)?.Html ?? "", null);
+                        }
+                        break;
+                }
+                // The wheels of a native picker (the date and time picker's day, hour and minute).
+                if (element is VisualElement visual && !(element is WebView) && Phone.RendererFor(visual) is Android.Views.ViewGroup group)
+                {
+                    foreach (var wheel in Native<Android.Widget.NumberPicker>(group))
+                    {
+                        var shown = wheel.DisplayedValues ?? Enumerable.Range(wheel.MinValue, wheel.MaxValue - wheel.MinValue + 1).Select(v => v.ToString()).ToArray();
+                        AddInput(items, ref inputs, "wheel", shown.ElementAtOrDefault(wheel.Value - wheel.MinValue) + " (" + shown.FirstOrDefault() + " .. " + shown.LastOrDefault() + ")",
+                            value => wheel.Value = wheel.MinValue + Array.IndexOf(shown, value));
+                    }
+                }
+            }
+        }
+
+        private static void AddInput(List<Item> items, ref int inputs, string kind, string value, Action<string> set)
+        {
+            var number = inputs++;
+            items.Add(new Item { Line = "  " + kind + " " + number + ": " + value, Name = number.ToString(), Set = set });
+        }
+
+        // A web page as text: its text, its links and its form's fields and buttons. Links and the form go to load.
+        private static void AddWebPage(List<Item> items, object view, string url, string html, Action<HttpMethod, string, string> load)
+        {
+            if (!Forms.TryGetValue(view, out var form) || form.Html != html)
+            {
+                form = Forms[view] = (html, new Dictionary<string, string>());
+            }
+            var values = form.Values;
+            var baseUri = url != null ? new Uri(url) : null;
+            string Absolute(string href) => baseUri != null ? new Uri(baseUri, WebUtility.HtmlDecode(href)).ToString() : WebUtility.HtmlDecode(href);
+            string Attribute(string tag, string name) => Regex.Match(tag, name + "\\s*=\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase) is var m && m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
+            var body = Regex.Replace(html, "<(head|script|style)\\b.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var text = new StringBuilder();
+            string formTag = null;
+            var fields = new List<string>();
+            void Flush()
+            {
+                var line = Regex.Replace(WebUtility.HtmlDecode(text.ToString()), "\\s+", " ").Trim();
+                if (line.Length > 0)
+                {
+                    items.Add(new Item { Line = "  " + line });
+                }
+                text.Clear();
+            }
+            var skipTo = -1;
+            foreach (Match token in Regex.Matches(body, "<(/?)(\\w+)([^>]*)>|([^<]+)", RegexOptions.Singleline))
+            {
+                // The caption of a link or button is shown with it.
+                if (token.Index < skipTo)
                 {
                     continue;
                 }
-                // The finger lands on the row's own tap gesture if it has one, else on the row.
-                if (Shown(cell).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) is View rowView)
+                var tag = token.Groups[2].Value.ToLowerInvariant();
+                var closing = token.Groups[1].Value == "/";
+                if (token.Groups[4].Success)
                 {
-                    rowView.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(rowView);
+                    text.Append(token.Groups[4].Value);
                 }
-                else if (!list.IsGroupingEnabled)
+                else if ((tag == "a" || tag == "button") && !closing)
                 {
-                    list.NotifyRowTapped(list.TemplatedItems.ToList().IndexOf(cell), cell);
+                    Flush();
+                    var end = body.IndexOf("</" + tag, token.Index + token.Length, StringComparison.OrdinalIgnoreCase);
+                    var caption = Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(end < 0 ? "" : body.Substring(token.Index + token.Length, end - token.Index - token.Length), "<[^>]*>", "")), "\\s+", " ").Trim();
+                    var href = Attribute(token.Value, "href");
+                    var submit = formTag;
+                    var submitted = fields.ToList();
+                    Action tap = load == null ? null
+                        : tag == "a" ? (href != null ? () => load(HttpMethod.Get, Absolute(href), null) : null)
+                        : submit != null ? () =>
+                        {
+                            var data = string.Join("&", submitted.Select(f => WebUtility.UrlEncode(f) + "=" + WebUtility.UrlEncode(values.GetValueOrDefault(f, ""))));
+                            var action = Absolute(Attribute(submit, "action") ?? url);
+                            if (string.Equals(Attribute(submit, "method"), "post", StringComparison.OrdinalIgnoreCase))
+                            {
+                                load(HttpMethod.Post, action, data);
+                            }
+                            else
+                            {
+                                load(HttpMethod.Get, action.Split('?')[0] + "?" + data, null);
+                            }
+                        } : null;
+                    items.Add(new Item { Line = "  [" + caption + "]", Name = caption, Tap = tap });
+                    skipTo = end;
                 }
-                else if (list.TemplatedItems.GetGroupAndIndexOfItem(cell.BindingContext) is var (group, index) && index >= 0)
+                else if (tag == "form")
                 {
-                    list.NotifyRowTapped(group, index, cell);
+                    Flush();
+                    formTag = closing ? null : token.Value;
+                    fields = new List<string>();
                 }
-                return;
+                else if (tag == "input" && Attribute(token.Value, "name") is string field)
+                {
+                    fields.Add(field);
+                    if (!values.ContainsKey(field))
+                    {
+                        values[field] = Attribute(token.Value, "value") ?? "";
+                    }
+                    if (!string.Equals(Attribute(token.Value, "type"), "hidden", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Flush();
+                        items.Add(new Item { Line = "  field " + field + ": " + values[field], Name = field, Set = value => values[field] = value });
+                    }
+                }
+                else if (Regex.IsMatch(tag, "^(p|div|br|h[1-6]|li|tr|label|ul|ol|table|title)$"))
+                {
+                    Flush();
+                }
             }
-            Console.WriteLine("nothing to tap: " + text);
+            Flush();
         }
 
-        private static void Print(Page page)
+        // The innermost view around the element with a tap gesture, as the finger lands on it.
+        private static Action TappedBy(Element element)
         {
-            printed = true;
-            Console.WriteLine("== " + page?.GetType().Name + (string.IsNullOrEmpty(page?.Title) ? "" : " \"" + page.Title + "\""));
-            int index = 0;
-            foreach (var element in Shown(page).Where(e => !InCell(e)))
+            for (var parent = element; parent != null && !(parent is Page) && !(parent is Cell); parent = parent.Parent)
             {
-                switch (element)
+                if (parent is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
                 {
-                    case Label label when !string.IsNullOrWhiteSpace(TextOf(label)):
-                        Console.WriteLine("  " + TextOf(label).Trim().Replace("\n", " "));
-                        break;
-                    case Button button:
-                        Console.WriteLine("  [" + button.Text?.Trim() + "]");
-                        break;
-                    case InputView entry:
-                        Console.WriteLine("  entry " + index++ + ": " + entry.Text + " (" + entry.Placeholder + ")");
-                        break;
-                    case Cell cell:
-                        Console.WriteLine("  - " + TextOf(cell));
-                        break;
+                    return () => tap.SendTapped(view);
+                }
+            }
+            return null;
+        }
+
+        // The finger lands on the row's own tap gesture if it has one, else on the row.
+        private static void TapRow(Cell cell)
+        {
+            var list = (ListView)cell.Parent;
+            if (Shown(cell).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) is View rowView)
+            {
+                rowView.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(rowView);
+            }
+            else if (!list.IsGroupingEnabled)
+            {
+                list.NotifyRowTapped(list.TemplatedItems.ToList().IndexOf(cell), cell);
+            }
+            else if (list.TemplatedItems.GetGroupAndIndexOfItem(cell.BindingContext) is var (group, index) && index >= 0)
+            {
+                list.NotifyRowTapped(group, index, cell);
+            }
+        }
+
+        // An image's file name: its file, or the last part of its address.
+        private static string ImageName(Element element) => element is Image || element is FFImageLoading.Forms.CachedImage ? ImageName(Source(element)) : null;
+
+        private static string ImageName(ImageSource source) => source is FileImageSource file
+            ? file.File
+            : (source?.GetType().GetProperty("Uri")?.GetValue(source) as Uri)?.Segments.LastOrDefault();
+
+        private static ImageSource Source(Element element) => element is Image image ? image.Source : (element as FFImageLoading.Forms.CachedImage)?.Source;
+
+        // The native views under a renderer's view, depth first.
+        private static IEnumerable<T> Native<T>(Android.Views.ViewGroup group)
+        {
+            for (int i = 0; i < group.ChildCount; i++)
+            {
+                var child = group.GetChildAt(i);
+                if (child is T found)
+                {
+                    yield return found;
+                }
+                else if (child is Android.Views.ViewGroup inner)
+                {
+                    foreach (var descendant in Native<T>(inner))
+                    {
+                        yield return descendant;
+                    }
                 }
             }
         }
@@ -295,6 +657,18 @@ namespace Host
                     }
                 }
             }
+        }
+
+        // The phone's network: while it is off, every connection the phone makes is refused.
+        private sealed class Network : IWebProxy
+        {
+            public static bool IsOn = true;
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:9/");
+
+            public bool IsBypassed(Uri host) => IsOn;
         }
     }
 }

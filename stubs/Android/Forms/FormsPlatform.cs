@@ -68,6 +68,11 @@ namespace Xamarin.Forms.Platform.Android
                 {
                     // Views added later get their renderer as they are added, as the platform's packager gives them one.
                     page.DescendantAdded += (sender, e) => Enable(e.Element);
+                    // The back key closes an open flyout (the drawer) first.
+                    if (page is FlyoutPage flyout)
+                    {
+                        flyout.BackButtonPressed += (sender, e) => e.Handled = flyout.IsPresented && !(flyout.IsPresented = false);
+                    }
                 }
                 Enable(page);
                 page.Layout(new Rectangle(0, 0, width, height));

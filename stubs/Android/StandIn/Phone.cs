@@ -46,6 +46,8 @@ namespace Android.StandIn
         // Activities the app asked the system to open (dialer, browser, Vipps, maps).
         public static List<global::Android.Content.Intent> StartedActivities { get; } = new List<global::Android.Content.Intent>();
 
+        public static event Action<global::Android.Content.Intent> ActivityStarted;
+
         // The user's next answers to alerts and action sheets: the text of the button to press. When empty, the cancel
         // button is pressed (an action sheet without one: its first button).
         public static ConcurrentQueue<string> DialogAnswers { get; } = new ConcurrentQueue<string>();
@@ -70,6 +72,15 @@ namespace Android.StandIn
         {
             ShownPage = page;
             PageShown?.Invoke(page);
+        }
+
+        internal static void OnActivityStarted(global::Android.Content.Intent intent)
+        {
+            lock (StartedActivities)
+            {
+                StartedActivities.Add(intent);
+            }
+            ActivityStarted?.Invoke(intent);
         }
 
         internal static string Answer(ShownDialog dialog, string fallback)
