@@ -11,8 +11,8 @@ using System.Threading;
 namespace selvino.Tests
 {
     /// <summary>
-    /// Runs the booking API stand-in (stubs/BookingApi) on a free loopback port, as a run of the app
-    /// would, and reads what it prints (the SMS codes it "sends").
+    /// Runs the booking API stand-in (stubs/BookingApi) over https on localhost at a free port (with the
+    /// SDK's development certificate), as a run of the app would, and reads what it prints (the SMS codes it "sends").
     /// </summary>
     public sealed class BookingApiServer : IDisposable
     {
@@ -32,7 +32,7 @@ namespace selvino.Tests
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            BaseAddress = $"http://127.0.0.1:{port}/";
+            BaseAddress = $"https://localhost:{port}/";
 
             var start = new ProcessStartInfo("dotnet")
             {

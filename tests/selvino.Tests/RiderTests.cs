@@ -612,9 +612,8 @@ namespace selvino.Tests
         /// </summary>
         private static void AddCardInTheCardWindow(PhoneSession phone, string number, string name)
         {
-            // The app asks for the card page over https, which the server stand-in does not speak; the
-            // field also keeps the first server's address for the process.
-            PaymentWebView.StartPage = phone.Server.BaseAddress + "paymentView";
+            // The app fixes the card page's address (PaymentWebView.StartPage) the first time it opens it in a
+            // process, so the card window is opened on one server in a test run.
             phone.Tap(Text("Label_AddPaymentCard"));
             phone.WaitForPage<DibsPaymentWindowPage, DibsPaymentWindowPageViewModel>();
             var web = ((PaymentWebViewRenderer)Phone.RendererFor(phone.Elements().OfType<PaymentWebView>().Single())).Control;
