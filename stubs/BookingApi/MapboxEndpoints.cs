@@ -26,8 +26,10 @@ namespace BookingApi
                 {
                     var words = Words(query);
                     var near = Point(proximity ?? "");
+                    // A query with a number finds addresses; one without finds places and streets (no house number).
+                    var candidates = words.Any(w => char.IsDigit(w[0])) ? store.Addresses : store.Addresses.Where(a => a.Name != null).Concat(Streets(store));
                     // Every word must begin a word of the address; whole-word matches rank first, then nearness.
-                    found = store.Addresses
+                    found = candidates
                         .Select(a => (Address: a, Words: Words(Text(a))))
                         .Where(x => words.Length > 0 && words.All(w => x.Words.Any(t => t.StartsWith(w))))
                         .OrderByDescending(x => words.Count(w => x.Words.Contains(w)))
@@ -35,7 +37,7 @@ namespace BookingApi
                         .Select(x => x.Address)
                         .Take(5);
                 }
-                return new { type = "FeatureCollection", query = new[] { query }, features = found.Select(Feature) };
+                return new { features = found.Select(Feature) };
             });
 
             // Coordinates "{lng},{lat};{lng},{lat}…": the route runs straight from point to point.
@@ -44,21 +46,9 @@ namespace BookingApi
                 var points = coordinates.Split(';').Select(Point).ToList();
                 if (points.Count < 2 || points.Any(p => p == null))
                 {
-                    return Results.Json(new { code = "InvalidInput", message = "Coordinates must be lng,lat pairs separated by ';'." }, statusCode: 422);
+                    return Results.StatusCode(422);
                 }
-                double km = 0;
-                for (var i = 1; i < points.Count; i++)
-                {
-                    km += Geo.Km(points[i - 1].Value.Lat, points[i - 1].Value.Lng, points[i].Value.Lat, points[i].Value.Lng);
-                }
-                return Results.Json(new
-                {
-                    routes = new[]
-                    {
-                        new { geometry = Geo.Encode(points.Select(p => p.Value)), duration = Math.Round(km / store.Settings.SpeedKmh * 3600, 1), distance = Math.Round(km * 1000, 1) }
-                    },
-                    code = "Ok"
-                });
+                return Results.Json(new { routes = new[] { new { geometry = Geo.Encode(points.Select(p => p.Value)) } } });
             });
         }
 
@@ -66,21 +56,27 @@ namespace BookingApi
 
         private static string Text(AddressData a) => (a.Name != null ? a.Name + ", " : "") + $"{a.Street} {a.HouseNumber}".Trim() + $", {a.PostCode} {a.City}";
 
+        /// <summary>
+        /// Each street of the address list once, without a house number or postcode, at its addresses' middle.
+        /// </summary>
+        private static IEnumerable<AddressData> Streets(Store store) => store.Addresses
+            .Where(a => a.Name == null)
+            .GroupBy(a => (a.Street, a.City))
+            .Select(g => new AddressData { Id = g.First().Id + ".street", Street = g.Key.Street, City = g.Key.City, Country = g.First().Country, Lat = g.Average(a => a.Lat), Lng = g.Average(a => a.Lng) });
+
         private static object Feature(AddressData a)
         {
             var isPoi = a.Name != null;
+            var context = new[] { ("postcode", a.PostCode), ("place", a.City), ("country", a.Country) }.Where(c => c.Item2 != null);
             var feature = new Dictionary<string, object>
             {
                 { "id", a.Id },
-                { "type", "Feature" },
                 { "place_type", new[] { isPoi ? "poi" : "address" } },
                 { "text", isPoi ? a.Name : a.Street },
-                { "place_name", Text(a) + ", " + a.Country },
                 { "center", new[] { a.Lng, a.Lat } },
-                { "geometry", new { type = "Point", coordinates = new[] { a.Lng, a.Lat } } },
-                { "context", new[] { new { id = "postcode." + a.PostCode, text = a.PostCode }, new { id = "place." + a.City.ToLowerInvariant(), text = a.City }, new { id = "country.no", text = a.Country } } }
+                { "context", context.Select(c => new { id = c.Item1 + "." + c.Item2.ToLowerInvariant(), text = c.Item2 }) }
             };
-            if (!isPoi)
+            if (!isPoi && a.HouseNumber != null)
             {
                 feature["address"] = a.HouseNumber;
             }

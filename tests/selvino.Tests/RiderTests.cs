@@ -72,6 +72,27 @@ namespace selvino.Tests
         }
 
         [Fact]
+        public void StreetWithoutANumberAsksForTheHouseNumber()
+        {
+            using var phone = new PhoneSession(server);
+            var root = SignInRider(phone, "42000022");
+            phone.Tap(Text("Label_SearchForOrigin"));
+            var search = phone.WaitForPage<AddressSearchPage, AddressSearchPageViewModel>();
+            phone.Elements().OfType<SearchBar>().Single().Text = "storgata";
+            phone.WaitFor(() => search.SearchResults.Count == 2, "Storgata in Oslo and Tromsø");
+            var list = phone.Elements().OfType<ListView>().Single();
+            var cell = list.TemplatedItems.OfType<TextCell>().Single(c => c.Detail.StartsWith("Oslo"));
+            ((IListViewController)list).NotifyRowTapped(list.TemplatedItems.IndexOf(cell), cell);
+            phone.Run();
+            Assert.True(search.IsHouseNumberEntryVisible);
+            phone.Type(Text("Placeholder_HouseNumber"), "33");
+            phone.WaitFor(() => search.SearchResults.Any(r => r.TitleLabel == "Storgata 33"), "Storgata 33");
+            phone.Tap(Text("Label_Confirm"));
+            phone.WaitForPage<RootPage, RootPageViewModel>();
+            Assert.Equal("Storgata 33", root.OrderViewModelParameters.OriginAddress.TitleLabel);
+        }
+
+        [Fact]
         public void ZoneBrandRefusesAnAddressOutsideItsZones()
         {
             using var phone = new PhoneSession(server, "no.melmetia.welviza");
