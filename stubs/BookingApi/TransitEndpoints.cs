@@ -3,11 +3,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
+using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using ZXing;
+using ZXing.QrCode;
 
 namespace BookingApi
 {
@@ -194,13 +196,11 @@ namespace BookingApi
                 return Results.Ok();
             });
 
-            // The ticket image: public, as image loaders send no token.
+            // The ticket image: public, as image loaders send no token. Its QR code holds the order number.
             app.MapGet("/tickets/{orderNumber}.svg", (string orderNumber) =>
             {
                 var order = store.PelvenixOrders.FirstOrDefault(o => o.OrderNumber == orderNumber);
-                return order == null ? Results.NotFound() : Results.Text(
-                    $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"240\" height=\"240\"><rect width=\"240\" height=\"240\" fill=\"#fff\" stroke=\"#000\" stroke-width=\"8\"/><text x=\"120\" y=\"110\" font-size=\"20\" text-anchor=\"middle\">{WebUtility.HtmlEncode(order.Company.Name)}</text><text x=\"120\" y=\"140\" font-size=\"24\" text-anchor=\"middle\">{order.OrderNumber}</text></svg>",
-                    "image/svg+xml");
+                return order == null ? Results.NotFound() : Results.Text(QrSvg(order.OrderNumber), "image/svg+xml");
             });
 
             api.MapGet("miritec/nearbyRoutes", (double latitude, double longitude) => store.Miritec.Routes
@@ -350,6 +350,26 @@ namespace BookingApi
             o.OrderedAt,
             QrCodeUrl = $"{baseUrl}/tickets/{o.OrderNumber}.svg"
         };
+
+        /// <summary>
+        /// The QR code of the text (with its quiet zone), one square per dark module.
+        /// </summary>
+        private static string QrSvg(string text)
+        {
+            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0);
+            var svg = new StringBuilder($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"240\" height=\"240\" viewBox=\"0 0 {matrix.Width} {matrix.Height}\" shape-rendering=\"crispEdges\"><rect width=\"{matrix.Width}\" height=\"{matrix.Height}\" fill=\"#fff\"/>");
+            for (var y = 0; y < matrix.Height; y++)
+            {
+                for (var x = 0; x < matrix.Width; x++)
+                {
+                    if (matrix[x, y])
+                    {
+                        svg.Append($"<rect x=\"{x}\" y=\"{y}\" width=\"1\" height=\"1\"/>");
+                    }
+                }
+            }
+            return svg.Append("</svg>").ToString();
+        }
 
         private static object TripJson(MiritecTripRecord t) => new
         {
