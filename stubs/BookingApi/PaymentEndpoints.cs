@@ -1,4 +1,4 @@
-// Stand-in for the card payment page the app opens (/paymentView, in place of the DIBS card registration) and for Vipps payment initiation and the Vipps app's return to the app.
+// Stand-in for the card payment page the app opens (/paymentView, in place of the DIBS card registration) and for Vipps payment initiation and the Vipps app (its payment page, where the user pays or cancels, and its return to the app).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -104,14 +104,24 @@ namespace BookingApi
                 return Results.Json($"{Store.BaseUrl(c.Request)}/vipps/{id}");
             });
 
-            // Following the payment URL pays (or, with ?status=cancel, refuses) and sends the app back to its callback link.
+            // The Vipps app: the payment URL shows what is to be paid; the user's Pay (status=success) pays, Cancel refuses,
+            // and either sends the app back to its callback link.
             app.MapGet("/vipps/{id}", (string id, string status) =>
             {
-                if (!store.VippsPayments.Remove(id, out var payment))
+                if (!store.VippsPayments.TryGetValue(id, out var payment))
                 {
                     return Results.NotFound();
                 }
-                var success = status == null || status == "success";
+                if (status == null)
+                {
+                    var (o, p) = (payment.Order, payment.PelvenixOrder);
+                    var what = o != null
+                        ? $"{o.Company.Name}, trip {o.BookingNumber}: {o.Amount.ToString("0.00", CultureInfo.InvariantCulture)} {o.Company.Currency}"
+                        : $"{p.Company.Name} to {p.Company.Destination}, {p.Seats + p.WheelChairs} ticket(s), order {p.OrderNumber}: {(p.Seats + p.WheelChairs) * p.Company.TicketPrice} NOK";
+                    return Page("Vipps", $"<p>{WebUtility.HtmlEncode(what)}</p><p><a href=\"/vipps/{id}?status=success\">Pay</a> <a href=\"/vipps/{id}?status=cancel\">Cancel</a></p>", 200);
+                }
+                store.VippsPayments.Remove(id);
+                var success = status == "success";
                 if (payment.Order != null)
                 {
                     if (success)
@@ -149,7 +159,7 @@ namespace BookingApi
             "<p><button type=\"submit\">Add card</button> <a href=\"/paymentView/cancel\">Cancel</a></p></form>", 200);
 
         private static IResult Page(string title, string body, int statusCode) => Results.Content(
-            $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width\"><title>{title}</title></head><body><h1>{title}</h1>{body}<p><small>Card payment stand-in</small></p></body></html>",
+            $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width\"><title>{title}</title></head><body><h1>{title}</h1>{body}<p><small>Payment stand-in</small></p></body></html>",
             "text/html", null, statusCode);
     }
 }

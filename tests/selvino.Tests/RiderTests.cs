@@ -266,7 +266,7 @@ namespace selvino.Tests
                 TapPaymentOption(phone, "Vipps");
                 phone.Tap(Text("Label_PlaceOrder"));
                 phone.WaitForPage<VippsPaymentPage, VippsPaymentPageViewModel>();
-                PayInVipps(phone, "success");
+                PayInVipps(phone, "Pay");
                 phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id != null, "the waiting room");
                 Assert.IsType<RootPage>(phone.Page);
                 Assert.Equal("Unassigned", root.SelectedWaitingRoomOrder.OrderStatus);
@@ -289,7 +289,7 @@ namespace selvino.Tests
                 TapPaymentOption(phone, "Vipps");
                 phone.Tap(Text("Label_PlaceOrder"));
                 phone.WaitForPage<VippsPaymentPage, VippsPaymentPageViewModel>();
-                PayInVipps(phone, "cancel");
+                PayInVipps(phone, "Cancel");
                 phone.WaitForPage<RootPage, RootPageViewModel>();
                 Assert.Equal(Text("Failed"), Phone.Dialogs.Last().Title);
                 Assert.Equal(Section.OfferDetails, TopSection());
@@ -587,15 +587,17 @@ namespace selvino.Tests
         }
 
         /// <summary>
-        /// The Vipps app takes the payment URL the app opened, pays or refuses, and sends the phone to
-        /// the app's callback link with the status.
+        /// The Vipps app opens the payment URL the app opened; the user taps the link (Pay or Cancel), and
+        /// Vipps sends the phone to the app's callback link with the status.
         /// </summary>
-        private static void PayInVipps(PhoneSession phone, string status)
+        internal static void PayInVipps(PhoneSession phone, string link)
         {
             phone.WaitFor(() => Phone.StartedActivities.Any(i => i.Data?.ToString().StartsWith(phone.Server.BaseAddress + "vipps/") == true), "Vipps to open");
-            var url = Phone.StartedActivities.Last().Data.ToString();
+            var url = new Uri(Phone.StartedActivities.Last().Data.ToString());
             using var vipps = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            var reply = vipps.GetAsync(url + "?status=" + status);
+            var page = vipps.GetStringAsync(url);
+            phone.WaitFor(() => page.IsCompleted, "the Vipps page");
+            var reply = vipps.GetAsync(new Uri(url, Regex.Match(page.Result, "<a href=\"([^\"]*)\">" + link + "</a>").Groups[1].Value));
             phone.WaitFor(() => reply.IsCompleted, "Vipps");
             var callback = reply.Result.Headers.Location.ToString();
             phone.Activity.PerformNewIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(callback)));

@@ -110,13 +110,7 @@ namespace selvino.Tests
             phone.Tap(Text("Label_PlaceOrder"));
 
             phone.WaitForPage<VippsPaymentPage, VippsPaymentPageViewModel>();
-            phone.WaitFor(() => Phone.StartedActivities.Any(), "Vipps to open");
-            var paymentUrl = Phone.StartedActivities.Last().Data.ToString();
-            using (var vipps = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                var back = vipps.GetAsync(paymentUrl).Result;
-                phone.Activity.PerformNewIntent(new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(back.Headers.Location.ToString())));
-            }
+            RiderTests.PayInVipps(phone, "Pay");
 
             var receipt = phone.WaitForPage<SingleReceiptPage, SingleReceiptPageViewModel>();
             Assert.Equal(PelvenixOrderStatus.Booked, receipt.SelectedReceipt.OrderStatus);
