@@ -72,6 +72,27 @@ namespace selvino.Tests
         }
 
         [Fact]
+        public void StreetWithoutANumberAsksForTheHouseNumber()
+        {
+            using var phone = new PhoneSession(server);
+            var root = SignInRider(phone, "42000022");
+            phone.Tap(Text("Label_SearchForOrigin"));
+            var search = phone.WaitForPage<AddressSearchPage, AddressSearchPageViewModel>();
+            phone.Elements().OfType<SearchBar>().Single().Text = "storgata";
+            phone.WaitFor(() => search.SearchResults.Count == 2, "Storgata in Oslo and Tromsø");
+            var list = phone.Elements().OfType<ListView>().Single();
+            var cell = list.TemplatedItems.OfType<TextCell>().Single(c => c.Detail.StartsWith("Oslo"));
+            ((IListViewController)list).NotifyRowTapped(list.TemplatedItems.IndexOf(cell), cell);
+            phone.Run();
+            Assert.True(search.IsHouseNumberEntryVisible);
+            phone.Type(Text("Placeholder_HouseNumber"), "33");
+            phone.WaitFor(() => search.SearchResults.Any(r => r.TitleLabel == "Storgata 33"), "Storgata 33");
+            phone.Tap(Text("Label_Confirm"));
+            phone.WaitForPage<RootPage, RootPageViewModel>();
+            Assert.Equal("Storgata 33", root.OrderViewModelParameters.OriginAddress.TitleLabel);
+        }
+
+        [Fact]
         public void ZoneBrandRefusesAnAddressOutsideItsZones()
         {
             using var phone = new PhoneSession(server, "no.melmetia.welviza");
@@ -245,7 +266,7 @@ namespace selvino.Tests
                 TapPaymentOption(phone, "Vipps");
                 phone.Tap(Text("Label_PlaceOrder"));
                 phone.WaitForPage<VippsPaymentPage, VippsPaymentPageViewModel>();
-                PayInVipps(phone, "success");
+                PayInVipps(phone, "Pay");
                 phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id != null, "the waiting room");
                 Assert.IsType<RootPage>(phone.Page);
                 Assert.Equal("Unassigned", root.SelectedWaitingRoomOrder.OrderStatus);
@@ -268,7 +289,7 @@ namespace selvino.Tests
                 TapPaymentOption(phone, "Vipps");
                 phone.Tap(Text("Label_PlaceOrder"));
                 phone.WaitForPage<VippsPaymentPage, VippsPaymentPageViewModel>();
-                PayInVipps(phone, "cancel");
+                PayInVipps(phone, "Cancel");
                 phone.WaitForPage<RootPage, RootPageViewModel>();
                 Assert.Equal(Text("Failed"), Phone.Dialogs.Last().Title);
                 Assert.Equal(Section.OfferDetails, TopSection());
@@ -566,15 +587,17 @@ namespace selvino.Tests
         }
 
         /// <summary>
-        /// The Vipps app takes the payment URL the app opened, pays or refuses, and sends the phone to
-        /// the app's callback link with the status.
+        /// The Vipps app opens the payment URL the app opened; the user taps the link (Pay or Cancel), and
+        /// Vipps sends the phone to the app's callback link with the status.
         /// </summary>
-        private static void PayInVipps(PhoneSession phone, string status)
+        internal static void PayInVipps(PhoneSession phone, string link)
         {
             phone.WaitFor(() => Phone.StartedActivities.Any(i => i.Data?.ToString().StartsWith(phone.Server.BaseAddress + "vipps/") == true), "Vipps to open");
-            var url = Phone.StartedActivities.Last().Data.ToString();
+            var url = new Uri(Phone.StartedActivities.Last().Data.ToString());
             using var vipps = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            var reply = vipps.GetAsync(url + "?status=" + status);
+            var page = vipps.GetStringAsync(url);
+            phone.WaitFor(() => page.IsCompleted, "the Vipps page");
+            var reply = vipps.GetAsync(new Uri(url, Regex.Match(page.Result, "<a href=\"([^\"]*)\">" + link + "</a>").Groups[1].Value));
             phone.WaitFor(() => reply.IsCompleted, "Vipps");
             var callback = reply.Result.Headers.Location.ToString();
             phone.Activity.PerformNewIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(callback)));
@@ -612,9 +635,8 @@ namespace selvino.Tests
         /// </summary>
         private static void AddCardInTheCardWindow(PhoneSession phone, string number, string name)
         {
-            // The app asks for the card page over https, which the server stand-in does not speak; the
-            // field also keeps the first server's address for the process.
-            PaymentWebView.StartPage = phone.Server.BaseAddress + "paymentView";
+            // The app fixes the card page's address (PaymentWebView.StartPage) the first time it opens it in a
+            // process, so the card window is opened on one server in a test run.
             phone.Tap(Text("Label_AddPaymentCard"));
             phone.WaitForPage<DibsPaymentWindowPage, DibsPaymentWindowPageViewModel>();
             var web = ((PaymentWebViewRenderer)Phone.RendererFor(phone.Elements().OfType<PaymentWebView>().Single())).Control;
