@@ -142,10 +142,11 @@ namespace Android.Content.Res
         public int ScreenWidthDp { get; set; }
     }
 
-    // Ids are turned into names through the app's Resource class (named by its ResourceDesigner attribute); the values come from the files under Phone.ResourceDirectory.
+    // Ids are turned into names through the app's Resource class (named by its ResourceDesigner attribute); the values come from the files under Phone.ResourceDirectory,
+    // those of the installed package's flavour (Flavors/<package name> beside it) taking precedence, as the flavour's build would have merged them.
     public class Resources : Java.Lang.Object
     {
-        private static readonly Dictionary<Assembly, Resources> Cache = new Dictionary<Assembly, Resources>();
+        private static readonly Dictionary<(Assembly, string), Resources> Cache = new Dictionary<(Assembly, string), Resources>();
 
         // Framework dimensions in dp, as a phone without a notch has them.
         private static readonly Dictionary<string, (int Id, int Dp)> FrameworkDimens = new Dictionary<string, (int, int)>
@@ -172,12 +173,14 @@ namespace Android.Content.Res
                     ids[(type, field.Name)] = id;
                 }
             }
-            var values = Path.Combine(Phone.ResourceDirectory, "values");
-            foreach (var file in Directory.Exists(values) ? Directory.GetFiles(values, "*.xml") : Array.Empty<string>())
+            foreach (var values in new[] { Path.Combine(Phone.ResourceDirectory, "values"), Path.Combine(Phone.ResourceDirectory, "..", "Flavors", Phone.PackageName, "values") })
             {
-                foreach (var element in XDocument.Load(file).Root.Elements("string"))
+                foreach (var file in Directory.Exists(values) ? Directory.GetFiles(values, "*.xml") : Array.Empty<string>())
                 {
-                    strings[(string)element.Attribute("name")] = element.Value;
+                    foreach (var element in XDocument.Load(file).Root.Elements("string"))
+                    {
+                        strings[(string)element.Attribute("name")] = element.Value;
+                    }
                 }
             }
         }
@@ -186,9 +189,9 @@ namespace Android.Content.Res
         {
             lock (Cache)
             {
-                if (!Cache.TryGetValue(assembly, out var resources))
+                if (!Cache.TryGetValue((assembly, Phone.PackageName), out var resources))
                 {
-                    Cache[assembly] = resources = new Resources(assembly);
+                    Cache[(assembly, Phone.PackageName)] = resources = new Resources(assembly);
                 }
                 return resources;
             }

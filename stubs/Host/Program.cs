@@ -117,7 +117,7 @@ namespace Host
         private static void Handle(string line)
         {
             var parts = line.Split(' ', 2);
-            var rest = parts.Length > 1 ? parts[1].Trim() : "";
+            var rest = parts.Length > 1 ? Clean(parts[1]) : "";
             switch (parts[0])
             {
                 case "tap":
@@ -312,11 +312,11 @@ namespace Host
             var seen = new Dictionary<string, int>();
             foreach (var item in items.Where(i => i.Name != null && i.Tap != null))
             {
-                seen[item.Name] = seen.GetValueOrDefault(item.Name) + 1;
-                if (seen[item.Name] > 1)
+                var count = seen[item.Name] = seen.GetValueOrDefault(item.Name) + 1;
+                if (count > 1)
                 {
-                    item.Name += " #" + seen[item.Name];
-                    item.Line += " #" + seen[item.Name];
+                    item.Name += " #" + count;
+                    item.Line += " #" + count;
                 }
             }
             return items;
@@ -330,26 +330,36 @@ namespace Host
                 var inCell = InCell(element);
                 switch (element)
                 {
-                    case Label label when !inCell && !string.IsNullOrWhiteSpace(TextOf(label)):
+                    case Label label when !inCell && TextOf(label).Length > 0:
                         var tapped = TappedBy(label);
-                        items.Add(new Item { Line = "  " + TextOf(label).Trim().Replace("\n", " "), Name = TextOf(label).Trim(), Tap = tapped });
+                        items.Add(new Item { Line = "  " + TextOf(label), Name = TextOf(label), Tap = tapped });
                         break;
                     case Button button:
-                        items.Add(new Item { Line = (inCell ? "    [" : "  [") + button.Text?.Trim() + "]" + (button.IsEnabled ? "" : " (disabled)"), Name = button.Text?.Trim(), Tap = button.SendClicked });
+                        items.Add(new Item { Line = (inCell ? "    [" : "  [") + Clean(button.Text) + "]" + (button.IsEnabled ? "" : " (disabled)"), Name = Clean(button.Text), Tap = button.SendClicked });
                         break;
                     case ImageButton imageButton:
                         items.Add(new Item { Line = "  [" + (ImageName(imageButton.Source) ?? "#" + ++untitled) + "]", Name = ImageName(imageButton.Source) ?? "#" + untitled, Tap = ((IButtonController)imageButton).SendClicked });
                         break;
                     case View view when !inCell && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap
                         && !Shown(view).Any(e => e is Button || (e is Label l && !string.IsNullOrWhiteSpace(TextOf(l)))):
+                        // A view with no image shows the colours of its boxes.
                         var name = Shown(view).Prepend(view).Select(ImageName).FirstOrDefault(n => n != null) ?? "#" + ++untitled;
-                        items.Add(new Item { Line = "  [" + name + "]", Name = name, Tap = () => tap.SendTapped(view) });
+                        var colours = string.Concat(Shown(view).OfType<BoxView>().Select(b => " " + b.Color.ToHex()));
+                        items.Add(new Item { Line = "  [" + name + "]" + colours, Name = name, Tap = () => tap.SendTapped(view) });
                         break;
                     case View picture when Source(picture) is UriImageSource uriSource:
                         items.Add(new Item { Line = "  image " + uriSource.Uri });
                         break;
+                    // A row holding several views that take taps (a list of choices) shows each as a row.
+                    case Cell cell when Shown(cell).OfType<View>().Where(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()).ToList() is var parts && parts.Count > 1:
+                        foreach (var part in parts)
+                        {
+                            var partText = string.Join(" ", Shown(part).OfType<Label>().Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
+                            items.Add(new Item { Line = "  - " + partText, Name = partText, Tap = () => part.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(part) });
+                        }
+                        break;
                     case Cell cell:
-                        items.Add(new Item { Line = "  - " + TextOf(cell), Name = TextOf(cell)?.Trim(), Tap = () => TapRow(cell) });
+                        items.Add(new Item { Line = "  - " + TextOf(cell), Name = TextOf(cell), Tap = () => TapRow(cell) });
                         break;
                     case InputView entry:
                         var number = inputs++;
@@ -448,7 +458,7 @@ namespace Host
                 text.Clear();
             }
             var skipTo = -1;
-            foreach (Match token in Regex.Matches(body, "<(/?)(\\w+)([^>]*)>|([^<]+)", RegexOptions.Singleline))
+            foreach (Match token in Regex.Matches(body, "<(/?)(\\w+)([^>]*)>|<[^>]*>|([^<]+)", RegexOptions.Singleline))
             {
                 // The caption of a link or button is shown with it.
                 if (token.Index < skipTo)
@@ -596,7 +606,10 @@ namespace Host
                 : list.TemplatedItems;
         }
 
-        private static string TextOf(Label label) => label.Text ?? label.FormattedText?.ToString();
+        // Text as the screen shows it, its line breaks and runs of spaces as one space.
+        private static string Clean(string text) => Regex.Replace(text ?? "", "\\s+", " ").Trim();
+
+        private static string TextOf(Label label) => Clean(label.Text ?? label.FormattedText?.ToString());
 
         // A list row as tapped by its text: a text cell's text, else the labels in the cell joined.
         private static string TextOf(Cell cell) => cell is TextCell textCell

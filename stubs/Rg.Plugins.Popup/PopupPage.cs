@@ -5,5 +5,10 @@ namespace Rg.Plugins.Popup.Pages
 {
     public class PopupPage : ContentPage
     {
+        // The back key closes the popup unless the popup keeps itself open by returning true.
+        protected override bool OnBackButtonPressed()
+        {
+            return false;
+        }
     }
 }
