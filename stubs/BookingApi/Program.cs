@@ -24,7 +24,7 @@ namespace BookingApi
             var builder = WebApplication.CreateBuilder(args);
             var dataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
             // Data/server.json holds the settings; command-line arguments (e.g. --AccessTokenSeconds 60) override them.
-            builder.Configuration.AddJsonFile(Path.Combine(dataFolder, "server.json")).AddCommandLine(args);
+            builder.Configuration.AddJsonFile(Path.Combine(dataFolder, "server.json")).AddEnvironmentVariables("BOOKINGAPI_").AddCommandLine(args);
             builder.Logging.ClearProviders();
             builder.Services.ConfigureHttpJsonOptions(o =>
             {

@@ -45,12 +45,19 @@ namespace Host
                 return 2;
             }
             HttpClient.DefaultProxy = new Network();
+            Phone.DialogsWaitForUser = true;
+            Phone.DialogShown += dialog =>
+            {
+                if (dialog.Answer != null)
+                {
+                    Console.WriteLine("dialog: " + dialog);
+                }
+            };
             Phone.PackageName = Option("--package") ?? Phone.PackageName;
             Preferences.Set("IsDeveloperPreference", "True");
             Preferences.Set("DeveloperEndpointPreference", api);
             Preferences.Set("MapboxEndpointPreference", Option("--mapbox") ?? new Uri(new Uri(api), "/").ToString());
 
-            Phone.DialogShown += dialog => Console.WriteLine("dialog: " + dialog);
             Phone.ActivityStarted += intent => Console.WriteLine("activity: " + intent);
 
             var lines = new BlockingCollection<string>();
@@ -141,7 +148,14 @@ namespace Host
                     input.Item.Set(rest.Substring(input.Key.Length + 1));
                     break;
                 case "answer":
-                    Phone.DialogAnswers.Enqueue(rest);
+                    if (Phone.OpenDialogs.Count > 0)
+                    {
+                        Phone.Answer(rest);
+                    }
+                    else
+                    {
+                        Phone.DialogAnswers.Enqueue(rest);
+                    }
                     break;
                 case "back":
                     Back();
@@ -308,6 +322,12 @@ namespace Host
                 items.ForEach(i => { i.Tap = null; i.Set = null; });
                 items.Add(new Item { Line = "-- " + popup.GetType().Name });
                 AddElements(items, popup, ref inputs);
+            }
+            foreach (var dialog in Phone.OpenDialogs)
+            {
+                items.ForEach(i => { i.Tap = null; i.Set = null; });
+                items.Add(new Item { Line = "-- dialog " + dialog });
+                items.AddRange(dialog.Buttons.Select(button => new Item { Line = "  [" + button + "]", Name = button, Tap = () => Phone.Answer(button) }));
             }
             var seen = new Dictionary<string, int>();
             foreach (var item in items.Where(i => i.Name != null && i.Tap != null))

@@ -22,13 +22,12 @@ namespace Xamarin.Forms.Platform.Android
                 // The dialog shows (and is answered) on the UI loop.
                 MessagingCenter.Subscribe<Page, AlertArguments>(typeof(FormsPlatform), Page.AlertSignalName, (page, args) => Phone.Loop.Post(_ =>
                 {
-                    var answer = Phone.Answer(new ShownDialog(args.Title, args.Message, new[] { args.Accept, args.Cancel }), args.Cancel ?? args.Accept);
-                    args.SetResult(answer != null && answer == args.Accept);
+                    Phone.Show(new ShownDialog(args.Title, args.Message, new[] { args.Accept, args.Cancel }), args.Cancel ?? args.Accept, answer => args.SetResult(answer != null && answer == args.Accept));
                 }, null));
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(FormsPlatform), Page.ActionSheetSignalName, (page, args) => Phone.Loop.Post(_ =>
                 {
                     var buttons = new[] { args.Destruction }.Concat(args.Buttons ?? Enumerable.Empty<string>()).Append(args.Cancel);
-                    args.SetResult(Phone.Answer(new ShownDialog(args.Title, null, buttons), args.Cancel ?? args.Buttons?.FirstOrDefault() ?? args.Destruction));
+                    Phone.Show(new ShownDialog(args.Title, null, buttons), args.Cancel ?? args.Buttons?.FirstOrDefault() ?? args.Destruction, args.SetResult);
                 }, null));
                 Phone.Loop.Idle += Refresh;
             }

@@ -49,10 +49,16 @@ namespace Android.StandIn
         public static event Action<global::Android.Content.Intent> ActivityStarted;
 
         // The user's next answers to alerts and action sheets: the text of the button to press. When empty, the cancel
-        // button is pressed (an action sheet without one: its first button).
+        // button is pressed (an action sheet without one: its first button), unless dialogs wait for the user.
         public static ConcurrentQueue<string> DialogAnswers { get; } = new ConcurrentQueue<string>();
 
         public static List<ShownDialog> Dialogs { get; } = new List<ShownDialog>();
+
+        // While set, a dialog with no answer queued stays open until the user answers it (Answer).
+        public static bool DialogsWaitForUser { get; set; }
+
+        // The dialogs shown and not answered yet, the last one on top.
+        public static List<ShownDialog> OpenDialogs { get; } = new List<ShownDialog>();
 
         public static event Action<ShownDialog> DialogShown;
 
@@ -83,12 +89,29 @@ namespace Android.StandIn
             ActivityStarted?.Invoke(intent);
         }
 
-        internal static string Answer(ShownDialog dialog, string fallback)
+        internal static void Show(ShownDialog dialog, string fallback, Action<string> answered)
         {
-            dialog.Answer = DialogAnswers.TryDequeue(out var answer) ? answer : fallback;
+            dialog.Answered = answered;
             Dialogs.Add(dialog);
+            if (DialogAnswers.TryDequeue(out var answer) || !DialogsWaitForUser)
+            {
+                dialog.Answer = answer ?? fallback;
+                answered(dialog.Answer);
+            }
+            else
+            {
+                OpenDialogs.Add(dialog);
+            }
             DialogShown?.Invoke(dialog);
-            return dialog.Answer;
+        }
+
+        // The user presses a button of the dialog on top.
+        public static void Answer(string button)
+        {
+            var dialog = OpenDialogs[OpenDialogs.Count - 1];
+            OpenDialogs.Remove(dialog);
+            dialog.Answer = button;
+            dialog.Answered(button);
         }
     }
 
@@ -109,9 +132,11 @@ namespace Android.StandIn
 
         public string Answer { get; internal set; }
 
+        internal Action<string> Answered { get; set; }
+
         public override string ToString()
         {
-            return $"[{Title}] {Message} ({string.Join(" | ", Buttons)}) → {Answer}";
+            return $"[{Title}] {Message} ({string.Join(" | ", Buttons)})" + (Answer != null ? " → " + Answer : "");
         }
     }
 }
