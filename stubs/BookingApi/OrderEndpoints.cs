@@ -35,6 +35,7 @@ namespace BookingApi
     {
         public const int InApp = 2;
         public const int Vipps = 4;
+        public const int CompanyBilling = 8;
     }
 
     /// <summary>
@@ -233,7 +234,7 @@ namespace BookingApi
                 return Results.Json(new
                 {
                     Categories = store.Pricing.Categories,
-                    Offers = store.Pricing.Companies.Select(company => OfferJson(store, company, request, now))
+                    Offers = store.Pricing.Companies.Select(company => OfferJson(store, company, request, IsBusinessRequest(store, c, request), now))
                 });
             });
 
@@ -243,7 +244,8 @@ namespace BookingApi
                 var company = store.Pricing.Companies.FirstOrDefault(x => x.Id == request?.CompanyId);
                 if (company == null || request.Legs == null || request.Legs.Count == 0 || request.Legs.Any(l => l.Address == null)
                     || !company.CanOrderInApp || request.PassengerCount > company.MaxPassengers || !company.PaymentMethods.Contains(request.PaymentMethod)
-                    || (request.PaymentMethod == PaymentMethods.InApp && !user.Cards.Any(x => x.Id == request.PaymentCardId)))
+                    || (request.PaymentMethod == PaymentMethods.InApp && !user.Cards.Any(x => x.Id == request.PaymentCardId))
+                    || (request.PaymentMethod == PaymentMethods.CompanyBilling && !IsBusinessRequest(store, c, request)))
                 {
                     return Results.BadRequest();
                 }
@@ -451,7 +453,12 @@ namespace BookingApi
             return (km, minutes, amount, campaign, Math.Round(total, 2));
         }
 
-        private static object OfferJson(Store store, CompanyData company, PriceRequest request, DateTime now)
+        /// <summary>
+        /// A request made for a business the user belongs to; company billing is only for these.
+        /// </summary>
+        private static bool IsBusinessRequest(Store store, HttpContext c, PriceRequest request) => store.Businesses.Any(b => b.Id == request.BusinessId && b.PhoneNumbers.Contains(Store.User(c).Phone));
+
+        private static object OfferJson(Store store, CompanyData company, PriceRequest request, bool isBusinessRequest, DateTime now)
         {
             var price = Price(store, company, request);
             var soonest = now.AddSeconds(store.Settings.AssignSeconds + store.Settings.DriveToPickupSeconds);
@@ -486,7 +493,7 @@ namespace BookingApi
                 Messages = messages,
                 company.Category,
                 company.IsElectricVehicle,
-                company.PaymentMethods,
+                PaymentMethods = company.PaymentMethods.Where(m => isBusinessRequest || m != PaymentMethods.CompanyBilling),
                 EstimatedPickup = pickup,
                 EstimatedArrival = request.Legs.Count > 1 ? pickup.AddSeconds(store.Settings.WaitAtPickupSeconds + price.Km * store.Settings.TripSecondsPerKm) : (DateTime?)null
             };

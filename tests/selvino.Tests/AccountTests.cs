@@ -9,6 +9,7 @@ using Firebase.Iid;
 using Plugin.Connectivity;
 using selvino.Droid.Services;
 using selvino.Resources.AppThemes;
+using selvino.Services;
 using selvino.ViewModels;
 using selvino.Views;
 using selvino.Views.Driver;
@@ -136,12 +137,24 @@ namespace selvino.Tests
         public void OutOfServiceConfigurationOpensTheStatusPage()
         {
             using var outOfService = new BookingApiServer("--AppConfiguration:Status", "5");
-            using var phone = new PhoneSession(outOfService, "no.melmetia.tromsplass");
-            phone.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Any(m => Shown(m) is AppStatusPage), "the status page");
-            var status = (AppStatusPageViewModel)Application.Current.MainPage.Navigation.ModalStack.Select(Shown).OfType<AppStatusPage>().First().BindingContext;
-            Assert.Equal(SharedApp.AppConfiguration.StatusMessage, status.HtmlSource.Html);
-            Assert.Contains("Out of service", status.HtmlSource.Html);
-            Assert.True(((MasterPageViewModel)Application.Current.MainPage.BindingContext).IsPaymentMenuVisible);
+            using (var phone = new PhoneSession(outOfService, "no.melmetia.tromsplass"))
+            {
+                phone.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Any(m => Shown(m) is AppStatusPage), "the status page");
+                var status = (AppStatusPageViewModel)Application.Current.MainPage.Navigation.ModalStack.Select(Shown).OfType<AppStatusPage>().First().BindingContext;
+                Assert.Equal(SharedApp.AppConfiguration.StatusMessage, status.HtmlSource.Html);
+                Assert.Contains("Out of service", status.HtmlSource.Html);
+                Assert.True(((MasterPageViewModel)Application.Current.MainPage.BindingContext).IsPaymentMenuVisible);
+            }
+
+            // The rider app's map page opens it too, once while the service stays out of service.
+            using var rider = new PhoneSession(outOfService);
+            rider.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Any(m => Shown(m) is AppStatusPage), "the rider app's status page");
+            var updated = false;
+            // The configuration job's next run.
+            Device.BeginInvokeOnMainThread(async () => updated = await ConfigurationService.GetAppConfigurationSettings());
+            rider.WaitFor(() => updated, "the configuration update");
+            rider.Run();
+            Assert.Single(Application.Current.MainPage.Navigation.ModalStack.Select(Shown).OfType<AppStatusPage>());
         }
 
         [Fact]

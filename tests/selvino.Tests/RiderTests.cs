@@ -56,6 +56,9 @@ namespace selvino.Tests
             Assert.True(root.IsBusinessModeSelected);
             Assert.True(SharedApp.User.IsBusinessModeActive);
             Assert.Contains(phone.Elements().OfType<Button>(), b => b.Text == Text("Label_SearchForOrigin"));
+            // Asked for the business, Fjordby Taxi also bills the company.
+            ToOfferDetails(phone, root, "Fjordby Taxi");
+            Assert.Equal(new[] { "InCar", "Vipps", "CompanyBilling" }, PaymentOptions(phone));
         }
 
         [Fact]
@@ -92,20 +95,41 @@ namespace selvino.Tests
         [Fact]
         public void AddressUnderThePinBecomesTheOrigin()
         {
-            using var phone = new PhoneSession(server);
-            var root = SignInRider(phone, "42000021");
-            phone.Tap(Text("Label_SearchForOrigin"));
-            phone.WaitForPage<AddressSearchPage, AddressSearchPageViewModel>();
-            phone.Tap(Text("Label_PickFromMap"));
-            phone.WaitForPage<RootPage, RootPageViewModel>();
-            phone.WaitFor(() => TopSection() == Section.ChooseFromMap, "picking from the map");
-            // The rider moves the map until Grensen 10 is under the pin.
-            Map(phone).MoveCamera(new LatLng(59.9140, 10.7430));
-            phone.WaitFor(() => phone.Elements().OfType<Button>().Any(b => IsShown(b) && b.Text?.Trim() == "Grensen 10"), "the address under the pin");
-            TapButton(phone, b => IsShown(b) && b.Text?.Trim() == "Grensen 10");
-            phone.WaitFor(() => TopSection() == Section.Map, "the map");
-            Assert.Equal("Grensen 10", root.OrderViewModelParameters.OriginAddress.TitleLabel);
-            Assert.Contains(phone.Elements().OfType<Button>(), b => IsShown(b) && b.Text == "Grensen 10");
+            // The rider stands at Storgata 33; the map opens there.
+            using var phone = new PhoneSession(server, beforeStart: _ => Environment.SetEnvironmentVariable("SELVINO_POSITION", "59.9165,10.7555"));
+            try
+            {
+                var root = SignInRider(phone, "42000021");
+                phone.Tap(Text("Label_SearchForOrigin"));
+                phone.WaitForPage<AddressSearchPage, AddressSearchPageViewModel>();
+                phone.Tap(Text("Label_PickFromMap"));
+                phone.WaitForPage<RootPage, RootPageViewModel>();
+                phone.WaitFor(() => TopSection() == Section.ChooseFromMap, "picking from the map");
+                phone.WaitFor(() => phone.Elements().OfType<Button>().Any(b => IsShown(b) && b.Text?.Trim() == "Storgata 33"), "the address where the rider stands");
+                // The rider moves the map until Grensen 10 is under the pin.
+                Map(phone).MoveCamera(new LatLng(59.9140, 10.7430));
+                phone.WaitFor(() => phone.Elements().OfType<Button>().Any(b => IsShown(b) && b.Text?.Trim() == "Grensen 10"), "the address under the pin");
+                TapButton(phone, b => IsShown(b) && b.Text?.Trim() == "Grensen 10");
+                phone.WaitFor(() => TopSection() == Section.Map, "the map");
+                Assert.Equal("Grensen 10", root.OrderViewModelParameters.OriginAddress.TitleLabel);
+                Assert.Contains(phone.Elements().OfType<Button>(), b => IsShown(b) && b.Text == "Grensen 10");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SELVINO_POSITION", null);
+            }
+        }
+
+        [Fact]
+        public void MapOpensOnTheServiceAreaWhereTheServiceSaysSo()
+        {
+            using var areaServer = new BookingApiServer("--AppConfiguration:UserPositionShouldOverrideDefaultLocation", "false");
+            using var phone = new PhoneSession(areaServer);
+            var root = SignInRider(phone, "42000022");
+            // The middle of the area the server's configuration bounds.
+            var middle = new LatLng((59.85 + 59.98) / 2, (10.65 + 10.85) / 2);
+            phone.WaitFor(() => Map(phone).Center == middle, "the map on the service area");
+            Assert.Equal(middle, root.MapViewModel.PickFromMapCenter);
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+
 namespace SharedForms.Models
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace SharedForms.Models
     /// </summary>
     public class Business
     {
+        public Guid Id { get; set; }
     }
 }

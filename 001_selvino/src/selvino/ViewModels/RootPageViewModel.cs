@@ -69,6 +69,10 @@ namespace selvino.ViewModels
         private readonly DelegateCommand<OfferCategory> categorySelectedCommand;
         private PaymentMethod selectedPaymentMethod;
         private int? selectedPaymentCardId;
+        /// <summary>
+        /// The status the last configuration update brought.
+        /// </summary>
+        private AppStatus appStatus;
 
         public RootPageViewModel(INavigationService navigationService, IPageDialogService pageDialogService)
             : base(navigationService, pageDialogService)
@@ -77,6 +81,7 @@ namespace selvino.ViewModels
             MiritecViewModel = new MiritecViewModel(this);
 
             SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Subscribe(UpdateAppConfiguration);
+            SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Subscribe(ShowAppStatus);
             // The configuration may have been published before this page was created.
             if (SharedApp.AppConfiguration != null)
             {
@@ -512,6 +517,16 @@ namespace selvino.ViewModels
             {
                 UserLocationChanged(null, new PositionEventArgs(lastKnownPosition));
             }
+            // The map opens on the user where the configuration says so and the position is
+            // known, otherwise on the configured area; the pick-from-map centre follows the camera.
+            if (lastKnownPosition != null && SharedApp.AppConfiguration.UserPositionShouldOverrideDefaultLocation)
+            {
+                MapViewModel.AnimateCameraToPoint(new LatLng(lastKnownPosition.Latitude, lastKnownPosition.Longitude));
+            }
+            else
+            {
+                MapViewModel.MoveMapToConfigurationBounds();
+            }
             await GeoLocatorHelper.StartLocationListeningAsync();
 
             IsLoading = false;
@@ -527,6 +542,19 @@ namespace selvino.ViewModels
             CanPreOrder = appConfiguration.CanPreOrder;
             IsOfferRatingVisible = appConfiguration.IsRatingEnabled;
             MaximumNumberOfPassengers = appConfiguration.MaximumNumberOfPassengers;
+        }
+
+        /// <summary>
+        /// Going out of service opens the status page once, over the map; the page closes itself
+        /// when the service is back.
+        /// </summary>
+        private void ShowAppStatus(AppConfiguration appConfiguration)
+        {
+            if (appConfiguration.Status == AppStatus.OutOfService && appStatus != AppStatus.OutOfService)
+            {
+                _ = NavigationService.NavigateAsync($"{nameof(PrismNavigationPage)}/{nameof(AppStatusPage)}", useModalNavigation: true);
+            }
+            appStatus = appConfiguration.Status;
         }
 
         private void UpdateUserInfo()
@@ -791,7 +819,8 @@ namespace selvino.ViewModels
                 legs.Add(new Leg { Address = ToLegAddress(OrderViewModelParameters.DestinationAddress) });
             }
 
-            priceRequest = new PriceRequest { PassengerCount = OrderViewModelParameters.NoOfPassengers, Legs = legs };
+            // In business mode the offers are asked for the user's business.
+            priceRequest = new PriceRequest { PassengerCount = OrderViewModelParameters.NoOfPassengers, BusinessId = SharedApp.User.IsBusinessModeActive ? SharedApp.User.Business.Id : (Guid?)null, Legs = legs };
             var (categories, offers) = await SharedApp.PricingService.GetOffers(priceRequest);
 
             allOfferListItems = (offers ?? new List<CompanyOffer>()).Select(offer => new SegmentedOfferListItem
