@@ -41,17 +41,21 @@ namespace selvino.Tests
         [Fact]
         public void RiderSearchesTomorrowsDeparturesFromTheFirstPlace()
         {
-            using var phone = SignedIn(Tromsplass);
-            phone.WaitForPage<PelvenixOrderPage, PelvenixOrderPageViewModel>();
-            phone.WaitFor(() => PlacePicker(phone).SelectedIndex == 0, "the departure places");
-            Assert.Equal(new[] { "Prostneset (Tromsø sentrum)", "Tromsø lufthavn" }, PlacePicker(phone).Items);
-            phone.Elements().OfType<DatePicker>().Single().Date = DateTime.Today.AddDays(1);
-            phone.Tap(Text("Label_SearchDepartures"));
+            // The timetable's times show on a phone ahead of UTC.
+            InOslo(osloServer =>
+            {
+                using var phone = SignedIn(Tromsplass, on: osloServer);
+                phone.WaitForPage<PelvenixOrderPage, PelvenixOrderPageViewModel>();
+                phone.WaitFor(() => PlacePicker(phone).SelectedIndex == 0, "the departure places");
+                Assert.Equal(new[] { "Prostneset (Tromsø sentrum)", "Tromsø lufthavn" }, PlacePicker(phone).Items);
+                phone.Elements().OfType<DatePicker>().Single().Date = DateTime.Today.AddDays(1);
+                phone.Tap(Text("Label_SearchDepartures"));
 
-            var departures = phone.WaitForPage<AvailableDeparturesPage, AvailableDeparturesPageViewModel>();
-            Assert.Equal("Prostneset (Tromsø sentrum)", departures.SelectedDeparturePlace.Name);
-            Assert.Equal(new[] { 6, 9, 12, 15, 18, 21 }, departures.AvailableDepartures.Select(d => d.DepartureDate.ToLocalTime().Hour));
-            Assert.Equal(6, ListOn(phone).TemplatedItems.Count);
+                var departures = phone.WaitForPage<AvailableDeparturesPage, AvailableDeparturesPageViewModel>();
+                Assert.Equal("Prostneset (Tromsø sentrum)", departures.SelectedDeparturePlace.Name);
+                Assert.Equal(new[] { 6, 9, 12, 15, 18, 21 }, departures.AvailableDepartures.Select(d => d.DepartureDate.Hour));
+                Assert.Equal(6, ListOn(phone).TemplatedItems.Count);
+            });
         }
 
         [Fact]
@@ -126,20 +130,25 @@ namespace selvino.Tests
         [Fact]
         public void RiderSeesTheReceiptsNewestDepartureFirstAndOpensOne()
         {
-            using var phone = SignedIn(Tromsplass);
-            var earlier = BookPelvenix(phone, DateTime.Today.AddDays(1));
-            var later = BookPelvenix(phone, DateTime.Today.AddDays(2));
-            phone.Tap(Text("Label_Menu"));
-            TapMenu(phone, Text("Label_Receipts"));
+            // The departure times show as the timetable's on a phone ahead of UTC.
+            InOslo(osloServer =>
+            {
+                using var phone = SignedIn(Tromsplass, on: osloServer);
+                var earlier = BookPelvenix(phone, DateTime.Today.AddDays(1));
+                var later = BookPelvenix(phone, DateTime.Today.AddDays(2));
+                phone.Tap(Text("Label_Menu"));
+                TapMenu(phone, Text("Label_Receipts"));
 
-            var receipts = phone.WaitForPage<PelvenixReceiptsPage, PelvenixReceiptsPageViewModel>();
-            phone.WaitFor(() => receipts.PelvenixReceiptList?.Count == 2, "the receipts");
-            Assert.Equal(new[] { later, earlier }, ListOn(phone).TemplatedItems.Cast<TextCell>().Select(c => c.Text));
-            var cell = ListOn(phone).TemplatedItems.Cast<TextCell>().Last();
-            cell.Command.Execute(cell.CommandParameter);
+                var receipts = phone.WaitForPage<PelvenixReceiptsPage, PelvenixReceiptsPageViewModel>();
+                phone.WaitFor(() => receipts.PelvenixReceiptList?.Count == 2, "the receipts");
+                Assert.Equal(new[] { later, earlier }, ListOn(phone).TemplatedItems.Cast<TextCell>().Select(c => c.Text));
+                var cell = ListOn(phone).TemplatedItems.Cast<TextCell>().Last();
+                cell.Command.Execute(cell.CommandParameter);
 
-            var receipt = phone.WaitForPage<SingleReceiptPage, SingleReceiptPageViewModel>();
-            Assert.Equal(earlier, receipt.SelectedReceipt.OrderNumber);
+                var receipt = phone.WaitForPage<SingleReceiptPage, SingleReceiptPageViewModel>();
+                Assert.Equal(earlier, receipt.SelectedReceipt.OrderNumber);
+                Assert.Equal(DateTime.Today.AddDays(1).AddHours(6.5), receipt.SelectedReceipt.DepartureTime);
+            });
         }
 
         [Fact]
@@ -243,17 +252,17 @@ namespace selvino.Tests
         /// <summary>
         /// Starts the brand's app and signs a new rider in through the UI, as SignInTests does, then fills the profile and leaves the onboarding.
         /// </summary>
-        private PhoneSession SignedIn(string packageName, Action<PhoneSession> beforeStart = null)
+        private PhoneSession SignedIn(string packageName, Action<PhoneSession> beforeStart = null, BookingApiServer on = null)
         {
             var number = "4" + (1000000 + Interlocked.Increment(ref lastPhoneNumber)).ToString("0000000");
-            var phone = new PhoneSession(server, packageName, beforeStart);
+            var phone = new PhoneSession(on ?? server, packageName, beforeStart);
             phone.WaitForPage<MainPage, MainPageViewModel>();
             phone.Tap(Text("Label_Agree"));
             phone.WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
             phone.Type(Text("Placeholder_PhoneNumber"), number);
             phone.Tap(Text("Next"));
             phone.WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
-            phone.Type(Text("Placeholder_SmsCode"), server.SmsCodeFor("+47" + number));
+            phone.Type(Text("Placeholder_SmsCode"), phone.Server.SmsCodeFor("+47" + number));
             phone.Tap(Text("Label_Confirm"));
             phone.WaitForPage<RegisterUserProfile, RegisterUserProfileViewModel>();
             phone.Type(Text("Placeholder_GivenName"), "Kari");
@@ -264,6 +273,27 @@ namespace selvino.Tests
             phone.Run();
             phone.Tap(Text("Label_GetStarted"));
             return phone;
+        }
+
+        /// <summary>
+        /// Runs the job with the phone, and a server of its own, in Oslo's time zone.
+        /// </summary>
+        private static void InOslo(Action<BookingApiServer> job)
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Oslo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.NotEqual(TimeSpan.Zero, TimeZoneInfo.Local.BaseUtcOffset);
+                using var osloServer = new BookingApiServer();
+                job(osloServer);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         private static PelvenixOrderPageViewModel SearchTomorrow(PhoneSession phone, int seats)
@@ -335,7 +365,7 @@ namespace selvino.Tests
                 ["expiry"] = "12/40",
                 ["holderName"] = "Kari Nordmann"
             });
-            Assert.True(web.PostAsync(server.BaseAddress + "paymentView", form).Result.IsSuccessStatusCode);
+            Assert.True(web.PostAsync(phone.Server.BaseAddress + "paymentView", form).Result.IsSuccessStatusCode);
         }
 
         /// <summary>
@@ -364,7 +394,7 @@ namespace selvino.Tests
         private JToken Api(PhoneSession phone, HttpMethod method, string path, JObject body = null)
         {
             using var http = new HttpClient();
-            var request = new HttpRequestMessage(method, server.ApiAddress + path);
+            var request = new HttpRequestMessage(method, phone.Server.ApiAddress + path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", SharedApp.User.AccessToken.AccessToken);
             if (body != null)
                 request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");

@@ -26,12 +26,14 @@ namespace selvino.Services
         }
 
         /// <summary>
-        /// The departures on the date, sent in UTC; an empty list on failure.
+        /// The departures on the date, sent in UTC and given in the phone's local time; an empty
+        /// list on failure.
         /// </summary>
         public static async Task<IEnumerable<PelvenixDepartures>> GetDepartures(Guid companyId, DateTime date)
         {
             var response = await SharedApp.ApiClient.GetAsync($"pelvenix/departures?companyId={companyId}&date={date.ToUniversalTime():o}");
             var (isSucess, result) = await ServiceHelper.ReadAndDeserializeContent<List<PelvenixDepartures>>(response);
+            result?.ForEach(d => { d.DepartureDate = d.DepartureDate.ToLocalTime(); d.OrderDeadLine = d.OrderDeadLine.ToLocalTime(); });
             return isSucess ? result : new List<PelvenixDepartures>();
         }
 
@@ -56,22 +58,28 @@ namespace selvino.Services
         }
 
         /// <summary>
-        /// Null on failure.
+        /// The departure time in the phone's local time; null on failure.
         /// </summary>
         public static async Task<PelvenixReceipt> GetReceipt(string orderNumber)
         {
             var response = await SharedApp.ApiClient.GetAsync($"pelvenix/orders/{orderNumber}/receipt");
             var (isSucess, result) = await ServiceHelper.ReadAndDeserializeContent<PelvenixReceipt>(response);
+            if (result != null)
+            {
+                result.DepartureTime = result.DepartureTime.ToLocalTime();
+            }
             return isSucess ? result : null;
         }
 
         /// <summary>
-        /// The user's receipts; an empty list on failure.
+        /// The user's receipts, their departure times in the phone's local time; an empty list on
+        /// failure.
         /// </summary>
         public static async Task<IEnumerable<PelvenixReceipt>> GetReceipts()
         {
             var response = await SharedApp.ApiClient.GetAsync("pelvenix/receipts");
             var (isSucess, result) = await ServiceHelper.ReadAndDeserializeContent<List<PelvenixReceipt>>(response);
+            result?.ForEach(r => r.DepartureTime = r.DepartureTime.ToLocalTime());
             return isSucess ? result : new List<PelvenixReceipt>();
         }
 
