@@ -247,6 +247,31 @@ namespace selvino.Tests
         }
 
         [Fact]
+        public void DriverGoesOnABreakAndBackOnDuty()
+        {
+            using var server = new BookingApiServer();
+            using var phone = new PhoneSession(server, DriverApp);
+            var dashboard = OnDuty(phone, "90000001");
+            Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
+            phone.Tap(Text("Label_Options"));
+            TapInPopup(phone, Text("GoOnOffBreak"));
+            phone.WaitFor(() => dashboard.CurrentStatus == DriverStatus.OnBreak, "the break");
+            Assert.Empty(PopupNavigation.Instance.PopupStack);
+            Assert.Contains(phone.Elements().OfType<Label>(), l => l.Text == nameof(DriverStatus.OnBreak) && IsShown(l));
+            // No order comes to a driver on a break, and the check-ins leave the break as it is.
+            new OtherPhone(server, "41234567").PlaceOrder();
+            Poll(phone);
+            Assert.Empty(dashboard.ExpandableDriverInstructions);
+            Assert.DoesNotContain(Phone.Dialogs, d => d.Title == Text("RequestedStatusReceived"));
+
+            Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
+            phone.Tap(Text("Label_Options"));
+            TapInPopup(phone, Text("GoOnOffBreak"));
+            WaitUntilOnDuty(phone);
+            Assert.Empty(PopupNavigation.Instance.PopupStack);
+        }
+
+        [Fact]
         public void PositionIsReportedAndTheShieldShowsItWorks()
         {
             using var server = new BookingApiServer();

@@ -50,6 +50,7 @@ namespace selvino.ViewModels
             PushService = pushService;
             MenuCommand = new DelegateCommand(ToggleMenu);
             GoOffDutyCommand = new DelegateCommand(GoOffDuty);
+            GoOnOffBreakCommand = new DelegateCommand(GoOnOffBreak);
             ShowOptionsCommand = new DelegateCommand(ShowOptions);
             ShowSoundOptionsCommand = new DelegateCommand(ShowSoundOptions);
             SelectSoundCommand = new DelegateCommand<string>(SelectInstructionsSound);
@@ -588,6 +589,7 @@ namespace selvino.ViewModels
         public DelegateCommand MenuCommand { get; }
         public DelegateCommand<DriverInstruction> SelectInstructionCommand { get; }
         public DelegateCommand GoOffDutyCommand { get; }
+        public DelegateCommand GoOnOffBreakCommand { get; }
         public DelegateCommand ShowOptionsCommand { get; }
 
         public DelegateCommand ShowSoundOptionsCommand { get; }
@@ -1321,10 +1323,12 @@ namespace selvino.ViewModels
         /// <summary>
         /// Toggles the break. From a break it returns on duty. On duty with no pending request, or
         /// with a pending off-duty or on-duty request, it goes on break immediately. Any other
-        /// pending request sends on-duty with OnBreak as the expected state.
+        /// pending request sends on-duty with OnBreak as the expected state. The options popup is
+        /// closed first.
         /// </summary>
         public async void GoOnOffBreak()
         {
+            await PopupNavigation.Instance.PopAsync(true);
             switch (SharedApp.CurrentDriverStatuses.CurrentStatus)
             {
                 case DriverStatus.OnBreak:
@@ -1378,13 +1382,13 @@ namespace selvino.ViewModels
         }
 
         /// <summary>
-        /// The status argument is the state the caller expects. On duty resumes the jobs. Off duty
-        /// stops jobs and location and leaves for service selection. Any other result means the
-        /// server only recorded a request, which is shown to the driver, and the jobs keep running.
+        /// The status argument is the state the caller expects. On duty or on break resumes the jobs.
+        /// Off duty stops jobs and location and leaves for service selection. Any other result means
+        /// the server only recorded a request, which is shown to the driver, and the jobs keep running.
         /// </summary>
         public async Task SetDriverStatusesAsync(DriverStatuses statuses, DriverStatus status)
         {
-            if (status == DriverStatus.OnDuty && statuses.CurrentStatus == status)
+            if ((status == DriverStatus.OnDuty || status == DriverStatus.OnBreak) && statuses.CurrentStatus == status)
             {
                 SharedApp.CurrentDriverStatuses = statuses;
                 OffDutyEvent = false;

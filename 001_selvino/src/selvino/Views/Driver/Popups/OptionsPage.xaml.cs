@@ -11,7 +11,7 @@ namespace selvino.Views.Driver.Popups
     public partial class OptionsPage : PopupPage
     {
         /// <summary>
-        /// The popup binds directly to the dashboard's view model, so both buttons' commands run
+        /// The popup binds directly to the dashboard's view model, so the buttons' commands run
         /// against that shared instance instead of a popup-specific model.
         /// </summary>
         public OptionsPage(DriverDashboardPageViewModel driverDashboardPageViewModel)
