@@ -575,12 +575,14 @@ namespace Host
             }
         }
 
-        // An image's file name: its file, or the last part of its address.
+        // An image's file name: its file, the last part of its address, or an embedded image's name after its folders.
         private static string ImageName(Element element) => element is Image || element is FFImageLoading.Forms.CachedImage ? ImageName(Source(element)) : null;
 
         private static string ImageName(ImageSource source) => source is FileImageSource file
             ? file.File
-            : (source?.GetType().GetProperty("Uri")?.GetValue(source) as Uri)?.Segments.LastOrDefault();
+            : source?.GetType().GetProperty("Uri")?.GetValue(source) is Uri uri
+                ? uri.Scheme == "resource" ? string.Join(".", uri.OriginalString.Split('.').TakeLast(2)) : uri.Segments.Last()
+                : null;
 
         private static ImageSource Source(Element element) => element is Image image ? image.Source : (element as FFImageLoading.Forms.CachedImage)?.Source;
 
@@ -633,7 +635,7 @@ namespace Host
 
         // A list row as tapped by its text: a text cell's text, else the labels in the cell joined.
         private static string TextOf(Cell cell) => cell is TextCell textCell
-            ? textCell.Text
+            ? Clean(textCell.Text)
             : string.Join(" ", Shown(cell).OfType<Label>().Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
 
         // Hidden, transparent and laid-out-off-screen elements (the sections slide in and out) are not shown; what is in a scroll view counts as shown.
