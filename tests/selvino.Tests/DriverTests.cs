@@ -353,14 +353,7 @@ namespace selvino.Tests
         /// </summary>
         private static DriverSelectServiceViewModel SignIn(PhoneSession phone, string number)
         {
-            phone.WaitForPage<MainPage, MainPageViewModel>();
-            phone.Tap(Text("Label_Agree"));
-            phone.WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
-            phone.Type(Text("Placeholder_PhoneNumber"), number);
-            phone.Tap(Text("Next"));
-            phone.WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
-            phone.Type(Text("Placeholder_SmsCode"), phone.Server.SmsCodeFor("+47" + number));
-            phone.Tap(Text("Label_Confirm"));
+            phone.SignInWithSms(number);
             var select = phone.WaitForPage<DriverSelectServicePage, DriverSelectServiceViewModel>();
             phone.WaitFor(() => select.VehicleList != null, "the shifts and cars");
             return select;

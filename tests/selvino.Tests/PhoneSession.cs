@@ -6,9 +6,12 @@ using System.Reflection;
 using Android.Runtime;
 using Android.StandIn;
 using selvino.Helpers;
+using selvino.ViewModels;
+using selvino.Views;
 using Shared.Droid;
 using Shared.Forms;
 using Shared.Forms.Services;
+using SharedForms.Resources;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -115,6 +118,21 @@ namespace selvino.Tests
                 "No entry '" + placeholder + "' on " + Page.GetType().Name);
             entry.Text = text;
             Run();
+        }
+
+        /// <summary>
+        /// Agrees to the terms and signs the number in with the SMS code the server sent it.
+        /// </summary>
+        public void SignInWithSms(string number)
+        {
+            WaitForPage<MainPage, MainPageViewModel>();
+            Tap(LocalizationHelper.GetLocalizedString("Label_Agree"));
+            WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
+            Type(LocalizationHelper.GetLocalizedString("Placeholder_PhoneNumber"), number);
+            Tap(LocalizationHelper.GetLocalizedString("Next"));
+            WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
+            Type(LocalizationHelper.GetLocalizedString("Placeholder_SmsCode"), Server.SmsCodeFor("+47" + number));
+            Tap(LocalizationHelper.GetLocalizedString("Label_Confirm"));
         }
 
         public void Dispose()

@@ -501,14 +501,7 @@ namespace selvino.Tests
         /// </summary>
         private static RootPageViewModel SignInRider(PhoneSession phone, string number)
         {
-            phone.WaitForPage<MainPage, MainPageViewModel>();
-            phone.Tap(Text("Label_Agree"));
-            phone.WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
-            phone.Type(Text("Placeholder_PhoneNumber"), number);
-            phone.Tap(Text("Next"));
-            phone.WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
-            phone.Type(Text("Placeholder_SmsCode"), phone.Server.SmsCodeFor("+47" + number));
-            phone.Tap(Text("Label_Confirm"));
+            phone.SignInWithSms(number);
             phone.WaitFor(() => phone.Page is RegisterUserProfile || phone.Page is RootPage, "the profile or the map");
             if (phone.Page is RegisterUserProfile)
             {

@@ -250,14 +250,7 @@ namespace selvino.Tests
         {
             var number = "4" + (1000000 + Interlocked.Increment(ref lastPhoneNumber)).ToString("0000000");
             var phone = new PhoneSession(on ?? server, packageName, beforeStart);
-            phone.WaitForPage<MainPage, MainPageViewModel>();
-            phone.Tap(Text("Label_Agree"));
-            phone.WaitForPage<PhoneNumberPage, PhoneNumberPageViewModel>();
-            phone.Type(Text("Placeholder_PhoneNumber"), number);
-            phone.Tap(Text("Next"));
-            phone.WaitForPage<ConfirmSmsPage, ConfirmSmsPageViewModel>();
-            phone.Type(Text("Placeholder_SmsCode"), phone.Server.SmsCodeFor("+47" + number));
-            phone.Tap(Text("Label_Confirm"));
+            phone.SignInWithSms(number);
             phone.WaitForPage<RegisterUserProfile, RegisterUserProfileViewModel>();
             phone.Type(Text("Placeholder_GivenName"), "Kari");
             phone.Type(Text("Placeholder_Surname"), "Nordmann");
