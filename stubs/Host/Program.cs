@@ -138,14 +138,15 @@ namespace Host
                     break;
                 case "type":
                 case "set":
+                    // Typing nothing after the field empties it.
                     var input = Screen().Where(i => i.Set != null).SelectMany(i => new[] { (Item: i, Key: i.Name), (Item: i, Key: i.Placeholder) })
-                        .FirstOrDefault(m => !string.IsNullOrEmpty(m.Key) && rest.StartsWith(m.Key + " "));
+                        .FirstOrDefault(m => !string.IsNullOrEmpty(m.Key) && (rest.StartsWith(m.Key + " ") || (parts[0] == "type" && rest == m.Key)));
                     if (input.Item == null)
                     {
                         Console.WriteLine("no such input");
                         break;
                     }
-                    input.Item.Set(rest.Substring(input.Key.Length + 1));
+                    input.Item.Set(rest == input.Key ? "" : rest.Substring(input.Key.Length + 1));
                     break;
                 case "answer":
                     if (Phone.OpenDialogs.Count > 0)
@@ -378,8 +379,10 @@ namespace Host
                             items.Add(new Item { Line = "  - " + partText, Name = partText, Tap = () => part.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(part) });
                         }
                         break;
+                    // A text cell's detail line follows its text; the row is tapped by its text.
                     case Cell cell:
-                        items.Add(new Item { Line = "  - " + TextOf(cell), Name = TextOf(cell), Tap = () => TapRow(cell) });
+                        var detail = cell is TextCell { Detail: { Length: > 0 } } textCell ? "  " + Clean(textCell.Detail) : "";
+                        items.Add(new Item { Line = "  - " + TextOf(cell) + detail, Name = TextOf(cell), Tap = () => TapRow(cell) });
                         break;
                     case InputView entry:
                         var number = inputs++;

@@ -19,6 +19,18 @@ namespace selvino.Tests
         private readonly Process process;
         private readonly List<string> output = new List<string>();
 
+        // The development certificate is made and trusted first, as stubs/start does. Status 4: OpenSSL's
+        // trust could not be set up; the .NET trust that the app uses is in place all the same.
+        static BookingApiServer()
+        {
+            using var trust = Process.Start(new ProcessStartInfo("dotnet", "dev-certs https --trust") { RedirectStandardOutput = true, RedirectStandardError = true });
+            var errors = trust.StandardError.ReadToEndAsync();
+            trust.StandardOutput.ReadToEnd();
+            trust.WaitForExit();
+            if (trust.ExitCode != 0 && trust.ExitCode != 4)
+                throw new InvalidOperationException("dotnet dev-certs https --trust: " + errors.Result);
+        }
+
         public BookingApiServer() : this(Array.Empty<string>())
         {
         }

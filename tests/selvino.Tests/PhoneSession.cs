@@ -135,6 +135,26 @@ namespace selvino.Tests
             Tap(LocalizationHelper.GetLocalizedString("Label_Confirm"));
         }
 
+        /// <summary>
+        /// Runs the job with the phone, and the servers it starts, in the time zone.
+        /// </summary>
+        public static void InTimeZone(string zone, Action job)
+        {
+            var before = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.NotEqual(TimeSpan.Zero, TimeZoneInfo.Local.BaseUtcOffset);
+                job();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", before);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         public void Dispose()
         {
             JobHelper.PauseAllJobs();

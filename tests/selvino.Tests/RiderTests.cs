@@ -180,18 +180,30 @@ namespace selvino.Tests
         [Fact]
         public void ChosenPickupTimeIsAskedForWithTheRoute()
         {
-            using var phone = new PhoneSession(server);
-            var root = SignInRider(phone, "42000003");
-            ChooseTrip(phone);
-            phone.WaitFor(() => Map(phone).Layers.Any(l => l.Id == "address-route-layer"), "the route on the map");
-            var later = DateTime.Today.AddDays(1).AddHours(9);
-            var picker = phone.Elements().OfType<DateTimePickerControl>().Single();
-            picker.Value = later;
-            picker.SendDateChanged();
-            phone.Tap(Text("Label_Confirm"));
-            phone.WaitFor(() => TopSection() == Section.Offers && root.SegmentedOfferListItems?.Count > 0, "the offers");
-            Assert.Equal(later, root.OrderViewModelParameters.PickupTime);
-            Assert.All(root.SegmentedOfferListItems, i => Assert.Equal(later, i.Offer.EstimatedPickup.ToLocalTime()));
+            // A phone with a 12-hour clock: the afternoon is chosen on the AM/PM wheel.
+            var locale = Java.Util.Locale.Default;
+            Java.Util.Locale.Default = new Java.Util.Locale("en", "US");
+            try
+            {
+                using var phone = new PhoneSession(server);
+                var root = SignInRider(phone, "42000003");
+                ChooseTrip(phone);
+                phone.WaitFor(() => Map(phone).Layers.Any(l => l.Id == "address-route-layer"), "the route on the map");
+                var wheels = ((DateTimePickerRenderer)Phone.RendererFor(phone.Elements().OfType<DateTimePickerControl>().Single())).Control;
+                Android.Widget.NumberPicker Wheel(int i) => (Android.Widget.NumberPicker)wheels.GetChildAt(i);
+                Wheel(0).Value = 1; // tomorrow
+                foreach (var (wheel, value) in new[] { (1, "2"), (2, "30"), (3, "PM") })
+                    Wheel(wheel).Value = Array.IndexOf(Wheel(wheel).DisplayedValues, value);
+                phone.Tap(Text("Label_Confirm"));
+                phone.WaitFor(() => TopSection() == Section.Offers && root.SegmentedOfferListItems?.Count > 0, "the offers");
+                var later = DateTime.Today.AddDays(1).AddHours(14).AddMinutes(30);
+                Assert.Equal(later, root.OrderViewModelParameters.PickupTime);
+                Assert.All(root.SegmentedOfferListItems, i => Assert.Equal(later, i.Offer.EstimatedPickup.ToLocalTime()));
+            }
+            finally
+            {
+                Java.Util.Locale.Default = locale;
+            }
         }
 
         [Fact]
@@ -412,28 +424,32 @@ namespace selvino.Tests
         [Fact]
         public void OrderFromTheHistoryOpensInTheWaitingRoom()
         {
-            using var phone = new PhoneSession(server);
-            var root = SignInRider(phone, "42000016");
-            PlaceOrder(phone, root);
-            var order = root.SelectedWaitingRoomOrder.Id;
-            root.NavigateBackCommand.Execute();
-            phone.WaitFor(() => TopSection() == Section.Map, "the map");
-            root.MenuCommand.Execute();
-            phone.WaitFor(() => phone.Page.BindingContext is MasterPageViewModel, "the menu");
-            phone.Tap(Text("Label_Orders"));
-            var orders = phone.WaitForPage<OrdersPage, OrdersViewModel>();
-            phone.WaitFor(() => orders.Orders != null, "the orders");
-            phone.Run();
-            var list = phone.Elements().OfType<ListView>().Single();
-            var cell = list.TemplatedItems.OfType<TextCell>().Single();
-            Assert.Equal(order, cell.Text);
-            ((IListViewController)list).NotifyRowTapped(0, cell);
-            // Back from the orders the menu is still open; the rider closes it.
-            phone.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0, "the orders to close");
-            ((MasterDetailPage)Application.Current.MainPage).IsPresented = false;
-            phone.WaitForPage<RootPage, RootPageViewModel>();
-            phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id == order, "the waiting room");
-            Assert.Equal("Fjordby Taxi", root.SelectedWaitingRoomOrder.CompanyName);
+            PhoneSession.InTimeZone("Europe/Oslo", () =>
+            {
+                using var phone = new PhoneSession(server);
+                var root = SignInRider(phone, "42000016");
+                PlaceOrder(phone, root);
+                var order = root.SelectedWaitingRoomOrder.Id;
+                root.NavigateBackCommand.Execute();
+                phone.WaitFor(() => TopSection() == Section.Map, "the map");
+                root.MenuCommand.Execute();
+                phone.WaitFor(() => phone.Page.BindingContext is MasterPageViewModel, "the menu");
+                phone.Tap(Text("Label_Orders"));
+                var orders = phone.WaitForPage<OrdersPage, OrdersViewModel>();
+                phone.WaitFor(() => orders.Orders != null, "the orders");
+                phone.Run();
+                var list = phone.Elements().OfType<ListView>().Single();
+                var cell = list.TemplatedItems.OfType<TextCell>().Single();
+                // The row tells the trip by its booking number, its pickup in the phone's local time and its addresses.
+                Assert.Equal((root.SelectedWaitingRoomOrder.BookingNumber, root.SelectedWaitingRoomOrder.PickupTime.ToLocalTime().ToString("g") + "  Karl Johans gate 1, 0154 Oslo → Operahuset, 0150 Oslo"), (cell.Text, cell.Detail));
+                ((IListViewController)list).NotifyRowTapped(0, cell);
+                // Back from the orders the menu is still open; the rider closes it.
+                phone.WaitFor(() => Application.Current.MainPage.Navigation.ModalStack.Count == 0, "the orders to close");
+                ((MasterDetailPage)Application.Current.MainPage).IsPresented = false;
+                phone.WaitForPage<RootPage, RootPageViewModel>();
+                phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id == order, "the waiting room");
+                Assert.Equal("Fjordby Taxi", root.SelectedWaitingRoomOrder.CompanyName);
+            });
         }
 
         [Fact]

@@ -178,26 +178,34 @@ namespace selvino.Tests
         [Fact]
         public void MiritecRiderCancelsATripFromMyTrips()
         {
-            using var phone = SignedIn(Miritec);
-            phone.WaitForPage<RootPage, RootPageViewModel>();
-            var trip = Api(phone, HttpMethod.Post, "miritec/bookTrip", new JObject
+            // The trip's row shows its departure in the phone's local time.
+            InOslo(osloServer =>
             {
-                ["RouteId"] = Flex1.ToString(),
-                ["TimeOfDeparture"] = DateTime.Today.AddDays(1).AddHours(10).ToUniversalTime().ToString("o"),
-                ["From"] = new JObject { ["Index"] = 0 },
-                ["To"] = new JObject { ["Index"] = 2 },
-                ["NumberOfPassengers"] = 2
+                using var phone = SignedIn(Miritec, on: osloServer);
+                phone.WaitForPage<RootPage, RootPageViewModel>();
+                var departure = DateTime.Today.AddDays(1).AddHours(10);
+                var trip = Api(phone, HttpMethod.Post, "miritec/bookTrip", new JObject
+                {
+                    ["RouteId"] = Flex1.ToString(),
+                    ["TimeOfDeparture"] = departure.ToUniversalTime().ToString("o"),
+                    ["From"] = new JObject { ["Index"] = 0 },
+                    ["To"] = new JObject { ["Index"] = 2 },
+                    ["NumberOfPassengers"] = 2
+                });
+                TapMenu(phone, Text("Label_Orders"));
+
+                var trips = phone.WaitForPage<MiritecOrdersPage, MiritecOrdersPageViewModel>();
+                phone.WaitFor(() => trips.MiritecOrderList?.Count == 1, "my trips");
+                Assert.Equal((string)trip["Id"], trips.MiritecOrderList[0].Id);
+                string[] Row() => phone.Elements(ListOn(phone).TemplatedItems[0]).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text).ToArray();
+                Assert.Equal(new[] { (string)trip["BookingNumber"], departure.ToString("g"), "Drammen stasjon → Hokksund stasjon" }, Row());
+                Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
+                var cancel = phone.Elements(ListOn(phone).TemplatedItems[0]).OfType<Button>().Single();
+                cancel.SendClicked();
+
+                phone.WaitFor(() => (bool)Api(phone, HttpMethod.Get, "miritec/mytrips").Single()["IsCancelled"], "the trip to be cancelled");
+                phone.WaitFor(() => Row().Last() == Text("Label_Canceled"), "the row to show the trip cancelled");
             });
-            TapMenu(phone, Text("Label_Orders"));
-
-            var trips = phone.WaitForPage<MiritecOrdersPage, MiritecOrdersPageViewModel>();
-            phone.WaitFor(() => trips.MiritecOrderList?.Count == 1, "my trips");
-            Assert.Equal((string)trip["Id"], trips.MiritecOrderList[0].Id);
-            Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
-            var cancel = phone.Elements(ListOn(phone).TemplatedItems[0]).OfType<Button>().Single();
-            cancel.SendClicked();
-
-            phone.WaitFor(() => (bool)Api(phone, HttpMethod.Get, "miritec/mytrips").Single()["IsCancelled"], "the trip to be cancelled");
         }
 
         [Fact]
@@ -267,20 +275,11 @@ namespace selvino.Tests
         /// </summary>
         private static void InOslo(Action<BookingApiServer> job)
         {
-            var zone = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Europe/Oslo");
-            TimeZoneInfo.ClearCachedData();
-            try
+            PhoneSession.InTimeZone("Europe/Oslo", () =>
             {
-                Assert.NotEqual(TimeSpan.Zero, TimeZoneInfo.Local.BaseUtcOffset);
                 using var osloServer = new BookingApiServer();
                 job(osloServer);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
-            }
+            });
         }
 
         private static PelvenixOrderPageViewModel SearchTomorrow(PhoneSession phone, int seats)

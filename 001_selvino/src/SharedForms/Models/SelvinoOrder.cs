@@ -8,5 +8,9 @@ namespace SharedForms.Models
     public class SelvinoOrder
     {
         public Guid Id { get; set; }
+        public string BookingNumber { get; set; }
+        public DateTime PickupTime { get; set; }
+        public string FromAddress { get; set; }
+        public string ToAddress { get; set; }
     }
 }

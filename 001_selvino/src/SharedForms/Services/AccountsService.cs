@@ -278,13 +278,14 @@ namespace SharedForms.Services
         }
 
         /// <summary>
-        /// Gets the order history.
+        /// Gets the order history, its pickup times in the phone's local time.
         /// </summary>
         /// <returns>The order history.</returns>
         internal async Task<List<SelvinoOrder>> GetOrderHistory()
         {
             HttpResponseMessage httpResponse = await SharedApp.ApiClient.GetAsync("orders/historyList");
             var (success, orderHistory) = await ServiceHelper.ReadAndDeserializeContent<List<SelvinoOrder>>(httpResponse);
+            orderHistory?.ForEach(o => o.PickupTime = o.PickupTime.ToLocalTime());
 
             if (success)
                 return orderHistory;

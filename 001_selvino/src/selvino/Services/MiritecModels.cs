@@ -39,5 +39,10 @@ namespace selvino.Services
     public class MiritecOrder
     {
         public string Id { get; set; }
+        public string BookingNumber { get; set; }
+        public DateTime TimeOfDeparture { get; set; }
+        public string From { get; set; }
+        public string To { get; set; }
+        public bool IsCancelled { get; set; }
     }
 }

@@ -53,11 +53,15 @@ namespace selvino.Services
             return isSucess ? result : null;
         }
 
+        /// <summary>
+        /// The user's trips, their departure times in the phone's local time; null on failure.
+        /// </summary>
         public static async Task<List<MiritecOrder>> GetMyMiritecOrders()
         {
             var url = "miritec/mytrips";
             var response = await SharedApp.ApiClient.GetAsync(url);
             var (isSucess, result) = await ServiceHelper.ReadAndDeserializeContent<List<MiritecOrder>>(response);
+            result?.ForEach(o => o.TimeOfDeparture = o.TimeOfDeparture.ToLocalTime());
             return isSucess ? result : null;
         }
 

@@ -166,6 +166,17 @@ namespace Shared.Droid.Renderers
             MinutePicker.Value = selected.Item3;
             MinutePicker.ValueChanged += PickerValueChanged;
 
+            if (PeriodPicker != null)
+            {
+                PeriodPicker.MinValue = 0;
+                PeriodPicker.MaxValue = Periods.Length - 1;
+                PeriodPicker.SetDisplayedValues(Periods);
+                PeriodPicker.WrapSelectorWheel = false;
+                PeriodPicker.DescendantFocusability = DescendantFocusability.BlockDescendants;
+                PeriodPicker.Value = selected.Item4;
+                PeriodPicker.ValueChanged += PickerValueChanged;
+            }
+
             SetNativeControl(linearLayout);
         }
 
