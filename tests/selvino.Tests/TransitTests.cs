@@ -298,7 +298,8 @@ namespace selvino.Tests
             SearchTomorrow(phone, seats);
             phone.WaitForPage<AvailableDeparturesPage, AvailableDeparturesPageViewModel>();
             TapCell(ListOn(phone), departure);
-            phone.WaitForPage<PelvenixOfferPage, PelvenixOfferPageViewModel>();
+            var offer = phone.WaitForPage<PelvenixOfferPage, PelvenixOfferPageViewModel>();
+            phone.WaitFor(() => offer.PaymentCardList != null, "the payment options");
         }
 
         private static SingleReceiptPageViewModel OpenReceipt(PhoneSession phone)
