@@ -291,13 +291,15 @@ namespace selvino.Tests
             Assert.Contains(phone.Elements().OfType<Label>(), l => l.Text == order.OrderStatusLabel);
         }
 
-        [Fact]
-        public void VippsPaidOrderOpensTheWaitingRoom()
+        [Theory]
+        [InlineData(SharedApp.AppNameSelvino, "42000009")]
+        [InlineData(SharedApp.AppNameSelbera, "42000091")]
+        public void VippsPaidOrderOpensTheWaitingRoom(string packageName, string number)
         {
-            using var phone = new PhoneSession(server, beforeStart: _ => Phone.InstalledPackages["no.dnb.vipps"] = "2.1.0");
+            using var phone = new PhoneSession(server, packageName, _ => Phone.InstalledPackages["no.dnb.vipps"] = "2.1.0");
             try
             {
-                var root = SignInRider(phone, "42000009");
+                var root = SignInRider(phone, number);
                 ToOfferDetails(phone, root, "Fjordby Taxi");
                 TapPaymentOption(phone, "Vipps");
                 phone.Tap(Text("Label_PlaceOrder"));
@@ -633,6 +635,8 @@ namespace selvino.Tests
             var reply = vipps.GetAsync(new Uri(url, Regex.Match(page.Result, "<a href=\"([^\"]*)\">" + link + "</a>").Groups[1].Value));
             phone.WaitFor(() => reply.IsCompleted, "Vipps");
             var callback = reply.Result.Headers.Location.ToString();
+            // Vipps returns to the app by the scheme that the app's own activity answers to.
+            Assert.Equal(phone.Activity.Resources.GetString(selvino.Droid.Resource.String.data_scheme_name), new Uri(callback).Scheme);
             phone.Activity.PerformNewIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(callback)));
             phone.Run();
         }

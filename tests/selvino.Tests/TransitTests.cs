@@ -109,7 +109,11 @@ namespace selvino.Tests
         public void RiderPaysTheOfferWithVippsAndGetsTheReceipt()
         {
             using var phone = SignedIn(Tromsplass, p => Phone.InstalledPackages["no.dnb.vipps"] = "2.1.0");
-            OpenTomorrowsOffer(phone, seats: 1, departure: 3);
+            SearchTomorrow(phone, seats: 1);
+            phone.WaitForPage<AvailableDeparturesPage, AvailableDeparturesPageViewModel>();
+            TapCell(ListOn(phone), 3);
+            // Vipps is chosen as soon as the offer shows, before the saved cards have arrived.
+            phone.WaitFor(() => phone.Page is PelvenixOfferPage, "the offer");
             TapView(phone.Elements().OfType<StackLayout>().First(s => s.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => (string)t.CommandParameter == "4")));
             phone.Tap(Text("Label_PlaceOrder"));
 

@@ -14,7 +14,8 @@ namespace Plugin.Media.Abstractions
     public enum PhotoSize
     {
         Full,
-        Small
+        Small,
+        Custom
     }
 
     public class StoreCameraMediaOptions
@@ -28,6 +29,8 @@ namespace Plugin.Media.Abstractions
 
     public class PickMediaOptions
     {
+        public PhotoSize PhotoSize { get; set; }
+
         public int CustomPhotoSize { get; set; }
     }
 

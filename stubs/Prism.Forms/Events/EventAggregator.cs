@@ -49,6 +49,14 @@ namespace Prism.Events
             return subscription.Token;
         }
 
+        public void Unsubscribe(SubscriptionToken token)
+        {
+            lock (subscriptions)
+            {
+                subscriptions.RemoveAll(subscription => subscription.Token == token);
+            }
+        }
+
         // A snapshot of the live handlers, taken before any of them runs.
         protected List<Delegate> GetLiveHandlers()
         {

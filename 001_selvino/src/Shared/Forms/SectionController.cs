@@ -11,8 +11,8 @@ namespace Shared.Forms
     public class SectionController
     {
         /// <summary>
-        /// Non-generic stack of boxed Section values; Splash is never pushed, and Map or Reset trim
-        /// it down to the bottom entry.
+        /// Non-generic stack of boxed Section values; Splash is never pushed, Map leaves itself as
+        /// the only entry and Reset trims it down to the bottom entry.
         /// </summary>
         public Stack SectionStack { get; } = new Stack();
 
@@ -167,12 +167,10 @@ namespace Shared.Forms
                 case Section.Splash:
                     break;
                 case Section.Map:
-                    // Map is the root: after its own push, everything beneath it is dropped,
-                    // leaving Map as the only entry.
-                    while (SectionStack.Count > 1)
-                    {
-                        SectionStack.Pop();
-                    }
+                    // Map is the root: everything beneath its own push is dropped, leaving Map
+                    // as the only entry.
+                    SectionStack.Clear();
+                    SectionStack.Push(section);
                     context.MapViewModel.ShowNearbyCars = SharedApp.AppConfiguration.ShowNearbyCars;
                     context.MapViewModel.ShowUserLocation = true;
                     break;

@@ -26,6 +26,11 @@ namespace SharedForms.Controls
             BindableProperty.Create("IsDeveloper", typeof(bool), typeof(InAppMessage),
                                     defaultValue: false);
 
+        /// <summary>
+        /// Counts the messages shown, so an auto-hide timer hides only its own message.
+        /// </summary>
+        private int shownMessages;
+
         public string Text
         {
             get => (string)GetValue(TextProperty);
@@ -75,6 +80,7 @@ namespace SharedForms.Controls
                     // With Height 100 and Top 44, that is -174.
                     this.TranslationY = -this.Height - 30 - iOSSafeArea.Top;
                     IsVisible = true;
+                    var shown = ++shownMessages;
                     // Settles 5 units below the safe-area top, so it clears the notch or status
                     // bar.
                     await this.TranslateTo(0, 5 + iOSSafeArea.Top, 250, Easing.SinInOut);
@@ -82,11 +88,12 @@ namespace SharedForms.Controls
                     if (message.AutoHideMessage)
                     {
                         // The 2.5 second wait runs off the UI thread, and the hide is marshalled
-                        // back to it.
+                        // back to it. A message shown since then stays.
                         _ = Task.Run(async delegate
                         {
                             await Task.Delay(2500);
                             Device.BeginInvokeOnMainThread(async delegate {
+                                if (shown != shownMessages) return;
                                 await this.TranslateTo(0, -this.Height - 30 - iOSSafeArea.Top, 250, Easing.SinInOut);
                                 IsVisible = false;
                             });

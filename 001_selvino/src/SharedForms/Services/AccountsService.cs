@@ -95,9 +95,8 @@ namespace SharedForms.Services
         /// <param name="cardName">Card name.</param>
         internal async Task<bool> SavePaymentOptionName(int cardId, string cardName)
         {
-            // The card name is appended to the query string without URL encoding, so characters
-            // such as '&' or spaces change how the query is read.
-            HttpResponseMessage httpResponse = await SharedApp.ApiClient.PutAsync("account/payment?id=" + cardId + "&newName=" + cardName, null);
+            // The card name is URL encoded, so characters such as '&' or spaces stay part of it.
+            HttpResponseMessage httpResponse = await SharedApp.ApiClient.PutAsync("account/payment?id=" + cardId + "&newName=" + Uri.EscapeDataString(cardName), null);
             return httpResponse.IsSuccessStatusCode;
         }
 

@@ -143,6 +143,8 @@ namespace SharedForms.ViewModels
             RaisePropertyChanged(nameof(IconSource));
             RaisePropertyChanged(nameof(DescriptionLabel));
             RaisePropertyChanged(nameof(AddressItemType));
+            RaisePropertyChanged(nameof(ShowDetailsIcon));
+            RaisePropertyChanged(nameof(MunicipalityLabel));
         }
     }
 }

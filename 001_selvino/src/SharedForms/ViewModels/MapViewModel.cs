@@ -873,6 +873,7 @@ namespace SharedForms.ViewModels
                     // Remove the layer if it already exists.
                     StopPositionPulseAnimation();
                     MapFunctions?.RemoveSource(userPositionSource.Id);
+                    userPositionSource = null;
                     MapFunctions?.RemoveLayer(userPositionLayer.Id, "user-position-shadow-layer",
                         "user-position-border-layer", "user-position-accuracy-layer");
                     userPositionLayer = null;

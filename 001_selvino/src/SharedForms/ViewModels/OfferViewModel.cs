@@ -250,7 +250,7 @@ namespace SharedForms.ViewModels
 
         /// <summary>
         /// Percentage discounts come off the amount. For example, Amount 200 with Discount 10 gives
-        /// 200 - 20 = 180. Any other discount type gives 0.
+        /// 200 - 20 = 180. A fixed-amount discount of 10 gives 190. Any other discount type gives 0.
         /// </summary>
         public double PriceBeforeDiscount
         {
@@ -259,7 +259,7 @@ namespace SharedForms.ViewModels
                 if (Offer.DiscountType == DiscountType.Percentage)
                     return Offer.Amount - (Offer.Amount * Offer.Discount / 100);
                 else if (Offer.DiscountType == DiscountType.Amount)
-                    return Offer.Amount - (Offer.Amount);
+                    return Offer.Amount - (Offer.Discount);
                 else
                     return 0;
             }
@@ -398,6 +398,7 @@ namespace SharedForms.ViewModels
             RaisePropertyChanged(nameof(ShowCompanyLogo));
             RaisePropertyChanged(nameof(ShowMessages));
             RaisePropertyChanged(nameof(ShowMessageToCarOption));
+            RaisePropertyChanged(nameof(ShowPaymentOption));
             RaisePropertyChanged(nameof(TaxAmount));
         }
     }

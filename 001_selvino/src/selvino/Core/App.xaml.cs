@@ -325,7 +325,7 @@ namespace selvino.Core
                     AppCenter.Start("android=<your-android-app-secret>;" +
                                     "ios=<your-ios-app-secret>;",
                     typeof(Analytics), typeof(Crashes));
-                    Shared.Forms.SharedApp.VippsCallbackUrl = HttpUtility.UrlEncode("Miritec://Selbera-pay");
+                    Shared.Forms.SharedApp.VippsCallbackUrl = HttpUtility.UrlEncode("Selbera://Selbera-pay");
                     break;
             }
 

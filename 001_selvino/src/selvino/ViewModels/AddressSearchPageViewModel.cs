@@ -96,7 +96,7 @@ namespace selvino.ViewModels
 
             if (selectedAddress !=null)
             {
-                SelectedAddressItem = selectedAddress;
+                selectedAddressItem = selectedAddress;
 
                 // IsAddressValid fails again when the matched result still has no house number.
                 // That raises the not-found error instead of navigating back.
@@ -222,7 +222,7 @@ namespace selvino.ViewModels
         
         /// <summary>
         /// Selecting an item runs the selection flow at once, including zone checks and navigation
-        /// back. Assigning it in ConfirmHouseNumber therefore re-enters SelectAddress.
+        /// back. ConfirmHouseNumber writes the field, so that SelectAddress runs only once.
         /// </summary>
         public AddressViewModel SelectedAddressItem
         {

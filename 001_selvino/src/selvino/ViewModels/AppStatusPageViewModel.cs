@@ -16,9 +16,18 @@ namespace selvino.ViewModels
     public class AppStatusPageViewModel : ViewModelBase, INotifyPropertyChanged
     {
         private HtmlWebViewSource htmlSource;
+        private readonly Prism.Events.SubscriptionToken appConfigurationSubscription;
         public AppStatusPageViewModel(INavigationService navigationService, IPageDialogService pageDialogService) : base(navigationService, pageDialogService)
         {
-            SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Subscribe(UpdateAppConfiguration);
+            appConfigurationSubscription = SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Subscribe(UpdateAppConfiguration);
+        }
+
+        /// <summary>
+        /// A closed status page no longer follows the configuration, so it cannot close another page.
+        /// </summary>
+        public override void Destroy()
+        {
+            SharedApp.EventAggregator.GetEvent<AppConfigurationUpdate>().Unsubscribe(appConfigurationSubscription);
         }
 
         /// <summary>

@@ -14,7 +14,8 @@ namespace selvino.ViewModels
         : base(navigationService, pageDialogService)
         {
             IsLoading = true;
-            ClosePageCommand = new DelegateCommand(ClosePage);
+            ClosePageCommand = new DelegateCommand(ClosePage)
+                .ObservesCanExecute(() => CanExecuteCommand);
         }
 
         /// <summary>

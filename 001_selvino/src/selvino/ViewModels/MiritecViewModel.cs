@@ -98,7 +98,7 @@ namespace selvino.ViewModels
                 var dates = new List<DepartureDateWithCapacity>();
                 // Only times whose departure is still after the order deadline are offered, and
                 // only for the Index of the chosen departure stop.
-                foreach (var x in this.SelectedMiritecOffer?.Details?.Where(x => x.Index == this.SelectedMiritecDeparture?.Index && x.DepartureDate > x.OrderDeadline))
+                foreach (var x in this.SelectedMiritecOffer?.Details?.Where(x => x.Index == this.SelectedMiritecDeparture?.Index && x.DepartureDate > x.OrderDeadline) ?? Enumerable.Empty<Detail>())
                 {
                     dates.Add(new DepartureDateWithCapacity { Date = x.DepartureDate, Display = x.DepartureDateLocal.ToString($"dd.MMM HH':'mm") + " ("+ LocalizationHelper.GetLocalizedString("Label_RemainingSeats") + " " + x.AvailableNoOfPassengerSeats.ToString() + ")" });
                 }

@@ -179,7 +179,8 @@ namespace selvino.ViewModels
         private void ClearSelectedPaymentOption()
         {
             SelectedPaymentId = null;
-            foreach (PaymentCards pmt in PaymentCardList)
+            // The list is null until the saved cards have loaded.
+            foreach (PaymentCards pmt in PaymentCardList ?? new List<PaymentCards>())
             {
                 pmt.IsDefault = false;
             }
@@ -209,7 +210,7 @@ namespace selvino.ViewModels
             }
             else
             {
-                var paymentMthd = PaymentCardList.Find(x => x.Id == pId);
+                var paymentMthd = PaymentCardList?.Find(x => x.Id == pId);
                 if (paymentMthd != null)
                 {
                     var item = PaymentCardList.Find(x => x.Id == pId) ?? PaymentCardList.FirstOrDefault();
@@ -253,8 +254,8 @@ namespace selvino.ViewModels
             {
                 // Set total list of cards
                 SharedApp.User.PaymentCardList = new List<PaymentCards>(PaymentCards);
-                PaymentCardList = SharedApp.User.PaymentCardList;
             }
+            PaymentCardList = SharedApp.User.PaymentCardList;
             RaisePropertyChanged(nameof(PaymentCardList));
             RaisePropertyChanged("IsPayInAppVisible");
 

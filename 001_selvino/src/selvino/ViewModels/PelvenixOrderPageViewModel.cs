@@ -283,9 +283,10 @@ namespace selvino.ViewModels
             }
 
             var whitelistedCompanies = await PelvenixService.GetAppWhitelistedCompanies();
-            // On a null company list the method returns early and IsLoading stays true.
+            // On a null company list the method returns early, with nothing to choose from.
             if (whitelistedCompanies == null)
             {
+                IsLoading = false;
                 return;
             }
 

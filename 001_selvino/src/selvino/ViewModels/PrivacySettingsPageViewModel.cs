@@ -68,12 +68,11 @@ namespace selvino.ViewModels
 			{
 				return googleLimitTrackingSwitchToggled;
 			}
-			// The backing field is not updated here; the switch is applied to both SDKs and
+			// The backing field is not updated here; the switch is applied to the Google SDK and
 			// persisted, and the field is only refreshed from storage on navigation.
 			set
 			{
 				SharedApp.NativePlatformService.LimitGoogleSDK(value);
-				SharedApp.NativePlatformService.LimitFacebookSDK (value);
 
 				// Remove-then-save runs in the background without being awaited, so a read soon
 				// after may still see the old value.

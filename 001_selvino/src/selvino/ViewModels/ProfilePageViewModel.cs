@@ -241,6 +241,7 @@ namespace selvino.ViewModels
 					// Library photos are scaled to 50 percent of their size before upload.
 					imageFile = await CrossMedia.Current.PickPhotoAsync(new PickMediaOptions
 					{
+						PhotoSize = PhotoSize.Custom,
 						CustomPhotoSize = 50
 					});
 				}
@@ -249,8 +250,8 @@ namespace selvino.ViewModels
 			// No photo means no upload and only the command is re-enabled.
 			if (imageFile != null)
 			{
-				var imageStream = imageFile.GetStream();
-				MemoryStream memoryStream = new MemoryStream();
+				using var imageStream = imageFile.GetStream();
+				using MemoryStream memoryStream = new MemoryStream();
 
 				// The stream is rewound and copied whole into memory so the full file is sent as
 				// one byte array.
@@ -301,7 +302,7 @@ namespace selvino.ViewModels
 		{
 			CanExecuteCommand = false;
 			var navParam = new NavigationParameters();
-            ActiveAddressSelectionMode = AddressMode.Home;
+            ActiveAddressSelectionMode = AddressMode.Work;
 			navParam.Add("Work", "ProfilePage");
 			navParam.Add("PickFromMap", false);
 

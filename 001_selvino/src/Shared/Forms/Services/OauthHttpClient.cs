@@ -310,7 +310,14 @@ namespace Shared.Forms.Services
 
         public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request)
         {
-            return Request(() => httpClient.SendAsync(request));
+            // A message can be sent only once, so the retry after a 401 sends a copy of it.
+            var sent = false;
+            return Request(() =>
+            {
+                var message = sent ? new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content } : request;
+                sent = true;
+                return httpClient.SendAsync(message);
+            });
         }
 
         /// <summary>
@@ -330,6 +337,12 @@ namespace Shared.Forms.Services
                 }
 
                 SharedApp.User = authUser;
+            }
+
+            // A user with no token yet, as after a refused first login, has nothing to refresh.
+            if (SharedApp.User.AccessToken == null)
+            {
+                return;
             }
 
             var values = new Dictionary<string, string>
@@ -431,6 +444,7 @@ namespace Shared.Forms.Services
 
                     // Retried once whatever the refresh result was. A second 401 is returned to
                     // the caller as it is.
+                    response.Dispose();
                     return await p.Invoke();
                 }
 
