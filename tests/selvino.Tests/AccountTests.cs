@@ -232,6 +232,9 @@ namespace selvino.Tests
             SignInNewRider(phone, "41000051");
             new SelvinoFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage("Your car is outside"));
             phone.WaitFor(() => phone.Elements().OfType<SharedForms.Controls.InAppMessage>().Any(m => m.IsVisible && m.Text == "Your car is outside"), "the message on the map");
+            // A message with only a data payload shows nothing.
+            new SelvinoFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(null));
+            phone.Run();
         }
 
         [Fact]

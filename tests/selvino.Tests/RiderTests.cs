@@ -191,6 +191,9 @@ namespace selvino.Tests
                 phone.WaitFor(() => Map(phone).Layers.Any(l => l.Id == "address-route-layer"), "the route on the map");
                 var wheels = ((DateTimePickerRenderer)Phone.RendererFor(phone.Elements().OfType<DateTimePickerControl>().Single())).Control;
                 Android.Widget.NumberPicker Wheel(int i) => (Android.Widget.NumberPicker)wheels.GetChildAt(i);
+                // Today and the 14 days the server lets a trip be booked ahead, clear of the phone's 24 dp status bar and 48 dp navigation bar.
+                Assert.Equal(15, Wheel(0).DisplayedValues.Length);
+                Assert.Equal(new Thickness(0, 24, 0, 48), phone.Elements().OfType<DateTimePickerSection>().Single().Padding);
                 Wheel(0).Value = 1; // tomorrow
                 foreach (var (wheel, value) in new[] { (1, "2"), (2, "30"), (3, "PM") })
                     Wheel(wheel).Value = Array.IndexOf(Wheel(wheel).DisplayedValues, value);

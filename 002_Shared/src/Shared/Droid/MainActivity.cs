@@ -80,9 +80,7 @@ namespace Shared.Droid
             int statusBarHeigthId = Resources.GetIdentifier("status_bar_height", "dimen", "android");
             if (statusBarHeigthId > 0)
             {
-                statusbarHeight =
-                    (int)((float)Resources.GetDimensionPixelSize(statusBarHeigthId) /
-                          Resources.DisplayMetrics.Density);
+                statusbarHeight = Resources.GetDimensionPixelSize(statusBarHeigthId);
                 Shared.Forms.SharedApp.AndroidStatusBarHeight =
                     (int)Math.Ceiling((float)statusbarHeight / Resources.DisplayMetrics.Density);
             }
@@ -90,7 +88,7 @@ namespace Shared.Droid
             int navBarHeigthId = Resources.GetIdentifier("navigation_bar_height", "dimen", "android");
             if (navBarHeigthId > 0)
             {
-                navigationbarHeight = (int)((float) Resources.GetDimensionPixelSize(navBarHeigthId) / Resources.DisplayMetrics.Density);
+                navigationbarHeight = Resources.GetDimensionPixelSize(navBarHeigthId);
                 Shared.Forms.SharedApp.AndroidNavigationBarHeight = (int)Math.Ceiling((float)navigationbarHeight / Resources.DisplayMetrics.Density);
             }
         }

@@ -21,10 +21,10 @@ namespace Shared.Droid.Dependencies
         {
             Window window = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window;
             WindowManagerLayoutParams layout = new WindowManagerLayoutParams();
-            previousBrightness = layout.ScreenBrightness;
             // The copy has to come before the brightness is set, or the other window attributes
             // would be reset to defaults.
             layout.CopyFrom(window.Attributes);
+            previousBrightness = layout.ScreenBrightness;
             layout.ScreenBrightness = brightness;
             window.Attributes = layout;
         }
@@ -32,7 +32,9 @@ namespace Shared.Droid.Dependencies
         public void ResetBrightness()
         {
             //If previously modified, set it back
-            SetBrightness(previousBrightness);
+            var brightness = previousBrightness;
+            SetBrightness(brightness);
+            previousBrightness = brightness;
         }
 
         public static Java.Util.Locale GetNativeLocale(System.Globalization.CultureInfo locale)

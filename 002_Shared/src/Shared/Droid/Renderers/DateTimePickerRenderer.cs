@@ -98,7 +98,7 @@ namespace Shared.Droid.Renderers
 
         private void SetDayValues()
         {
-            var dayCount = (int)(Element.MaximumDate - DateTime.Now.Date).TotalDays;
+            var dayCount = (int)(Element.MaximumDate.Date - DateTime.Now.Date).TotalDays + 1;
             if (dayCount > 30)
             {
                 dayCount = 30;

@@ -22,7 +22,14 @@ namespace selvino.Droid.Services
 
             // The token is saved before upload so a copy stays stored if the update fails or
             // throws; it is removed only after the backend reports success.
-            var success = await SharedApp.AccountsService.UpdatePushToken(refreshedToken);
+            var success = false;
+            try
+            {
+                success = await SharedApp.AccountsService.UpdatePushToken(refreshedToken);
+            }
+            catch (Exception)
+            {
+            }
             if (success)
             {
                 SharedApp.StorageService.RemoveValue("PushToken");

@@ -16,8 +16,8 @@ namespace selvino.Droid.Services
         {
             var eLogger = SharedApp.EventAggregator.GetEvent<ToastMessageEvent>();
             // Every message becomes a self-hiding info toast showing only the notification body;
-            // any data payload is not read.
-            eLogger.Publish(new ErrorModel() { AutoHideMessage = true, DisplayError = message.GetNotification().Body, Categories = new List<ErrorCategory> { ErrorCategory.Info } });
+            // any data payload is not read, so a message without a notification part shows nothing.
+            eLogger.Publish(new ErrorModel() { AutoHideMessage = true, DisplayError = message.GetNotification()?.Body, Categories = new List<ErrorCategory> { ErrorCategory.Info } });
         }
     }
 }
