@@ -111,6 +111,42 @@ namespace selvino.Tests
         }
 
         [Fact]
+        public void OrdersChangingBetweenCheckInsAreListedAndTheNextStopStaysSelected()
+        {
+            using var server = new BookingApiServer();
+            using var phone = new PhoneSession(server, DriverApp);
+            var dashboard = OnDuty(phone, "90000001");
+            var rider = new OtherPhone(server, "41234567");
+            var cancelled = rider.PlaceOrder();
+            WaitForInstructions(phone, dashboard);
+
+            // Between two check-ins the passenger cancels and books again: as many stops, another order.
+            rider.Cancel(cancelled.Id);
+            var order = rider.PlaceOrder();
+            Poll(phone);
+            Assert.Equal(new[] { order.BookingNumber, order.BookingNumber }, dashboard.ExpandableDriverInstructions.SelectMany(g => g.DriverInstructions).Select(i => i.BookingNumber));
+            Assert.Contains(Phone.Dialogs, d => d.Title == Text("Label_UserCancelledOrder") && d.Message == Pickup + " : (" + cancelled.BookingNumber + ")");
+
+            // Another order comes; the next stop stays selected.
+            rider.PlaceOrder();
+            Poll(phone);
+            Assert.Equal(4, dashboard.ExpandableDriverInstructions.SelectMany(g => g.DriverInstructions).Count());
+            var next = dashboard.ExpandableDriverInstructions[0].DriverInstructions[0];
+            Assert.Equal(order.BookingNumber, next.BookingNumber);
+            Assert.True(next.IsSelected);
+            Assert.Same(next, dashboard.SelectedInstruction);
+
+            // So it does once the driver has dropped the other passenger off.
+            var other = dashboard.ExpandableDriverInstructions.Last(g => g.DriverInstructions[0].BookingNumber != order.BookingNumber);
+            TapRow(phone, other);
+            TapIn(phone, RowOf(phone, other), Text("Label_FinishAll"));
+            SentUpdates(phone, dashboard);
+            phone.Run();
+            Assert.Equal(2, dashboard.ExpandableDriverInstructions.SelectMany(g => g.DriverInstructions).Count());
+            Assert.True(dashboard.ExpandableDriverInstructions[0].DriverInstructions[0].IsSelected);
+        }
+
+        [Fact]
         public void DriverPicksUpAndDropsOffAndSeesTheStopsInHistory()
         {
             using var server = new BookingApiServer();
@@ -244,6 +280,14 @@ namespace selvino.Tests
             phone.WaitForPage<DriverSelectServicePage, DriverSelectServiceViewModel>();
             Assert.Equal("NoShow", rider.OrderStatus(order.Id));
             Assert.Equal(DriverStatus.OffDuty, SharedApp.CurrentDriverStatuses.CurrentStatus);
+
+            // Logged out and in again, the driver stays on duty.
+            ((IMenuItemController)phone.Page.ToolbarItems.Single(i => i.Text == Text("Label_LogOut"))).Activate();
+            phone.WaitForPage<MainPage, MainPageViewModel>();
+            OnDuty(phone, "90000001");
+            Poll(phone);
+            Assert.IsType<DriverDashboardPage>(phone.Page);
+            Assert.Equal(DriverStatus.OnDuty, SharedApp.CurrentDriverStatuses.CurrentStatus);
         }
 
         [Fact]

@@ -75,7 +75,8 @@ namespace selvino.ViewModels
             DidFinishLoadingStyleCommand = new DelegateCommand<MapStyle>(MapFinishedRendering);
 
 
-            // The timer is static and created in every constructor.
+            // The timer is static and created in every constructor; the previous one is stopped.
+            statusTimer?.Stop();
             statusTimer = new Timer(5000);
             statusTimer.Start();
             statusTimer.Elapsed += StatusTimer_Elapsed;
@@ -89,6 +90,7 @@ namespace selvino.ViewModels
             // The handler is subscribed before the last known position is pushed, so the user
             // marker shows immediately and later fixes keep it updated. The map counts as
             // initialised only after this.
+            CrossGeolocator.Current.PositionChanged -= UserLocationChanged;
             CrossGeolocator.Current.PositionChanged += UserLocationChanged; ;
             var lastKnownPosition = await GeoLocatorHelper.GetLastKnownLocationAsync();
             if (lastKnownPosition != null)
@@ -96,6 +98,15 @@ namespace selvino.ViewModels
                 UserLocationChanged(null, new PositionEventArgs(lastKnownPosition));
             }
             SharedApp.IsMapInitialized = true;
+        }
+
+        /// <summary>
+        /// A page left for good no longer follows the position or the check-ins.
+        /// </summary>
+        public override void Destroy()
+        {
+            isDestroyed = true;
+            CrossGeolocator.Current.PositionChanged -= UserLocationChanged;
         }
 
         /// <summary>
@@ -461,15 +472,16 @@ namespace selvino.ViewModels
            await SelectInstruction(driverInstruction);
         }
         /// <summary>
-        /// Tapping the selected instruction deselects it. Otherwise any other selection is cleared,
-        /// and the route from the last known position is drawn and the stop is pinned. Unless
-        /// isReselected is set, tracking is stopped and the camera moves to the stop.
+        /// Tapping the selected instruction deselects it; a reselection keeps it selected. Otherwise
+        /// any other selection is cleared, and the route from the last known position is drawn and
+        /// the stop is pinned. Unless isReselected is set, tracking is stopped and the camera moves
+        /// to the stop.
         /// </summary>
         private async Task SelectInstruction(DriverInstruction driverInstruction, bool isReselected = false)
         {
             if (driverInstruction != null)
             {
-                if (driverInstruction.IsSelected)
+                if (driverInstruction.IsSelected && !isReselected)
                 {
                     driverInstruction.IsSelected = false;
                     return;
@@ -708,6 +720,7 @@ namespace selvino.ViewModels
         public DriverStatus requestedStatus;
 
         private readonly SemaphoreSlim updateingSemaphore = new SemaphoreSlim(1, 1);
+        private bool isDestroyed;
 
         /// <summary>
         /// The order matters. Internet, the driver profile and the current service are checked
@@ -796,7 +809,8 @@ namespace selvino.ViewModels
                     MapViewModel.RemoveAllPickupDropoffLayersAndSourcesFromMap();
                 }
             }
-            updates.DriverUpdatedInstructions = true;
+            if (updates != null)
+                updates.DriverUpdatedInstructions = true;
             UpdateInstructionsListView(updates);
         }
 
@@ -857,8 +871,8 @@ namespace selvino.ViewModels
         {
             // Check-in job results are ignored while a driver-triggered update is in flight, so
             // polled data cannot overwrite the list mid-update. Results marked
-            // DriverUpdatedInstructions always pass.
-            if (updates == null || (IsUpdatingInstructions && !updates.DriverUpdatedInstructions)) { return; }
+            // DriverUpdatedInstructions always pass. A destroyed page ignores them all.
+            if (updates == null || isDestroyed || (IsUpdatingInstructions && !updates.DriverUpdatedInstructions)) { return; }
             // The semaphore serialises list rebuilds between the check-in job and driver
             // refreshes. It is released in finally even on the early return when the list ends up
             // empty.
@@ -884,10 +898,10 @@ namespace selvino.ViewModels
                 // Works on a copy of the last accepted instruction list; the new list is stored
                 // only at the end of the change branch.
                 ActiveDriverInstructions = new List<DriverInstruction>(activeDriverInstructions);
-                // Cancellation detection runs only for polled updates whose count differs. The
+                // Cancellation detection runs only for polled updates that changed the list. The
                 // driver's own confirmations also remove instructions and must not pop the
                 // cancelled-by-passenger alert.
-                if (!updates.DriverUpdatedInstructions && ActiveDriverInstructions.Count != allNewInstructions.Count)
+                if (!updates.DriverUpdatedInstructions && DriverInstructionsHasChanges(ActiveDriverInstructions, allNewInstructions))
                 {
                     await CheckIfOrdersHasBeenCancelled(allNewInstructions);
                 }
@@ -1058,9 +1072,9 @@ namespace selvino.ViewModels
             var firstInstruction = ExpandableDriverInstructions.Select(d => d.DriverInstructions.FirstOrDefault(r => r.DriverInstructionTemplate == DriverInstructionTemplate.Instruction)).FirstOrDefault();
             if (firstInstruction != null)
             {
-                // Only driver-triggered refreshes move the camera; check-in refreshes reselect in
-                // place.
-                await SelectInstruction(firstInstruction, !updates.DriverUpdatedInstructions);
+                // Only driver-triggered refreshes move the camera; check-in refreshes, and an
+                // instruction already selected, reselect in place.
+                await SelectInstruction(firstInstruction, firstInstruction.IsSelected || !updates.DriverUpdatedInstructions);
             }
         }
 
@@ -1074,12 +1088,12 @@ namespace selvino.ViewModels
         private bool DriverInstructionsHasChanges(List<DriverInstruction> oldInstructs, List<DriverInstruction> newInstructs)
         {
             // Differing counts always mean a change. At equal counts, a position counts as changed
-            // only when both OrderId and Action differ there.
+            // when its OrderId or its Action differs there.
             if (oldInstructs.Count != newInstructs.Count) return true;
             for (int i = 0; i < oldInstructs.Count; i++)
             {
                 if (oldInstructs[i].OrderId != newInstructs[i].OrderId
-                    && oldInstructs[i].Action != newInstructs[i].Action)
+                    || oldInstructs[i].Action != newInstructs[i].Action)
                     return true;
             }
             return false;
