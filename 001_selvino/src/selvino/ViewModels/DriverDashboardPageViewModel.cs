@@ -82,7 +82,7 @@ namespace selvino.ViewModels
             statusTimer.Elapsed += StatusTimer_Elapsed;
 
             SharedApp.EventAggregator.GetEvent<AppOrientationChangedEvent>().Subscribe(UpdateViewGridColumnSize);
-            SharedApp.EventAggregator.GetEvent<DriverInstructionCheckinEvent>().Subscribe(UpdateInstructionsListView);
+            checkinSubscription = SharedApp.EventAggregator.GetEvent<DriverInstructionCheckinEvent>().Subscribe(UpdateInstructionsListView);
         }
 
         private async void MapFinishedRendering(MapStyle mapStyle)
@@ -105,7 +105,7 @@ namespace selvino.ViewModels
         /// </summary>
         public override void Destroy()
         {
-            isDestroyed = true;
+            SharedApp.EventAggregator.GetEvent<DriverInstructionCheckinEvent>().Unsubscribe(checkinSubscription);
             CrossGeolocator.Current.PositionChanged -= UserLocationChanged;
         }
 
@@ -720,7 +720,7 @@ namespace selvino.ViewModels
         public DriverStatus requestedStatus;
 
         private readonly SemaphoreSlim updateingSemaphore = new SemaphoreSlim(1, 1);
-        private bool isDestroyed;
+        private readonly Prism.Events.SubscriptionToken checkinSubscription;
 
         /// <summary>
         /// The order matters. Internet, the driver profile and the current service are checked
@@ -871,8 +871,8 @@ namespace selvino.ViewModels
         {
             // Check-in job results are ignored while a driver-triggered update is in flight, so
             // polled data cannot overwrite the list mid-update. Results marked
-            // DriverUpdatedInstructions always pass. A destroyed page ignores them all.
-            if (updates == null || isDestroyed || (IsUpdatingInstructions && !updates.DriverUpdatedInstructions)) { return; }
+            // DriverUpdatedInstructions always pass.
+            if (updates == null || (IsUpdatingInstructions && !updates.DriverUpdatedInstructions)) { return; }
             // The semaphore serialises list rebuilds between the check-in job and driver
             // refreshes. It is released in finally even on the early return when the list ends up
             // empty.
