@@ -289,6 +289,10 @@ namespace selvino.Tests
             // The campaign code takes 20 % off.
             Assert.Equal(price * 0.8, (double)order.Amount, 2);
             Assert.Contains(phone.Elements().OfType<Label>(), l => l.Text == order.OrderStatusLabel);
+            // Once the waiting room has settled, the map sits above it and the trip's panel is gone.
+            Phone.Loop.RunUntil(() => false, TimeSpan.FromSeconds(1));
+            Assert.DoesNotContain(phone.Elements(), e => e is OrderParametersSection);
+            Assert.Equal(SharedApp.MapSpace(0.6), AbsoluteLayout.GetLayoutBounds(phone.Elements().OfType<MapSection>().Single()).Height);
         }
 
         [Fact]
@@ -399,8 +403,31 @@ namespace selvino.Tests
             phone.WaitForPage<RootPage, RootPageViewModel>();
             Assert.Equal(4, order.Rating);
             Assert.Equal("Friendly driver", order.RatingText);
+            // The waiting room shows the rating given.
+            Assert.Equal(4, phone.Elements().OfType<RatingControl>().Single().Stars.Count(s => s.IsStarred));
             var saved = History(phone).Single(o => o.Id.ToString() == order.Id).Rating;
             Assert.Equal((4f, "Friendly driver"), (saved.Value, saved.Comment));
+        }
+
+        [Fact]
+        public void RatingPageClosedWithoutARatingEmptiesTheStars()
+        {
+            using var timedServer = new BookingApiServer("--AssignSeconds", "0", "--DriveToPickupSeconds", "1", "--WaitAtPickupSeconds", "1", "--TripSecondsPerKm", "1");
+            using var phone = new PhoneSession(timedServer);
+            var root = SignInRider(phone, "42000072");
+            PlaceOrder(phone, root);
+            var order = root.SelectedWaitingRoomOrder;
+            WaitWithCheckIns(phone, () => phone.Page is RatingPage, "the rating page");
+            phone.WaitForPage<RatingPage, RatingPageViewModel>();
+            var rating = phone.Elements().OfType<RatingControl>().Single();
+            TapView(phone, c => c is Star star && star.SequenceId == 3);
+            Assert.Equal(4, rating.Stars.Count(s => s.IsStarred));
+            // The rider changes their mind and closes the page: the rating goes back to none, and so do the stars.
+            Phone.DialogAnswers.Enqueue(Text("Yes"));
+            TapToolbarItem(phone, Text("Label_Close"));
+            phone.WaitForPage<RootPage, RootPageViewModel>();
+            Assert.DoesNotContain(rating.Stars, s => s.IsStarred);
+            Assert.Equal(0f, History(phone).Single(o => o.Id.ToString() == order.Id).Rating.Value);
         }
 
         [Fact]
@@ -419,6 +446,36 @@ namespace selvino.Tests
             TapView(phone, c => c == card);
             phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id == order, "the waiting room");
             Assert.Equal("OnItsWay", root.SelectedWaitingRoomOrder.OrderStatus);
+        }
+
+        [Fact]
+        public void CardOfACanceledOrderGivesWayToTheNextOrderOnItsWay()
+        {
+            using var timedServer = new BookingApiServer("--AssignSeconds", "1", "--DriveToPickupSeconds", "120");
+            using var phone = new PhoneSession(timedServer);
+            var root = SignInRider(phone, "42000071");
+            var orders = new List<Guid>();
+            for (var i = 0; i < 2; i++)
+            {
+                PlaceOrder(phone, root);
+                orders.Add(Guid.Parse(root.SelectedWaitingRoomOrder.Id));
+                root.NavigateBackCommand.Execute();
+                phone.WaitFor(() => TopSection() == Section.Map, "the map");
+            }
+            List<ActiveOrderViewModel> Cards() => phone.Elements().OfType<ActiveItemsSection>().Select(s => (ActiveOrderViewModel)s.BindingContext).ToList();
+            // The first order's card; the rider opens it and cancels that order.
+            WaitWithCheckIns(phone, () => Cards().Any(), "the card of the first order");
+            var first = Assert.Single(Cards());
+            Assert.Equal(orders[0], first.Id);
+            TapView(phone, c => c == first);
+            phone.WaitFor(() => TopSection() == Section.WaitingRoom && root.SelectedWaitingRoomOrder.Id == orders[0].ToString(), "the waiting room");
+            Phone.DialogAnswers.Enqueue(Text("Label_Yes"));
+            TapButton(phone, b => IsShown(b) && b.Text?.Trim() == Text("Label_CancelOrder"));
+            phone.WaitFor(() => root.SelectedWaitingRoomOrder.OrderStatus == "Canceled", "the cancellation");
+            root.NavigateBackCommand.Execute();
+            phone.WaitFor(() => TopSection() == Section.Map, "the map");
+            WaitWithCheckIns(phone, () => Cards().Any(c => c.Id == orders[1]), "the card of the second order");
+            Assert.Equal(orders[1], Assert.Single(Cards()).Id);
         }
 
         [Fact]

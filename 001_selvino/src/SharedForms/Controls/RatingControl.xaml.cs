@@ -59,12 +59,13 @@ namespace SharedForms.Controls
             set { SetValue(IsEditableProperty, value); }
         }
 
+        // PropertyChanged.Fody would otherwise end the setter at once when the value is already
+        // held, as it is when OnRatingChanged calls it, and the stars would not follow.
+        [PropertyChanged.DoNotCheckEquality]
         public float Rating {
             get { return (float)GetValue(RatingProperty); }
             set {
                 SetValue(RatingProperty, value);
-
-                if (Rating == 0) return;
 
                 foreach (var star in Stars)
                 {

@@ -268,9 +268,9 @@ namespace SharedForms.ViewModels
         {
             get
             {
-                if (PickupTime > DateTime.Now)
+                if (PickupTime.ToLocalTime() > DateTime.Now)
                 {
-                    return PickupTime.ToString("dd.MMM HH':'mm");
+                    return PickupTime.ToLocalTime().ToString("dd.MMM HH':'mm");
                 }
                 else
                 {
@@ -419,6 +419,8 @@ namespace SharedForms.ViewModels
             {
                 SetProperty(ref oldPickUpTime, value);
                 RaisePropertyChanged(nameof(OldPickUpTimeLocalString));
+                RaisePropertyChanged(nameof(HasDelayedPickUp));
+                RaisePropertyChanged(nameof(PickupTimeLocalString));
             }
         }
 
@@ -432,6 +434,8 @@ namespace SharedForms.ViewModels
             {
                 SetProperty(ref oldArrivalTime, value);
                 RaisePropertyChanged(nameof(OldArrivalTimeLocalString));
+                RaisePropertyChanged(nameof(HasDelayedDropOff));
+                RaisePropertyChanged(nameof(ArrivalTimeLocalString));
             }
         }
 

@@ -150,6 +150,13 @@ namespace selvino.Views
                         DisplayName = orderResponse.CompanyName
                     };
 
+                    // The card of another order gives way: its handler is detached and it is dropped.
+                    if (activeItem != null)
+                    {
+                        ((ActiveOrderViewModel) activeItem.BindingContext).TranslateActiveOrderItemEvent -= TranslateActiveOrderItemEvent;
+                        RemoveSection(activeItem);
+                    }
+
                     activeOrderViewModel.TranslateActiveOrderItemEvent += TranslateActiveOrderItemEvent;
 
                     activeItem = new ActiveItemsSection
@@ -239,7 +246,7 @@ namespace selvino.Views
             InsertOrderParameterSections(true);
         }
         
-        private void RemoveOffersSection(SectionEventArgs e)
+        private void RemoveOffersSection(SectionEventArgs e, bool gotoWaitingRoom = false)
         {
             RemoveSection(offersSection, e.KeepPreviousSectionInMemory);
             if (!e.KeepPreviousSectionInMemory)
@@ -247,7 +254,12 @@ namespace selvino.Views
                 RemoveSection(fromToAddressSection);
                 RemoveSection(offersDetailsSection);
             }
-            InsertOrderParameterSections(true);
+
+            // The waiting room takes the place of the order parameters panel.
+            if (!gotoWaitingRoom)
+            {
+                InsertOrderParameterSections(true);
+            }
         }
 
         private async void SectionController_SectionAdded(object sender, SectionEventArgs e)
@@ -276,9 +288,10 @@ namespace selvino.Views
                     await InsertMiritecOfferDetailsSection();
                     break;
                 case Section.WaitingRoom:
-                    // The offer views are detached before the waiting room appears.
+                    // The offer views are detached before the waiting room appears, without
+                    // bringing back the order parameters panel.
                     // KeepPreviousSectionInMemory decides whether their cached instances survive.
-                    RemoveOffersSection(e);
+                    RemoveOffersSection(e, true);
                     await InsertWaitingRoomSection();
                     break;
                 case Section.ChooseFromMap:
