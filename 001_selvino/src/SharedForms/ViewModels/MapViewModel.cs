@@ -416,7 +416,7 @@ namespace SharedForms.ViewModels
                 LineJoin = "round",
                 LineWidth = Device.RuntimePlatform == "Android"
                     ? width
-                    : Expression.Literal(width.ToString()),
+                    : Expression.Literal(width),
                 LineColor = Expression.Color(Color.FromHex(hexColor))
             };
 
