@@ -396,11 +396,7 @@ namespace selvino.Tests
         {
             using var timedServer = new BookingApiServer("--AssignSeconds", "0", "--DriveToPickupSeconds", "1", "--WaitAtPickupSeconds", "1", "--TripSecondsPerKm", "1");
             using var phone = new PhoneSession(timedServer);
-            var root = SignInRider(phone, "42000014");
-            PlaceOrder(phone, root);
-            var order = root.SelectedWaitingRoomOrder;
-            WaitWithCheckIns(phone, () => phone.Page is RatingPage, "the rating page");
-            phone.WaitForPage<RatingPage, RatingPageViewModel>();
+            var order = RideToTheRatingPage(phone, "42000014");
             phone.Elements().OfType<RatingControl>().Single().Rating = 4;
             phone.Elements().OfType<Editor>().Single().Text = "Friendly driver";
             phone.Run();
@@ -419,11 +415,7 @@ namespace selvino.Tests
         {
             using var timedServer = new BookingApiServer("--AssignSeconds", "0", "--DriveToPickupSeconds", "1", "--WaitAtPickupSeconds", "1", "--TripSecondsPerKm", "1");
             using var phone = new PhoneSession(timedServer);
-            var root = SignInRider(phone, "42000072");
-            PlaceOrder(phone, root);
-            var order = root.SelectedWaitingRoomOrder;
-            WaitWithCheckIns(phone, () => phone.Page is RatingPage, "the rating page");
-            phone.WaitForPage<RatingPage, RatingPageViewModel>();
+            var order = RideToTheRatingPage(phone, "42000072");
             var rating = phone.Elements().OfType<RatingControl>().Single();
             TapView(phone, c => c is Star star && star.SequenceId == 3);
             Assert.Equal(4, rating.Stars.Count(s => s.IsStarred));
@@ -699,6 +691,19 @@ namespace selvino.Tests
             Assert.Equal(phone.Activity.Resources.GetString(selvino.Droid.Resource.String.data_scheme_name), new Uri(callback).Scheme);
             phone.Activity.PerformNewIntent(new Intent(Intent.ActionView, Android.Net.Uri.Parse(callback)));
             phone.Run();
+        }
+
+        /// <summary>
+        /// Signs the rider in and places an order whose trip ends at once; waits for the rating page.
+        /// </summary>
+        private static OrderViewModel RideToTheRatingPage(PhoneSession phone, string number)
+        {
+            var root = SignInRider(phone, number);
+            PlaceOrder(phone, root);
+            var order = root.SelectedWaitingRoomOrder;
+            WaitWithCheckIns(phone, () => phone.Page is RatingPage, "the rating page");
+            phone.WaitForPage<RatingPage, RatingPageViewModel>();
+            return order;
         }
 
         /// <summary>
