@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using selvino.Helpers.Addresses;
 using Naxam.Mapbox;
 using Newtonsoft.Json;
 using SharedForms.Controls;

@@ -1,6 +1,4 @@
 using System;
-using selvino.Helpers.Addresses;
-using Shared.Forms.Helpers;
 using Naxam.Mapbox;
 using SharedForms.Helpers;
 
