@@ -401,14 +401,14 @@ namespace Shared.Forms.Services
         /// Returns the response from the first attempt, or the response from a single retry after a
         /// 401. The delegate must be safe to call twice.
         /// </summary>
-        private async Task<HttpResponseMessage> Request(Func<Task<HttpResponseMessage>> p)
+        private async Task<HttpResponseMessage> Request(Func<Task<HttpResponseMessage>> sendRequest)
         {
             // Records which token generation this call started with. If another caller has already
             // refreshed since then, this caller skips its own refresh and just retries.
             var refreshIdAtStart = refreshId;
             try
             {
-                var response = await p.Invoke();
+                var response = await sendRequest.Invoke();
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -445,7 +445,7 @@ namespace Shared.Forms.Services
                     // Retried once whatever the refresh result was. A second 401 is returned to
                     // the caller as it is.
                     response.Dispose();
-                    return await p.Invoke();
+                    return await sendRequest.Invoke();
                 }
 
                 return response;
