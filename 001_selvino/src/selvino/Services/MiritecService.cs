@@ -70,8 +70,7 @@ namespace selvino.Services
             var url = $"miritec/trips/{Id}/cancel";
             // Cancellation uses a GET request; success is judged by status code alone.
             var response = await SharedApp.ApiClient.GetAsync(url);
-            var isSucess = response.IsSuccessStatusCode;
-            return isSucess;
+            return response.IsSuccessStatusCode;
         }
     }
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Shared.Forms.Models;
 using SharedForms.Controls;
 using selvino.Helpers;
 namespace selvino.Services
@@ -74,15 +73,14 @@ namespace selvino.Services
             return new List<DriverInstructionGroup>();
         }
 
-        internal static async Task<Guid?> SelectServiceAsync(SelectedServiceModel ssm)
+        internal static async Task<Guid?> SelectServiceAsync(SelectedServiceModel selectedService)
         {
             // Dereferences Service, Vehicle and Slot, so all three must be set on the model.
-            var url = $"{RoutePrefix}services/current?serviceId={ssm.Service.Id}&vehicleId={ssm.Vehicle.Id}&slotId={ssm.Slot.Id}";
+            var url = $"{RoutePrefix}services/current?serviceId={selectedService.Service.Id}&vehicleId={selectedService.Vehicle.Id}&slotId={selectedService.Slot.Id}";
             var response = await SharedApp.ApiClient.PutAsync(url, null);
-            var isSucess = response.IsSuccessStatusCode;
 
             // Success is judged by status code alone; the body is never read.
-            return !isSucess ? (Guid?)null : ssm.Service.Id;
+            return !response.IsSuccessStatusCode ? (Guid?)null : selectedService.Service.Id;
         }
 
         internal static async Task<TripDetails> GetOrderDetailsAsync(Guid OrderId)
@@ -319,12 +317,12 @@ namespace selvino.Services
         public static List<Zone> GetConnectedMeetingpointZones(List<Zone> zones, List<List<Guid>> zoneSets,
             Coordinate coordinate)
         {
-            var connectedZones = GetConnectedZoneIds(zones, zoneSets, coordinate);
+            var connectedZoneIds = GetConnectedZoneIds(zones, zoneSets, coordinate);
             var meetingPointZones = new List<Zone>();
 
-            foreach (var connectedZone in connectedZones)
+            foreach (var connectedZoneId in connectedZoneIds)
             {
-                var zone = zones.Find(x => x.Id == connectedZone);
+                var zone = zones.Find(x => x.Id == connectedZoneId);
                 if (zone != null)
                 {
                     if (zone.IsMeetingPoint)
