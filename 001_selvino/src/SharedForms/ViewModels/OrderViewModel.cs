@@ -448,9 +448,7 @@ namespace SharedForms.ViewModels
             get
             {
 
-                var t = OldPickUpTime;
-                t = t.ToLocalTime();
-                return t.ToString("dd.MMM.yyyy HH':'mm");
+                return OldPickUpTime.ToLocalTime().ToString("dd.MMM.yyyy HH':'mm");
             }
         }
 
@@ -458,9 +456,7 @@ namespace SharedForms.ViewModels
         {
             get
             {
-                var t = OldArrivalTime;
-                t = t.ToLocalTime();
-                return t.ToString("dd.MMM.yyyy HH':'mm");
+                return OldArrivalTime.ToLocalTime().ToString("dd.MMM.yyyy HH':'mm");
             }
         }
 
@@ -694,15 +690,11 @@ namespace SharedForms.ViewModels
             {
                 if (HasDelayedPickUp == false)
                 {
-                    var t = PickupTime;
-                    t = t.ToLocalTime();
-                    return t.ToString("dd.MMM.yyyy HH':'mm");
+                    return PickupTime.ToLocalTime().ToString("dd.MMM.yyyy HH':'mm");
                 }
                 else
                 {
-                    var t = PickupTime;
-                    t = t.ToLocalTime();
-                    return t.ToString("HH':'mm");
+                    return PickupTime.ToLocalTime().ToString("HH':'mm");
                 }
 
             }
@@ -719,15 +711,11 @@ namespace SharedForms.ViewModels
                     return null;
                 if (HasDelayedDropOff == false)
                 {
-                    var t = ArrivalTime.Value;
-                    t = t.ToLocalTime();
-                    return t.ToString("dd.MMM.yyyy HH':'mm");
+                    return ArrivalTime.Value.ToLocalTime().ToString("dd.MMM.yyyy HH':'mm");
                 }
                 else
                 {
-                    var t = ArrivalTime.Value;
-                    t = t.ToLocalTime();
-                    return t.ToString("HH':'mm");
+                    return ArrivalTime.Value.ToLocalTime().ToString("HH':'mm");
                 }
 
             }
