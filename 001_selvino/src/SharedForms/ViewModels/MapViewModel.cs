@@ -12,7 +12,6 @@ using Naxam.Mapbox;
 using Naxam.Mapbox.Expressions;
 using Naxam.Mapbox.Layers;
 using Naxam.Mapbox.Sources;
-using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Mvvm;
 using Shared.Forms;
@@ -357,7 +356,6 @@ namespace SharedForms.ViewModels
 
             var feature = new Feature(new Polygon(new List<LineString> {geometry}));
             var collection = new FeatureCollection(new List<Feature> {feature});
-            var jsonGeometry = JsonConvert.SerializeObject(collection);
 
             var source = new GeoJsonSource
             {
@@ -414,7 +412,7 @@ namespace SharedForms.ViewModels
             {
                 LineCap = "round",
                 LineJoin = "round",
-                LineWidth = Device.RuntimePlatform == "Android"
+                LineWidth = Device.RuntimePlatform == Device.Android
                     ? width
                     : Expression.Literal(width),
                 LineColor = Expression.Color(Color.FromHex(hexColor))
@@ -723,7 +721,7 @@ namespace SharedForms.ViewModels
                 LineCap = "round",
                 LineJoin = "round",
                 LineWidth =
-                    Device.RuntimePlatform == "Android" ? 3 : Expression.Literal(3),
+                    Device.RuntimePlatform == Device.Android ? 3 : Expression.Literal(3),
                 LineColor = Expression.Color(Color.FromHex("#333333"))
             };
             RemoveExistingLayer("address-route-layer");
@@ -732,7 +730,7 @@ namespace SharedForms.ViewModels
             MapFunctions.AddSource(routeSource);
 
             // The anchor layer differs by platform. If it is absent, the route goes on top.
-            var aboveLayer = Device.RuntimePlatform == "iOS" ? "building-number-label" : "road-label";
+            var aboveLayer = Device.RuntimePlatform == Device.iOS ? "building-number-label" : "road-label";
             if (Array.Find(MapFunctions.GetLayers(), x => x.Id == aboveLayer) != null)
             {
                 MapFunctions.AddLayerAbove(routeLayer, aboveLayer);
@@ -960,9 +958,9 @@ namespace SharedForms.ViewModels
             var pointImage = pointImages.Find(x => x.Id == imageId);
             if (pointImage == null)
             {
-                var metaDataImage = new IconImageSource {Id = imageId, Source = imagefileName};
-                MapFunctions?.AddStyleImage(metaDataImage);
-                pointImages.Add(metaDataImage);
+                var iconImage = new IconImageSource {Id = imageId, Source = imagefileName};
+                MapFunctions?.AddStyleImage(iconImage);
+                pointImages.Add(iconImage);
             }
         }
 
