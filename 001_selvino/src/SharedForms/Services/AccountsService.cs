@@ -62,7 +62,7 @@ namespace SharedForms.Services
                 // app loads the driver profile, every other app loads the user profile. The
                 // profile fetch result is not checked, so login reports success even if that fetch
                 // fails.
-                if (SharedApp.AppName == "no.melmetia.norviriadriver")
+                if (SharedApp.AppName == SharedApp.AppNameNorviriaDriver)
                 {
                     await GetDriverProfile();
                 }
@@ -170,9 +170,9 @@ namespace SharedForms.Services
             if (SharedApp.AppConfiguration.IsPaymentEnabled)
             {
                 HttpResponseMessage httpResponse = await SharedApp.ApiClient.GetAsync("account/payment");
-                var (success1, paymentCardList) = await ServiceHelper.ReadAndDeserializeContent<List<PaymentCards>>(httpResponse);
+                var (success, paymentCardList) = await ServiceHelper.ReadAndDeserializeContent<List<PaymentCards>>(httpResponse);
 
-                if (success1)
+                if (success)
                 {
                     // Clears the default marker on every card returned by the server, so no card
                     // shows as default after a refresh.

@@ -26,7 +26,7 @@ namespace SharedForms.ViewModels
         /// caller sets it.
         /// </summary>
         bool isCampaignCodeEntryEnabled = true;
-        bool isOfferPrePaidTicket;
+        bool isOfferPrePaidTicketOptionEnabled;
         bool isOfferPrePaidTicketDefaultOption;
 
         //Payment option
@@ -35,7 +35,7 @@ namespace SharedForms.ViewModels
         bool isPayInCarPaymentOptionEnabled;
         bool isPayTaxameterPriceInCarDefaultPaymentOption;
         bool isPayTaxameterPriceInCarPaymentOptionEnabled;
-        bool isOfferFree;
+        bool isFreePaymentOptionEnabled;
         bool isOfferFreeDefaultOption;
         bool isVippsDefaultPaymentOption;
         bool isVippsPaymentOptionEnabled;
@@ -123,11 +123,11 @@ namespace SharedForms.ViewModels
         {
             get
             {
-                return isOfferPrePaidTicket;
+                return isOfferPrePaidTicketOptionEnabled;
             }
             set
             {
-                SetProperty(ref isOfferPrePaidTicket, value);
+                SetProperty(ref isOfferPrePaidTicketOptionEnabled, value);
             }
         }
 
@@ -146,11 +146,11 @@ namespace SharedForms.ViewModels
         {
             get
             {
-                return isOfferFree;
+                return isFreePaymentOptionEnabled;
             }
             set
             {
-                SetProperty(ref isOfferFree, value);
+                SetProperty(ref isFreePaymentOptionEnabled, value);
             }
         }
 
