@@ -1,4 +1,4 @@
-// Declared for the using directive in SegmentedOffersSection.7; nothing in it is used.
+// Declared for the using directive in SegmentedOffersSection; nothing in it is used.
 namespace SharedForms.ViewModels.Base
 {
 }
