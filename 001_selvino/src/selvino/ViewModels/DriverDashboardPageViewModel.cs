@@ -55,7 +55,7 @@ namespace selvino.ViewModels
             ShowSoundOptionsCommand = new DelegateCommand(ShowSoundOptions);
             SelectSoundCommand = new DelegateCommand<string>(SelectInstructionsSound);
             TestSoundCommand = new DelegateCommand<string>(TestSound);
-            SelectInstructionCommand = new DelegateCommand<DriverInstruction>(SelectInstructionFromComand);
+            SelectInstructionCommand = new DelegateCommand<DriverInstruction>(SelectInstructionFromCommand);
             RemoveUpdateFromListCommand = new DelegateCommand<DriverInstruction>(RemoveUpdateFromList).ObservesCanExecute(() => CanExecuteCommand);
             RemoveAllUpdatesFromListCommand = new DelegateCommand<ExpandableDriverInstruction>(RemoveAllUpdatesFromList).ObservesCanExecute(() => CanExecuteCommand);
             PickupPassengerCommand = new DelegateCommand<DriverInstruction>(PickupPassenger).ObservesCanExecute(() => CanExecuteCommand);
@@ -142,16 +142,16 @@ namespace selvino.ViewModels
             }
             else if (!JobHelper.IsJobRunning("DriverInstructionJob"))
             {
-                var ansewer = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Status"), LocalizationHelper.GetLocalizedString("InstructionsGetLabel") + " " + LocalizationHelper.GetLocalizedString("NotActive") + ", " + LocalizationHelper.GetLocalizedString("RestartInstructionService"), LocalizationHelper.GetLocalizedString("Ok"), LocalizationHelper.GetLocalizedString("Cancel"));
-                if (ansewer)
+                var answer = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Status"), LocalizationHelper.GetLocalizedString("InstructionsGetLabel") + " " + LocalizationHelper.GetLocalizedString("NotActive") + ", " + LocalizationHelper.GetLocalizedString("RestartInstructionService"), LocalizationHelper.GetLocalizedString("Ok"), LocalizationHelper.GetLocalizedString("Cancel"));
+                if (answer)
                 {
                     JobHelper.ResumeAllJobs();
                 }
             }
             else if (!GeoLocatorHelper.HasReportedPositionRecently)
             {
-                var ansewer = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Status"), LocalizationHelper.GetLocalizedString("NoPositionIsReportedYet") + ", " + LocalizationHelper.GetLocalizedString("RestartPositionService"), LocalizationHelper.GetLocalizedString("Ok"), LocalizationHelper.GetLocalizedString("Cancel"));
-                if (ansewer)
+                var answer = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Status"), LocalizationHelper.GetLocalizedString("NoPositionIsReportedYet") + ", " + LocalizationHelper.GetLocalizedString("RestartPositionService"), LocalizationHelper.GetLocalizedString("Ok"), LocalizationHelper.GetLocalizedString("Cancel"));
+                if (answer)
                 {
                     bool isPermissionGranted = await CrossPermissions.Current.CheckPermissionStatusAsync<LocationPermission>() == PermissionStatus.Granted;
                     if (!isPermissionGranted)
@@ -228,8 +228,8 @@ namespace selvino.ViewModels
         }
         private void NavigateToAddress(Address address)
         {
-            var myPosition = new SharedForms.Controls.Position(address.Latitude, address.Longitude);
-            SharedApp.EventAggregator.GetEvent<NavigateToPositionEvent>().Publish(myPosition);
+            var position = new SharedForms.Controls.Position(address.Latitude, address.Longitude);
+            SharedApp.EventAggregator.GetEvent<NavigateToPositionEvent>().Publish(position);
         }
 
         public string AppVersionLabel => $"{LocalizationHelper.GetLocalizedString("Label_Version")} {SharedApp.AppVersion}";
@@ -275,7 +275,7 @@ namespace selvino.ViewModels
         /// A missing stored token starts push registration instead of sending one. Errors are only
         /// reported, never shown.
         /// </summary>
-        public async Task IntitializeRegisterForPush()
+        public async Task InitializeRegisterForPush()
         {
             try
             {
@@ -467,7 +467,7 @@ namespace selvino.ViewModels
             }
 
         }
-        private async void SelectInstructionFromComand(DriverInstruction driverInstruction)
+        private async void SelectInstructionFromCommand(DriverInstruction driverInstruction)
         {
            await SelectInstruction(driverInstruction);
         }
@@ -719,7 +719,7 @@ namespace selvino.ViewModels
         public DriverStatus currentStatus;
         public DriverStatus requestedStatus;
 
-        private readonly SemaphoreSlim updateingSemaphore = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim updatingSemaphore = new SemaphoreSlim(1, 1);
         private readonly Prism.Events.SubscriptionToken checkinSubscription;
 
         /// <summary>
@@ -758,7 +758,7 @@ namespace selvino.ViewModels
                 await SetDriverStatusesAsync(newDriverStatuses, newDriverStatuses.CurrentStatus);
             }
 
-            await IntitializeRegisterForPush();
+            await InitializeRegisterForPush();
 
             SelectedCar = $"{selectedService.Vehicle.MakeAndModel} ({selectedService.Vehicle.RegistrationNumber})";
             SelectedService = selectedService.Service.Name ?? "";
@@ -876,7 +876,7 @@ namespace selvino.ViewModels
             // The semaphore serialises list rebuilds between the check-in job and driver
             // refreshes. It is released in finally even on the early return when the list ends up
             // empty.
-            await updateingSemaphore.WaitAsync();
+            await updatingSemaphore.WaitAsync();
             try
             {
                 if (updates.Instructions.Count == 0)
@@ -1004,7 +1004,7 @@ namespace selvino.ViewModels
             }
             finally
             {
-                updateingSemaphore.Release();
+                updatingSemaphore.Release();
             }
         }
 
@@ -1149,8 +1149,8 @@ namespace selvino.ViewModels
             {
                 foreach (var instruction in expandableDriverInstruction.DriverInstructions)
                 {
-                    var newInstruction = newInstructions.Any(n => n == instruction);
-                    if (!newInstruction)
+                    var isInNewList = newInstructions.Any(n => n == instruction);
+                    if (!isInNewList)
                     {
                         removeInstructions.Add(instruction);
                     }
@@ -1165,13 +1165,13 @@ namespace selvino.ViewModels
 
                 foreach (var instruct in removeInstructions)
                 {
-                    var expandalbetoRemoveFrom = ExpandableDriverInstructions.Where(o => o.DriverInstructions.Contains(instruct)).FirstOrDefault();
+                    var expandableToRemoveFrom = ExpandableDriverInstructions.Where(o => o.DriverInstructions.Contains(instruct)).FirstOrDefault();
 
-                    expandalbetoRemoveFrom?.DriverInstructions.Remove(instruct);
+                    expandableToRemoveFrom?.DriverInstructions.Remove(instruct);
 
-                    if (expandalbetoRemoveFrom.DriverInstructions.Count == 0)
+                    if (expandableToRemoveFrom.DriverInstructions.Count == 0)
                     {
-                        var o = ExpandableDriverInstructions.FirstOrDefault(e => e.Address.SuperFriendlyName == expandalbetoRemoveFrom.Address.SuperFriendlyName && e.Time == expandalbetoRemoveFrom.Time);
+                        var o = ExpandableDriverInstructions.FirstOrDefault(e => e.Address.SuperFriendlyName == expandableToRemoveFrom.Address.SuperFriendlyName && e.Time == expandableToRemoveFrom.Time);
                         ExpandableDriverInstructions.Remove(o);
                     }
                 }
@@ -1185,16 +1185,16 @@ namespace selvino.ViewModels
         /// </summary>
         private ObservableCollection<DriverInstruction> DriverInstructionsToBeAdded(List<DriverInstruction> newInstructions, ObservableCollection<ExpandableDriverInstruction> oldInstructions)
         {
-            var oldInstructiuonsList = new List<DriverInstruction>();
+            var oldInstructionsList = new List<DriverInstruction>();
             foreach (var ex in oldInstructions)
             {
-                oldInstructiuonsList.AddRange(ex.DriverInstructions);
+                oldInstructionsList.AddRange(ex.DriverInstructions);
             }
 
             var addInstructions = new ObservableCollection<DriverInstruction>();
             foreach (var instruction in newInstructions)
             {
-                if (oldInstructions.Count == 0 || !oldInstructiuonsList.Any(s => s.OrderId == instruction.OrderId && s.Action == instruction.Action))
+                if (oldInstructions.Count == 0 || !oldInstructionsList.Any(s => s.OrderId == instruction.OrderId && s.Action == instruction.Action))
                 {
                     instruction.DriverInstructionTemplate = DriverInstructionTemplate.Instruction;
                     addInstructions.Add(instruction);
@@ -1384,8 +1384,8 @@ namespace selvino.ViewModels
 
         public async Task UpdateDriverStatusesAsync(DriverStatus driverStatusUpdate, DriverStatus status)
         {
-            var sayso = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("UpdateStatus"), LocalizationHelper.GetLocalizedString("UpdateStatusQuestion"), LocalizationHelper.GetLocalizedString("Label_Yes"), LocalizationHelper.GetLocalizedString("Label_No"));
-            if (sayso)
+            var confirmed = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("UpdateStatus"), LocalizationHelper.GetLocalizedString("UpdateStatusQuestion"), LocalizationHelper.GetLocalizedString("Label_Yes"), LocalizationHelper.GetLocalizedString("Label_No"));
+            if (confirmed)
             {
                 var newDriverStatuses = await NorviRiaDispatchService.UpdateVehicleStatusAsync(driverStatusUpdate);
                 if (newDriverStatuses != null)
