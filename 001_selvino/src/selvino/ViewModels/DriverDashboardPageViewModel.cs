@@ -579,8 +579,7 @@ namespace selvino.ViewModels
 
         public void SelectInstructionsSound(string sound)
         {
-            var realSoundString = GetRealSoundString(sound);
-            GetInstructionSound = realSoundString;
+            InstructionSound = GetRealSoundString(sound);
             PopupNavigation.Instance.PopAsync(true);
         }
 
@@ -588,13 +587,13 @@ namespace selvino.ViewModels
         /// Stores the full resource name built from the short name; the default is the first bell
         /// chime.
         /// </summary>
-        public string GetInstructionSound
+        public string InstructionSound
         {
             get => Preferences.Get("InstructionSound", "selvino.Resources.InstructionSounds.BellChime1.wav");
             set
             {
                 Preferences.Set("InstructionSound", "selvino.Resources.InstructionSounds." + value + ".wav");
-                RaisePropertyChanged(nameof(GetInstructionSound));
+                RaisePropertyChanged(nameof(InstructionSound));
             }
         }
 
@@ -1234,7 +1233,7 @@ namespace selvino.ViewModels
         /// </summary>
         private void PlaySound()
         {
-            Stream stream = typeof(App).GetTypeInfo().Assembly.GetManifestResourceStream(GetInstructionSound);
+            Stream stream = typeof(App).GetTypeInfo().Assembly.GetManifestResourceStream(InstructionSound);
 
             var player = CrossSimpleAudioPlayer.Current;
             player.Load(stream);
