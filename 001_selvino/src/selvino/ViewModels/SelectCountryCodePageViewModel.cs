@@ -19,10 +19,10 @@ namespace selvino.ViewModels
         {
             // This must run before the grouping below. Until it runs, Countries is null, and
             // GroupBy would throw on a null source.
-            LoadCoutries();
+            LoadCountries();
 
             // GroupBy keeps groups in the order their first member appears in Countries, and keeps
-            // members in list order within each group. Reordering the list in LoadCoutries
+            // members in list order within each group. Reordering the list in LoadCountries
             // therefore reorders both the groups and their rows.
             var sortedCountries = Countries.GroupBy(x => x.SortIndex);
             // Copying into a List runs the deferred grouping once, here. Without it, every
@@ -73,7 +73,7 @@ namespace selvino.ViewModels
         /// <summary>
         /// Fills Countries with a fixed table of names and dialling codes.
         /// </summary>
-        void LoadCoutries()
+        void LoadCountries()
         {
             // The first six entries have names starting with a space. Each repeats a country that
             // appears again later without the space, for example " Denmark" and "Denmark", both
