@@ -1,7 +1,6 @@
 using Shared.Forms;
 using SharedForms.Models;
 using SharedForms.Models.Enums;
-using Interfaces;
 using selvino.Services;
 using Prism.Commands;
 using Prism.Navigation;
@@ -364,9 +363,6 @@ namespace selvino.ViewModels
                 {
 
                     currentPosition = (LatLng)(parameters["currentPosition"]);
-                    Coordinate coordinate = new Coordinate();
-                    coordinate.Latitude = currentPosition.Lat;
-                    coordinate.Longitude = currentPosition.Long;
                     IsInitialized = true;
                     return;
                 }
