@@ -1,5 +1,4 @@
 using System;
-using Interfaces;
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;

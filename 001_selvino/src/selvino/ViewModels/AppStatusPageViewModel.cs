@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Interfaces;
 using selvino.Services;
 using Prism.Navigation;
 using Prism.Services;
@@ -58,10 +57,9 @@ namespace selvino.ViewModels
         {
             base.OnNavigatedTo(param);
 
-            var statusMessageHTML = SharedApp.AppConfiguration.StatusMessage;
             HtmlSource = new HtmlWebViewSource
             {
-                Html = statusMessageHTML
+                Html = SharedApp.AppConfiguration.StatusMessage
             };
         }
     }
