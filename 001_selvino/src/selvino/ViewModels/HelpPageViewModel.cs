@@ -52,9 +52,7 @@ namespace selvino.ViewModels
 
             var faqContent =await contentTask;
 
-            var html = new HtmlWebViewSource { Html = faqContent};
-
-            HtmlSource = html;
+            HtmlSource = new HtmlWebViewSource { Html = faqContent};
 
             IsLoading = false;
         }

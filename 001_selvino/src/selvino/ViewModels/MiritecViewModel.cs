@@ -142,8 +142,7 @@ namespace selvino.ViewModels
         /// </summary>
         public void UpdateAvailableDeparturePlaces()
         {
-            var ap = this.SelectedMiritecOffer?.Map?.Where(m => m.IsDeparture)?.ToList();
-            AvailableDeparturePlaces = ap;
+            AvailableDeparturePlaces = this.SelectedMiritecOffer?.Map?.Where(m => m.IsDeparture)?.ToList();
         }
 
         /// <summary>

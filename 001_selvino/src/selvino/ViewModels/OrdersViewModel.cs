@@ -62,9 +62,7 @@ namespace selvino.ViewModels
             IsLoading = true;
             await Task.Delay(500);
 
-            var orders = await ordersTask;
-
-            Orders = orders;
+            Orders = await ordersTask;
             
             IsLoading = false;
         }

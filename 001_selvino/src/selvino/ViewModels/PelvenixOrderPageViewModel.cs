@@ -270,7 +270,7 @@ namespace selvino.ViewModels
 
             IsLoading = true;
 
-            var result = await ConfigurationService.GetAppConfigurationSettingsAsync();
+            await ConfigurationService.GetAppConfigurationSettingsAsync();
             var user = await SharedApp.AccountsService.GetSelvinoUserProfile();
             parameters.TryGetValue("SelectedReceipt", out PelvenixReceipt receipt);
 
