@@ -13,7 +13,7 @@ namespace selvino.ViewModels
 {
     public class MiritecViewModel : BindableBase
     {
-        private MiritecDepartures selectedMiritecOffers;
+        private MiritecDepartures selectedMiritecOffer;
         private Map selectedMiritecDestination;
         private Map selectedMiritecDeparture;
         private List<MiritecOffer> miritecOfferListItems;
@@ -33,7 +33,7 @@ namespace selvino.ViewModels
         public DelegateCommand<MiritecOffer> MiritecOfferSelectedCommand { get; }
         public DelegateCommand BookMiritecTripCommand { get; }
 
-        public MiritecDepartures SelectedMiritecOffer { get { return selectedMiritecOffers; } set { SetProperty(ref selectedMiritecOffers, value); } }
+        public MiritecDepartures SelectedMiritecOffer { get { return selectedMiritecOffer; } set { SetProperty(ref selectedMiritecOffer, value); } }
 
         public int SliderNoOfPassengers
         {
@@ -98,9 +98,9 @@ namespace selvino.ViewModels
                 var dates = new List<DepartureDateWithCapacity>();
                 // Only times whose departure is still after the order deadline are offered, and
                 // only for the Index of the chosen departure stop.
-                foreach (var x in this.SelectedMiritecOffer?.Details?.Where(x => x.Index == this.SelectedMiritecDeparture?.Index && x.DepartureDate > x.OrderDeadline) ?? Enumerable.Empty<Detail>())
+                foreach (var detail in this.SelectedMiritecOffer?.Details?.Where(x => x.Index == this.SelectedMiritecDeparture?.Index && x.DepartureDate > x.OrderDeadline) ?? Enumerable.Empty<Detail>())
                 {
-                    dates.Add(new DepartureDateWithCapacity { Date = x.DepartureDate, Display = x.DepartureDateLocal.ToString($"dd.MMM HH':'mm") + " ("+ LocalizationHelper.GetLocalizedString("Label_RemainingSeats") + " " + x.AvailableNoOfPassengerSeats.ToString() + ")" });
+                    dates.Add(new DepartureDateWithCapacity { Date = detail.DepartureDate, Display = detail.DepartureDateLocal.ToString($"dd.MMM HH':'mm") + " ("+ LocalizationHelper.GetLocalizedString("Label_RemainingSeats") + " " + detail.AvailableNoOfPassengerSeats.ToString() + ")" });
                 }
 
                 // Sorts by the stored Date, not by the local time used in the Display text.
@@ -129,7 +129,7 @@ namespace selvino.ViewModels
         /// Raises change events for the derived lists and seat count, for when the offer changes
         /// without the departure being set again.
         /// </summary>
-        public void UpdatePropertiesManuel()
+        public void UpdatePropertiesManual()
         {
             RaisePropertyChanged("AvailableDestinationPlaces");
             RaisePropertyChanged("SelectedDepartureAvailableSeats");
@@ -178,7 +178,7 @@ namespace selvino.ViewModels
             SelectedMiritecOffer = await MiritecService.GetMiritecDepartures(offer.RouteId, DateTime.Now);
             UpdateAvailableDeparturePlaces();
             SelectedMiritecDeparture = AvailableDeparturePlaces?.Find(m => m.Place == offer.StationName);
-            UpdatePropertiesManuel();
+            UpdatePropertiesManual();
             SliderNoOfPassengers = 1;
             MessageToDriver = null;
 
