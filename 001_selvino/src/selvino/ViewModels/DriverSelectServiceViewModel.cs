@@ -195,12 +195,12 @@ namespace selvino.ViewModels
                 return;
             }
 
-            var driverEndShift = await NorviRiaDispatchService.GetServicesForDriverAsync();
-            if (driverEndShift != null)
+            var driverServices = await NorviRiaDispatchService.GetServicesForDriverAsync();
+            if (driverServices != null)
             {
                 // Services are grouped by service name and the groups sorted alphabetically; a
                 // null Services leaves the previous ServiceList untouched.
-                var sortedServices = driverEndShift.Services?
+                var sortedServices = driverServices.Services?
                     .GroupBy(a => a.Service.Name)
                     .OrderBy(x => x.Key);
                 if (sortedServices != null)
@@ -210,7 +210,7 @@ namespace selvino.ViewModels
 
                 // Available vehicles come first (false sorts before true), then by make and model;
                 // a null Vehicles sets the list to null.
-                this.VehicleList = driverEndShift.Vehicles?
+                this.VehicleList = driverServices.Vehicles?
                     .OrderBy(x => !x.IsAvailable)
                     .ThenBy(v => v.MakeAndModel)
                     .ToList();

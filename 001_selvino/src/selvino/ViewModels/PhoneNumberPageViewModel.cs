@@ -46,10 +46,10 @@ namespace selvino.ViewModels
             ClearStoredUserAuthCommand = new DelegateCommand(ClearStoredUserAuth);
             ClearStoredUserDeviceCommand = new DelegateCommand(ClearStoredUserDevice);
             UrlSettingsCommand = new DelegateCommand(UrlSettings);
-            SelectCoutryCodeCommand = new DelegateCommand(SelectCoutryCode);
+            SelectCoutryCodeCommand = new DelegateCommand(SelectCountryCode);
         }
 
-        async void SelectCoutryCode()
+        async void SelectCountryCode()
         {
             await NavigationService.NavigateAsync($"{nameof(PrismNavigationPage)}/{nameof(SelectCountryCodePage)}", useModalNavigation: true);
         }
