@@ -76,8 +76,8 @@ namespace selvino.ViewModels
             // Deletion goes ahead only when the chosen action sheet button equals the localized
             // "Delete" text; cancel or dismissing the sheet gives another string and skips the
             // call.
-            var isDeleteOrderConfirmed = PaymentCard != null && await PageDialogService.DisplayActionSheetAsync(LocalizationHelper.GetLocalizedString("Header_DeletePaymentOption"), LocalizationHelper.GetLocalizedString("Cancel"), LocalizationHelper.GetLocalizedString("Delete")) == LocalizationHelper.GetLocalizedString("Delete");
-            if (isDeleteOrderConfirmed)
+            var isDeleteCardConfirmed = PaymentCard != null && await PageDialogService.DisplayActionSheetAsync(LocalizationHelper.GetLocalizedString("Header_DeletePaymentOption"), LocalizationHelper.GetLocalizedString("Cancel"), LocalizationHelper.GetLocalizedString("Delete")) == LocalizationHelper.GetLocalizedString("Delete");
+            if (isDeleteCardConfirmed)
             {
                 var cardDeletedSuccessfully = await SharedApp.AccountsService.DeletePaymentOption(PaymentCard.Id);
 

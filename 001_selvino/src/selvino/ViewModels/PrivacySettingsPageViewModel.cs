@@ -155,8 +155,8 @@ namespace selvino.ViewModels
 
             if(AccountMarkedForDeletion)
             {
-                var accountMarkedForDeletion = await SharedApp.AccountsService.CancelDeleteMyAccount();
-                if (accountMarkedForDeletion)
+                var isDeletionCancelled = await SharedApp.AccountsService.CancelDeleteMyAccount();
+                if (isDeletionCancelled)
                 {
                     // The profile is reloaded so TimeOfDeletion, which drives both properties
                     // raised next, reflects the server state.
@@ -167,8 +167,8 @@ namespace selvino.ViewModels
             }
             else
             {
-                var isDeleteOrderConfirmed = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Header_DeleteAccount"), LocalizationHelper.GetLocalizedString("Message_DeleteUserAccount"), LocalizationHelper.GetLocalizedString("OK"), LocalizationHelper.GetLocalizedString("Cancel"));
-                if (isDeleteOrderConfirmed)
+                var isDeleteAccountConfirmed = await PageDialogService.DisplayAlertAsync(LocalizationHelper.GetLocalizedString("Header_DeleteAccount"), LocalizationHelper.GetLocalizedString("Message_DeleteUserAccount"), LocalizationHelper.GetLocalizedString("OK"), LocalizationHelper.GetLocalizedString("Cancel"));
+                if (isDeleteAccountConfirmed)
                 {
                     var accountMarkedForDeletion = await SharedApp.AccountsService.MarkDeleteMyAccount();
                     if (accountMarkedForDeletion != null)
