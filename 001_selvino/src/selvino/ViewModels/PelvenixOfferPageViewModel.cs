@@ -203,7 +203,7 @@ namespace selvino.ViewModels
 
             ClearSelectedPaymentOption();
             // Id 4 stands for the Vipps option rather than a saved card.
-            if (pId == 4)
+            if (pId == (int)PaymentMethod.Vipps)
             {
                 IsVippsSelected = true;
                 SelectedPaymentMethod = PaymentMethod.Vipps;
@@ -268,8 +268,8 @@ namespace selvino.ViewModels
             {
                 // Wheelchair places are charged like seats: 2 seats plus 1 wheelchair at a ticket
                 // price of 150 give 450. With no departure the total is 0.
-                int currentPrice = NumberOfPassengerSeats + NumberOfWheelchairs;
-                return currentPrice * SelectedDeparture?.TicketPrice ?? 0;
+                int numberOfPlaces = NumberOfPassengerSeats + NumberOfWheelchairs;
+                return numberOfPlaces * SelectedDeparture?.TicketPrice ?? 0;
             }
             set => this.SetProperty(ref totalPrice, value);
         }
@@ -322,10 +322,7 @@ namespace selvino.ViewModels
         public PaymentMethod SelectedPaymentMethod { get; private set; }
         public List<PaymentCards> PaymentCards { get; private set; }
 
-        /// <summary>
-        /// Hides the base member, so this version runs only when called through this type.
-        /// </summary>
-        public new void NotifyPropertyChangedManual()
+        public void NotifyPropertyChangedManual()
         {
             RaisePropertyChanged(nameof(NumberOfPassengerSeats));
             RaisePropertyChanged(nameof(NumberOfWheelchairs));
