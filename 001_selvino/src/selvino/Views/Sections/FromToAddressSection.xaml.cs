@@ -1,5 +1,4 @@
 using selvino.Helpers;
-using selvino.Helpers.Behaviours;
 using selvino.ViewModels;
 using Newtonsoft.Json;
 using Prism.Navigation;

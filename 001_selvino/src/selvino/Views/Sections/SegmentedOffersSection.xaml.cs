@@ -2,7 +2,6 @@ using FFImageLoading.Forms;
 using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
 using Lottie.Forms;
-using selvino.Models;
 using selvino.Resources;
 using Shared.Forms.TemplateSelectors;
 using SharedForms.Controls;
