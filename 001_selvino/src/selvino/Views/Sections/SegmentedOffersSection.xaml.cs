@@ -54,7 +54,7 @@ namespace selvino.Views.Sections
             var activeOfferTemplate = new DataTemplate(CreateActiveOfferCell);
             resources.Add("ActiveOfferTemplate", activeOfferTemplate);
 
-            var disabledOfferTemplate = CreateOfferTemplate();
+            var disabledOfferTemplate = CreateDisabledOfferTemplate();
             resources.Add("DisabledOfferTemplate", disabledOfferTemplate);
 
             var norviRiaOfferTemplate = new DataTemplate(CreateNorviRiaOfferCell);
@@ -275,7 +275,7 @@ namespace selvino.Views.Sections
 
             var electricCarLabel = new Label
             {
-                Text = (string)((IMarkupExtension)new LocalizeExtension { Key = "ElectricCar" }).ProvideValue(null),
+                Text = (string)new LocalizeExtension { Key = "ElectricCar" }.ProvideValue(null),
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = FindResource<Color>("GreenColor")
             };
@@ -420,7 +420,7 @@ namespace selvino.Views.Sections
             return (T)Application.Current.Resources[key];
         }
 
-        private DataTemplate CreateOfferTemplate()
+        private DataTemplate CreateDisabledOfferTemplate()
         {
             // The factory runs once per cell, so each item gets its own grid and labels. The
             // bindings resolve against that item's binding context.
@@ -738,7 +738,7 @@ namespace selvino.Views.Sections
         {
             // ProvideValue is called with a null service provider, so this only works while
             // LocalizeExtension never reads the provider.
-            var text = ((IMarkupExtension)new LocalizeExtension { Key = key }).ProvideValue(null);
+            var text = new LocalizeExtension { Key = key }.ProvideValue(null);
             // Binding "." to a fixed source gives the label that string no matter what the cell's
             // BindingContext is.
             return new Binding(".", source: text);
