@@ -74,7 +74,7 @@ namespace Shared.Droid
 
 
             Shared.Forms.SharedApp.ScreenHeigth =
-                (int) ((float) Resources.DisplayMetrics.HeightPixels / Resources.DisplayMetrics.Density);
+                (int) (Resources.DisplayMetrics.HeightPixels / Resources.DisplayMetrics.Density);
             var statusbarHeight = 0;
             var navigationbarHeight = 0;
             int statusBarHeigthId = Resources.GetIdentifier("status_bar_height", "dimen", "android");
@@ -82,14 +82,14 @@ namespace Shared.Droid
             {
                 statusbarHeight = Resources.GetDimensionPixelSize(statusBarHeigthId);
                 Shared.Forms.SharedApp.AndroidStatusBarHeight =
-                    (int)Math.Ceiling((float)statusbarHeight / Resources.DisplayMetrics.Density);
+                    (int)Math.Ceiling(statusbarHeight / Resources.DisplayMetrics.Density);
             }
 
             int navBarHeigthId = Resources.GetIdentifier("navigation_bar_height", "dimen", "android");
             if (navBarHeigthId > 0)
             {
                 navigationbarHeight = Resources.GetDimensionPixelSize(navBarHeigthId);
-                Shared.Forms.SharedApp.AndroidNavigationBarHeight = (int)Math.Ceiling((float)navigationbarHeight / Resources.DisplayMetrics.Density);
+                Shared.Forms.SharedApp.AndroidNavigationBarHeight = (int)Math.Ceiling(navigationbarHeight / Resources.DisplayMetrics.Density);
             }
         }
 
@@ -198,9 +198,9 @@ namespace Shared.Droid
             }
         }
 
-        private void BeginGoogleNavigation(Position address)
+        private void BeginGoogleNavigation(Position position)
         {
-            var uri = "google.navigation:q=" + address.Lat.ToString(CultureInfo.InvariantCulture) + "," + address.Long.ToString(CultureInfo.InvariantCulture);
+            var uri = "google.navigation:q=" + position.Lat.ToString(CultureInfo.InvariantCulture) + "," + position.Long.ToString(CultureInfo.InvariantCulture);
             var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(uri));
             intent.SetPackage("com.google.android.apps.maps");
             StartActivity(intent);
