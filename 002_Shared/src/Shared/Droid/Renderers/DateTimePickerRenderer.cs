@@ -200,34 +200,30 @@ namespace Shared.Droid.Renderers
             DateTime javaRef = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             long javaOffset = (long) (javaOffsetSource - javaRef).TotalMilliseconds;
 
-            var c = new Java.Util.Date(javaOffset);
+            var javaDate = new Java.Util.Date(javaOffset);
 #pragma warning disable CS0618 // Type or member is obsolete
             Locale locale = NativePlatformService.GetNativeLocale(System.Threading.Thread.CurrentThread.CurrentCulture);
 #pragma warning restore CS0618 // Type or member is obsolete
             string pattern = DateFormat.GetBestDateTimePattern(locale, "EEEE MMMM d");
             
-            return new Java.Text.SimpleDateFormat(pattern, locale).Format(c);
+            return new Java.Text.SimpleDateFormat(pattern, locale).Format(javaDate);
         }
 
         void BuildValues()
         {
-            var hourFormat = IsUsing24HourFormat;
-
-            
             Today = DateTime.Now.Date;
 
-            var minuteInterval = MinuteInterval;
-            int chunks = 60 / minuteInterval;
+            int chunks = 60 / MinuteInterval;
 
             SetDayValues();
 
-            var hourStart = hourFormat ? 0 : 1;
-            var hourCount = hourFormat ? 24 : 12;
-            string hourFormatString = hourFormat ? "D2" : "D";
+            var hourStart = IsUsing24HourFormat ? 0 : 1;
+            var hourCount = IsUsing24HourFormat ? 24 : 12;
+            string hourFormatString = IsUsing24HourFormat ? "D2" : "D";
             HourValues = Enumerable.Range(hourStart, hourCount).ToArray();
             Hours = HourValues.Select(h => h.ToString(hourFormatString)).ToArray();
 
-            MinuteValues = Enumerable.Range(0, chunks).Select(m => m * minuteInterval).ToArray();
+            MinuteValues = Enumerable.Range(0, chunks).Select(m => m * MinuteInterval).ToArray();
             Minutes = MinuteValues.Select(m => m.ToString("D2")).ToArray();
 
             var date = Today.AddHours(1);
@@ -236,8 +232,6 @@ namespace Shared.Droid.Renderers
             Java.Util.Calendar cal;
 #pragma warning disable CS0618 // Type or member is obsolete
             var displayDate = NativePlatformService.GetAndroidDate(date, out cal);
-#pragma warning restore CS0618 // Type or member is obsolete
-#pragma warning disable CS0618 // Type or member is obsolete
             var displayEndDate = NativePlatformService.GetAndroidDate(end, out cal);
 #pragma warning restore CS0618 // Type or member is obsolete
 
@@ -283,24 +277,21 @@ namespace Shared.Droid.Renderers
 
         System.Tuple<int, int, int, int> GetValuesFromDate(DateTime date)
         {
-            var minuteInterval = MinuteInterval;
-
             var minute = date.Minute;
-            var excess = minute % minuteInterval;
+            var excess = minute % MinuteInterval;
 
             // Round up if we don't have a good minute value
             if (excess != 0)
             {
-                date = date.AddMinutes(minuteInterval - excess);
+                date = date.AddMinutes(MinuteInterval - excess);
                 minute = date.Minute;
             }
 
             var day = (int)(date.Date - Today).TotalDays;
 
-            var hourFormat = IsUsing24HourFormat;
             var hour = date.Hour;
 
-            if (!hourFormat)
+            if (!IsUsing24HourFormat)
             {
                 hour %= 12;
 
@@ -310,7 +301,7 @@ namespace Shared.Droid.Renderers
                 }
             }
 
-            var hourIndex = hourFormat ? hour : hour - 1;
+            var hourIndex = IsUsing24HourFormat ? hour : hour - 1;
 
             var minuteIndex = MinuteValues.ToList().IndexOf(minute);
             var periodIndex = date.Hour < 12 ? 0 : 1;
