@@ -118,8 +118,7 @@ namespace Shared.Droid.Dependencies
             // returned date.
             calendar = Java.Util.Calendar.GetInstance(Java.Util.Locale.Default);
             calendar.TimeInMillis = elapsedMilliSec;
-            Java.Util.Date js_date = calendar.Time;
-            return js_date;
+            return calendar.Time;
         }
 
         public string GetAppName()

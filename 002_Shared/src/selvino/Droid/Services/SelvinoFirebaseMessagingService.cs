@@ -14,10 +14,10 @@ namespace selvino.Droid.Services
     {
         public override void OnMessageReceived(RemoteMessage message)
         {
-            var eLogger = SharedApp.EventAggregator.GetEvent<ToastMessageEvent>();
+            var toastEvent = SharedApp.EventAggregator.GetEvent<ToastMessageEvent>();
             // Every message becomes a self-hiding info toast showing only the notification body;
             // any data payload is not read, so a message without a notification part shows nothing.
-            eLogger.Publish(new ErrorModel() { AutoHideMessage = true, DisplayError = message.GetNotification()?.Body, Categories = new List<ErrorCategory> { ErrorCategory.Info } });
+            toastEvent.Publish(new ErrorModel() { AutoHideMessage = true, DisplayError = message.GetNotification()?.Body, Categories = new List<ErrorCategory> { ErrorCategory.Info } });
         }
     }
 }
