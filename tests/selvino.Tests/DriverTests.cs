@@ -163,7 +163,7 @@ namespace selvino.Tests
             var dropoff = dashboard.ExpandableDriverInstructions[1];
             TapRow(phone, dropoff);
             TapIn(phone, RowOf(phone, dropoff), Text("Label_FinishAll"));
-            Assert.True(dropoff.IsUpdateingExpandable);
+            Assert.True(dropoff.IsUpdatingExpandable);
             SentUpdates(phone, dashboard);
             Assert.Empty(dashboard.ExpandableDriverInstructions);
             Assert.Equal("Finished", rider.OrderStatus(order.Id));

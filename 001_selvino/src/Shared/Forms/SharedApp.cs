@@ -94,7 +94,7 @@ namespace Shared.Forms
         public static string UserAgent { get; set; }
         public static bool IsMapInitialized { get; set; }
         public static bool IsUserDataInitialized { get; set; }
-        public static int ScreenHeigth { get; set; }
+        public static int ScreenHeight { get; set; }
         public static double AndroidStatusBarHeight { get; set; }
         public static double AndroidNavigationBarHeight { get; set; }
         public static DriverStatuses CurrentDriverStatuses { get; set; }
@@ -109,10 +109,10 @@ namespace Shared.Forms
         public static ApiHttpClient ApiClient;
 
         /// <summary>
-        /// Rounds a share of ScreenHeigth to whole pixels, e.g. 800 × 0.3 = 240; stays 0 until
-        /// ScreenHeigth is set.
+        /// Rounds a share of ScreenHeight to whole pixels, e.g. 800 × 0.3 = 240; stays 0 until
+        /// ScreenHeight is set.
         /// </summary>
-        public static int MapSpace(double screenHeightPercentage = .3) => (int)Math.Round(ScreenHeigth * screenHeightPercentage, 0);
+        public static int MapSpace(double screenHeightPercentage = .3) => (int)Math.Round(ScreenHeight * screenHeightPercentage, 0);
 
         public static StorageService StorageService { get; } = new StorageService();
         public static OrderService OrderService { get; } = new OrderService();

@@ -62,7 +62,7 @@ namespace SharedForms.Services
                 // app loads the driver profile, every other app loads the user profile. The
                 // profile fetch result is not checked, so login reports success even if that fetch
                 // fails.
-                if (SharedApp.AppName == SharedApp.AppNameNorviriaDriver)
+                if (SharedApp.AppName == "no.melmetia.norviriadriver")
                 {
                     await GetDriverProfile();
                 }

@@ -145,7 +145,7 @@ namespace selvino.Services
             return isSucess ? driverStatuses : null;
         }
 
-        internal static async Task<DriverRouteWithDuration> GetdriverRouteForStep(double fromLatitude, double fromLongitude, double toLatitude, double toLongitude)
+        internal static async Task<DriverRouteWithDuration> GetDriverRouteForStep(double fromLatitude, double fromLongitude, double toLatitude, double toLongitude)
         {
             string url = RoutePrefix + "route" + "?fromLatitude=" + fromLatitude.ToString(CultureInfo.InvariantCulture) +
                 "&fromLongitude=" + fromLongitude.ToString(CultureInfo.InvariantCulture) +

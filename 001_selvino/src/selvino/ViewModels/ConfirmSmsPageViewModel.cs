@@ -20,7 +20,7 @@ namespace selvino.ViewModels
 
         public string PhoneNumber { get; private set; }
 
-        public DelegateCommand SMSConfirmdCommand { get; }
+        public DelegateCommand SMSConfirmedCommand { get; }
 
         public string SmsCode { get => smsCode; set => SetProperty(ref smsCode, value); }
         public string ErrorLabel { get => errorLabel; set => SetProperty(ref errorLabel, value); }
@@ -32,7 +32,7 @@ namespace selvino.ViewModels
         {
             // Button stays disabled while CanNavigate is false, which blocks a second login while
             // one is running.
-            SMSConfirmdCommand = new DelegateCommand(NavigateToMap).ObservesCanExecute(() => CanNavigate);
+            SMSConfirmedCommand = new DelegateCommand(NavigateToMap).ObservesCanExecute(() => CanNavigate);
             CanNavigate = true;
         }
 

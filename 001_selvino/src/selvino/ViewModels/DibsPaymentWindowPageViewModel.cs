@@ -3,7 +3,6 @@ using Prism.Navigation;
 using Prism.Services;
 using Shared.Forms;
 using Shared.Forms.Events;
-using Shared.Forms.ViewModels;
 using Xamarin.Forms;
 
 namespace selvino.ViewModels

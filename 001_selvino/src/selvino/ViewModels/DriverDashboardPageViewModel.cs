@@ -59,7 +59,7 @@ namespace selvino.ViewModels
             RemoveUpdateFromListCommand = new DelegateCommand<DriverInstruction>(RemoveUpdateFromList).ObservesCanExecute(() => CanExecuteCommand);
             RemoveAllUpdatesFromListCommand = new DelegateCommand<ExpandableDriverInstruction>(RemoveAllUpdatesFromList).ObservesCanExecute(() => CanExecuteCommand);
             PickupPassengerCommand = new DelegateCommand<DriverInstruction>(PickupPassenger).ObservesCanExecute(() => CanExecuteCommand);
-            FinisAllInstructionsCommand = new DelegateCommand<ExpandableDriverInstruction>(FinisAllInstructions).ObservesCanExecute(() => CanExecuteCommand);
+            FinishAllInstructionsCommand = new DelegateCommand<ExpandableDriverInstruction>(FinishAllInstructions).ObservesCanExecute(() => CanExecuteCommand);
             DropoffPassengerCommand = new DelegateCommand<DriverInstruction>(DropoffPassenger).ObservesCanExecute(() => CanExecuteCommand);
             CancelOrderCommand = new DelegateCommand<DriverInstruction>(CancelOrder).ObservesCanExecute(() => CanExecuteCommand);
             NoShowPassengerCommand = new DelegateCommand<DriverInstruction>(NoShowPassenger).ObservesCanExecute(() => CanExecuteCommand);
@@ -67,8 +67,8 @@ namespace selvino.ViewModels
             CallPassengerCommand = new DelegateCommand(CallPassenger);
             // Camera region events are debounced by 150 ms before re-centring on the user.
             RegionChangedCommand = new DelegateCommand<object>(Helpers.DebounceHelpers.Debounce<object>(RegionDidChange, 150));
-            ToogleInstructionListViewVisibilityCommand = new DelegateCommand(ToogleInstructionListViewVisibility);
-            ToogleInstructionHistoryListViewVisibilityCommand = new DelegateCommand(ToogleInstructionHistoryListViewVisibility);
+            ToggleInstructionListViewVisibilityCommand = new DelegateCommand(ToggleInstructionListViewVisibility);
+            ToggleInstructionHistoryListViewVisibilityCommand = new DelegateCommand(ToggleInstructionHistoryListViewVisibility);
             ShowMessageToDriverCommand = new DelegateCommand<string>(ShowMessageToDriver);
             ShowErrorCommand = new DelegateCommand(ShowErrors);
             ExpandExpandableInstructionsCommand = new DelegateCommand<ExpandableDriverInstruction>(ExpandExpandableInstructions);
@@ -247,7 +247,7 @@ namespace selvino.ViewModels
         /// <summary>
         /// Showing history hides the instruction list; a second tap is ignored.
         /// </summary>
-        public void ToogleInstructionHistoryListViewVisibility()
+        public void ToggleInstructionHistoryListViewVisibility()
         {
             if (IsInstructionHistoryVisible)
             {
@@ -257,7 +257,7 @@ namespace selvino.ViewModels
             RaisePropertyChanged(nameof(IsInstructionHistoryVisible));
             SetInstructionsVisibility(false);
         }
-        public void ToogleInstructionListViewVisibility()
+        public void ToggleInstructionListViewVisibility()
         {
             if (IsInstructionsVisible)
             {
@@ -342,17 +342,17 @@ namespace selvino.ViewModels
             DebouncedUpdateInstructions(new ObservableCollection<DriverInstruction> { driverInstruction }, OrderEvent.PassengerDropoff);
         }
 
-        private void FinisAllInstructions(ExpandableDriverInstruction expandableDriverInstruction)
+        private void FinishAllInstructions(ExpandableDriverInstruction expandableDriverInstruction)
         {
             DebouncedUpdateInstructions(expandableDriverInstruction.DriverInstructions);
             // Finishing a group marks it as updating until the queue is sent or cleared.
-            expandableDriverInstruction.IsUpdateingExpandable = true;
+            expandableDriverInstruction.IsUpdatingExpandable = true;
         }
 
         private void RemoveAllUpdatesFromList(ExpandableDriverInstruction expandableDriverInstruction)
         {
             DebouncedUpdateInstructions(expandableDriverInstruction.DriverInstructions, null, true);
-            expandableDriverInstruction.IsUpdateingExpandable = false;
+            expandableDriverInstruction.IsUpdatingExpandable = false;
         }
 
         private void PickupPassenger(DriverInstruction driverInstruction)
@@ -424,9 +424,9 @@ namespace selvino.ViewModels
                 }
                 if (OrderUpdates.Count == 0)
                 {
-                    foreach (var expandableInstructions in ExpandableDriverInstructions.Where(e => e.IsUpdateingExpandable))
+                    foreach (var expandableInstructions in ExpandableDriverInstructions.Where(e => e.IsUpdatingExpandable))
                     {
-                        expandableInstructions.IsUpdateingExpandable = false;
+                        expandableInstructions.IsUpdatingExpandable = false;
                     }
                 }
             }
@@ -503,7 +503,7 @@ namespace selvino.ViewModels
                 var lastlocation = await GeoLocatorHelper.GetLastKnownLocationAsync();
                 if (lastlocation != null)
                 {
-                    var route = await NorviRiaDispatchService.GetdriverRouteForStep(lastlocation.Latitude, lastlocation.Longitude, driverInstruction.Address.Latitude, driverInstruction.Address.Longitude);
+                    var route = await NorviRiaDispatchService.GetDriverRouteForStep(lastlocation.Latitude, lastlocation.Longitude, driverInstruction.Address.Latitude, driverInstruction.Address.Longitude);
 
                     // Old routes and pins are removed only when a new route arrives, so a failed
                     // route request leaves the previous drawing in place.
@@ -612,7 +612,7 @@ namespace selvino.ViewModels
         public DelegateCommand<ExpandableDriverInstruction> RemoveAllUpdatesFromListCommand { get; }
         public DelegateCommand<DriverInstruction> PickupPassengerCommand { get; }
         public DelegateCommand<DriverInstruction> DropoffPassengerCommand { get; }
-        public DelegateCommand<ExpandableDriverInstruction> FinisAllInstructionsCommand { get; }
+        public DelegateCommand<ExpandableDriverInstruction> FinishAllInstructionsCommand { get; }
         public DelegateCommand<DriverInstruction> CancelOrderCommand { get; }
         public DelegateCommand<DriverInstruction> NoShowPassengerCommand { get; }
 
@@ -620,8 +620,8 @@ namespace selvino.ViewModels
         public DelegateCommand CallPassengerCommand { get; }
         public DelegateCommand<object> RegionChangedCommand { get; }
         public DelegateCommand<Address> NavigateToAddressCommand { get; }
-        public DelegateCommand ToogleInstructionListViewVisibilityCommand { get; }
-        public DelegateCommand ToogleInstructionHistoryListViewVisibilityCommand { get; }
+        public DelegateCommand ToggleInstructionListViewVisibilityCommand { get; }
+        public DelegateCommand ToggleInstructionHistoryListViewVisibilityCommand { get; }
         public DelegateCommand<string> ShowMessageToDriverCommand { get; }
 
         public DelegateCommand ShowErrorCommand { get; }

@@ -7,7 +7,6 @@ using SharedForms;
 using SharedForms.Models;
 using SharedForms.Resources;
 using SharedForms.ViewModels;
-using SharedForms.Views;
 using System;
 using System.Collections.Generic;
 

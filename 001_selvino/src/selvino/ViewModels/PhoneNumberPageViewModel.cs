@@ -26,7 +26,7 @@ namespace selvino.ViewModels
         public DelegateCommand<string> CountrySelectedCommand { get; }
         public DelegateCommand NavigateNextCommand { get; }
         public DelegateCommand UrlSettingsCommand { get; }
-        public DelegateCommand SelectCoutryCodeCommand { get; }
+        public DelegateCommand SelectCountryCodeCommand { get; }
         public DelegateCommand ClearStoredUserDeviceCommand { get; }
         public string ErrorLabel { get => errorLabel; set => SetProperty(ref errorLabel, value); }
         public bool IsDeveloper { get; private set; }
@@ -46,7 +46,7 @@ namespace selvino.ViewModels
             ClearStoredUserAuthCommand = new DelegateCommand(ClearStoredUserAuth);
             ClearStoredUserDeviceCommand = new DelegateCommand(ClearStoredUserDevice);
             UrlSettingsCommand = new DelegateCommand(UrlSettings);
-            SelectCoutryCodeCommand = new DelegateCommand(SelectCountryCode);
+            SelectCountryCodeCommand = new DelegateCommand(SelectCountryCode);
         }
 
         async void SelectCountryCode()

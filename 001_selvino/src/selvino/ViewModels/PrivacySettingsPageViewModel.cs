@@ -3,7 +3,6 @@ using Prism.Navigation;
 using Prism.Services;
 using Shared.Forms;
 using SharedForms.Resources;
-using SharedForms.Views;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

@@ -14,7 +14,6 @@ using SharedForms.Helpers;
 using SharedForms.Models.Enums;
 using SharedForms.Resources;
 using SharedForms.ViewModels;
-using SharedForms.Views;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,7 +9,6 @@ using selvino.Services;
 using SharedForms.Models;
 using Xamarin.Essentials;
 using Prism.AppModel;
-using SharedForms.Helper;
 using Shared.Forms.Models;
 
 namespace selvino.ViewModels

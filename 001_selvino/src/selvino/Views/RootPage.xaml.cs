@@ -620,7 +620,7 @@ namespace selvino.Views
         {
             // pageHeight is first set here, and every other layout uses it, so Map must be added
             // before any other section.
-            pageHeight = SharedApp.ScreenHeigth;
+            pageHeight = SharedApp.ScreenHeight;
 
             RootAbsoluteLayout.Children.Add(mapSection, new Rectangle(0, 0, Width, pageHeight));
 

@@ -73,7 +73,7 @@ namespace Shared.Droid
             Shared.Forms.SharedApp.EventAggregator.GetEvent<NavigateToPositionEvent>().Subscribe(BeginGoogleNavigation);
 
 
-            Shared.Forms.SharedApp.ScreenHeigth =
+            Shared.Forms.SharedApp.ScreenHeight =
                 (int) (Resources.DisplayMetrics.HeightPixels / Resources.DisplayMetrics.Density);
             var statusbarHeight = 0;
             var navigationbarHeight = 0;

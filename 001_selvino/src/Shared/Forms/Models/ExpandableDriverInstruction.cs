@@ -17,7 +17,7 @@ namespace Shared.Forms.Models
         public ObservableCollection<DriverInstruction> DriverInstructions { get; } = new ObservableCollection<DriverInstruction>();
         public bool ExpandableIsSelected { get; set; }
         public bool IsFirstInList { get; set; }
-        public bool IsUpdateingExpandable { get; set; }
+        public bool IsUpdatingExpandable { get; set; }
         public int InstructionCount { get; set; }
 
         /// <summary>

@@ -14,7 +14,6 @@ using Shared.Forms.Models;
 using SharedForms;
 using SharedForms.Events;
 using SharedForms.Helpers;
-using SharedForms.Http;
 using SharedForms.Models;
 using SharedForms.Services;
 

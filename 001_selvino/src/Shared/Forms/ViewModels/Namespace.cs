@@ -1,4 +1,0 @@
-// Declared for the using directive in DibsPaymentWindowPageViewModel; nothing in it is used.
-namespace Shared.Forms.ViewModels
-{
-}

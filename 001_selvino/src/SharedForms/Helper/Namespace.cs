@@ -1,4 +1,0 @@
-// Declared for the using directive in SingleReceiptPageViewModel; nothing in it is used.
-namespace SharedForms.Helper
-{
-}

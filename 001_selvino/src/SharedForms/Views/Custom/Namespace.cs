@@ -1,4 +1,0 @@
-// Declared for the using directive in SegmentedOffersSection; nothing in it is used.
-namespace SharedForms.Views.Custom
-{
-}

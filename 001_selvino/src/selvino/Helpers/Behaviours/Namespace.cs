@@ -1,4 +1,0 @@
-// Declared for the using directive in FromToAddressSection; nothing in it is used.
-namespace selvino.Helpers.Behaviours
-{
-}

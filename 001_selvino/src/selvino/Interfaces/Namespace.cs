@@ -1,4 +1,0 @@
-// Declared for the using directive in AddressSearch-, Admin- and AppStatusPageViewModel; nothing in it is used.
-namespace Interfaces
-{
-}

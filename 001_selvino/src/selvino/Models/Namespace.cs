@@ -1,4 +1,0 @@
-// Declared for the using directive in SegmentedOffersSection.6; nothing in it is used.
-namespace selvino.Models
-{
-}
