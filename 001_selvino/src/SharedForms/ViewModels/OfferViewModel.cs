@@ -39,7 +39,7 @@ namespace SharedForms.ViewModels
         bool isOfferFreeDefaultOption;
         bool isVippsDefaultPaymentOption;
         bool isVippsPaymentOptionEnabled;
-        bool isVerfyCampaignButtonVisible;
+        bool isVerifyCampaignButtonVisible;
         bool isCheckingCampaignCode;
         bool isCompanyBillingDefaultOption;
         bool isCompanyBillingPaymentOptionEnabled;
@@ -224,15 +224,15 @@ namespace SharedForms.ViewModels
             }
         }
 
-        public bool IsVerfyCampaignButtonVisible
+        public bool IsVerifyCampaignButtonVisible
         {
             get
             {
-                return isVerfyCampaignButtonVisible;
+                return isVerifyCampaignButtonVisible;
             }
             set
             {
-                SetProperty(ref isVerfyCampaignButtonVisible, value);
+                SetProperty(ref isVerifyCampaignButtonVisible, value);
             }
         }
 
